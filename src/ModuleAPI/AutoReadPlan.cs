@@ -1,0 +1,10 @@
+namespace LanmeBex
+{
+    class AutoReadPlan : ReadPlan
+    {
+        public AutoReadPlan()
+        {
+
+        }
+    }
+}
