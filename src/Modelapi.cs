@@ -4,8 +4,7 @@ using System.IO.Ports;
 using System.Text;
 using System.Threading;
 using LanmeBex;
-using LanmeBex.Addition;
-using LanmeBex.Iso18k;
+using Gen2 = LanmeBex.Gen2;
 
 namespace ModuleLibrary{
 	internal class ModuleSaveParams : IDisposable{
@@ -300,7 +299,7 @@ namespace ModuleLibrary{
 			byte[] crc = new byte[2];
 			byte[] dt = new byte[temp.Length- 2];
 			Array.Copy(temp, 0, dt, 0, dt.Length);
-			crc = r902Command.calcReturnCRC(dt);
+			crc = M5eReader.R2000Command.calcReturnCRC(dt);
 			if (ByteConv.ToU16(temp, temp.Length - 2) != ByteConv.ToU16(crc, 0))
 			{
 				Thread.Sleep(800 + 700);

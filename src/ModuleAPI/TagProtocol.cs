@@ -1,4 +1,4 @@
-namespace ThingMagic
+namespace LanmeBex
 {
     /// <summary>
     /// Specifies the tag protocol.
@@ -33,11 +33,10 @@ namespace ThingMagic
     /// </summary> 
     public interface TagFilter
     {
-        /// <summary>
-        /// Tells if the tag data matches its criteria
-        /// </summary>
-        /// <param name="t">TagData to match</param>
-        /// <returns>true if TagData is a match</returns>
-        bool Matches(TagData t);
+        int FilterBank { get; }
+        int FilterAddress { get; }
+        int FilterLength { get; }
+        byte[] FilterData { get; }
+        bool IsInvert { get; }
     }
 }

@@ -1848,6 +1848,8 @@ namespace LanmeBex
 
             }
 
+            internal Setting(Type type, Object value) : this(type, value, false) { }
+
             internal Setting(Type type, Object value, bool writeable, SettingFilter getfilter, SettingFilter setfilter)
             {
                 Type = type;
@@ -2123,7 +2125,7 @@ namespace LanmeBex
             byte[] checkcrc = new byte[2];
             byte[] checkdata = new byte[Destbuf.Length - 2];
             Array.Copy(Destbuf, 0, checkdata, 0, checkdata.Length);
-            checkcrc = r902Command.calcReturnCRC(checkdata);
+            checkcrc = M5eReader.R2000Command.calcReturnCRC(checkdata);
 
             if (ByteConv.ToU16(Destbuf, Destbuf.Length - 2) != ByteConv.ToU16(checkcrc, 0))
             {

@@ -10,7 +10,6 @@ using System.IO;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using AsyncOption = ModuleLibrary.AsyncOption;
 
 
 namespace LanmeBex
@@ -628,11 +627,11 @@ namespace LanmeBex
                              },
                              delegate(object val)
                              {
-                                 if (Reader.TagProtocol.GEN2 == (TagProtocol)val)
+                                 if (TagProtocol.GEN2 == (TagProtocol)val)
                                      pvtM5e.setProtocol(5);
-                                 else if (Reader.TagProtocol.ISO180006B == (TagProtocol)val)
+                                 else if (TagProtocol.ISO180006B == (TagProtocol)val)
                                      pvtM5e.setProtocol(3);
-                                 else if (Reader.TagProtocol.GB == (TagProtocol)val)
+                                 else if (TagProtocol.GB == (TagProtocol)val)
                                      pvtM5e.setProtocol(16);
                                  return null;
                              }));
@@ -771,7 +770,7 @@ namespace LanmeBex
                  ));
 
                         ParamAdd("ReaderStatistics",
-                        new Setting(typeof(Reader.ReaderStatistics), null, false, 
+                        new Setting(typeof(ReaderStatistics), null, false, 
                             delegate(object val)
                             {
                                 return this.pvtM5e.CmdGetReaderStatistics((m5eCommands.ReaderStatisticsFlag)11);
@@ -1313,7 +1312,7 @@ namespace LanmeBex
                      return val;
                  }));
             ParamAdd("ModuleSave_Region",
-            new Setting(typeof(Reader.Region), null, true,
+            new Setting(typeof(Region), null, true,
                 delegate(object val)
                 {
                     if (!Msp.issupport(this.hwdtls_.module))
@@ -1325,11 +1324,11 @@ namespace LanmeBex
                     if (!Msp.issupport(this.hwdtls_.module))
                         throw new OpFaidedException(Reader_ErrCode.err_Not_Support_Op);
                     bool bdef = false;
-                    Region rg = Reader.Region.NA;
+                    Region rg = Region.NA;
                     if (val == null)
                         bdef = true;
                     else
-                        rg = (Reader.Region)val;
+                        rg = (Region)val;
                     if (!Msp.Set_Region(rg, bdef))
                         throw new OpFaidedException(Reader_ErrCode.OPFAILED);
                     return val;
@@ -3903,14 +3902,14 @@ namespace LanmeBex
             byte[] gs = pvtM5e.getUserGPIOInputs();
             return 0 < gs[pin - 1];
         }
-        internal override Reader.GPIState[] GPIGet__()
+        internal override GPIState[] GPIGet__()
         {
-            List<Reader.GPIState> rets = new List<Reader.GPIState>();
+            List<GPIState> rets = new List<GPIState>();
             try
             {
                 for (int i = 0; i < 4; i++)
                 {
-                    Reader.GPIState gs = new Reader.GPIState();
+                    GPIState gs = new GPIState();
                     bool bg = GPIGet__(i + 1);
                     gs.GpiId = i + 1;
                     gs.State = bg;
@@ -4419,14 +4418,14 @@ namespace LanmeBex
                     M5eReader.FlashBank fb = (M5eReader.FlashBank)address;
                     switch (fb)
                     {
-                        case M5eReader.FlashBank.FLASHBANK_BOTH:
+                        case M5eReader.FlashBank.AL:
                         default:
                             subbyte.Add((byte)0xA0);
                             break;
-                        case M5eReader.FlashBank.FLASHBANK_0:
-                        case M5eReader.FlashBank.FLASHBANK_1:
-                        case M5eReader.FlashBank.FLASHBANK_2:
-                        case M5eReader.FlashBank.FLASHBANK_3:
+                        case M5eReader.FlashBank.A0:
+                        case M5eReader.FlashBank.A1:
+                        case M5eReader.FlashBank.A2:
+                        case M5eReader.FlashBank.A3:
                             subbyte.Add((byte)address);
                             break;
                     }

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Text;
 using LanmeBex;
+using Gen2 = LanmeBex.Gen2;
 using System.Threading;
 
 namespace ModuleLibrary
@@ -2790,7 +2791,7 @@ namespace ModuleLibrary
             return getDataFromM5eResponse(SendM5eCommand(command));
         }
 
-        public LanmeBex.Region getCurrentRegion()
+        public Region getCurrentRegion()
         {
             return ParseRegion(getDataFromM5eResponse(SendM5eCommand(new byte[] { 0x67 }))[0]);
         }
@@ -2983,7 +2984,7 @@ namespace ModuleLibrary
             data.Add((byte)0);
 
             data.Add((byte)7);//payload length
-            data.AddRange(ThingMagic.ByteConv.EncodeU16((ushort)_time)); //scan time
+            data.AddRange(ByteConv.EncodeU16((ushort)_time)); //scan time
             if (epcTxt.Length != 5)
             {
                 //Invalid data length.
