@@ -1,0 +1,195 @@
+using System;
+using System.Collections.Generic;
+
+namespace ReaderSim
+{
+    /// <summary>
+    /// The module's identity, antennas, reader configuration, power and inventory.
+    /// </summary>
+    public partial class Device
+    {
+        /// <summary>Reader-configuration keys (6A/9A 01 key v).</summary>
+        public readonly Dictionary<byte, byte> Config = new Dictionary<byte, byte>();
+        /// <summary>Per logical antenna: read and write power, centi-dBm.</summary>
+        public readonly Dictionary<int, ushort[]> AntPower = new Dictionary<int, ushort[]>();
+        public ushort ReadPower = 3000, WritePower = 3000, MaxPower = 3000, MinPower = 500;
+        public readonly List<int> SearchAnts = new List<int>();
+        public int TagopAnt = 1;
+        public bool ChipIdOn;
+
+        private class Sighting
+        {
+            public SimTag Tag;
+            public int Ant;
+            public int Count;
+        }
+
+        private readonly List<Sighting> found = new List<Sighting>();
+        private List<int[]> embedded = new List<int[]>();
+        private DateTime inventoryStart;
+
+        private void RegisterModule()
+        {
+            Ops[0x03] = (s, p) => Reply(0x03, VersionData());
+            Ops[0x04] = (s, p) => Reply(0x04, VersionData());
+            Ops[0x61] = GetAntennas;
+            Ops[0x91] = SetAntennas;
+            Ops[0x6A] = (s, p) => Reply(0x6A, new byte[] { 0x01, p[1], Config.TryGetValue(p[1], out byte v) ? v : (byte)0 });
+            Ops[0x9A] = (s, p) => { Config[p[1]] = p[2]; return Reply(0x9A, new byte[0]); };
+            Ops[0x62] = (s, p) => Reply(0x62, Power(ReadPower));
+            Ops[0x64] = (s, p) => Reply(0x64, Power(WritePower));
+            Ops[0x92] = (s, p) => { ReadPower = U16(p, 0); return Reply(0x92, new byte[0]); };
+            Ops[0x94] = (s, p) => { WritePower = U16(p, 0); return Reply(0x94, new byte[0]); };
+            Ops[0x22] = Inventory;
+            Ops[0x29] = TagBuffer;
+            Subs[0x5C] = (s, a) =>
+            {
+                if (a.Length > 3 && a[2] == 0x01)
+                    ChipIdOn = a[3] == 0xAA;
+                return new byte[] { 0x00, 0x01, a.Length > 2 ? a[2] : (byte)0, (byte)(ChipIdOn ? 0xAA : 0x00) };
+            };
+            Subs[0x49] = (s, a) => new byte[0];
+            Subs[0x59] = (s, a) => new byte[0];
+        }
+
+        private byte[] Power(ushort cur)
+        {
+            List<byte> d = new List<byte> { 0x01 };
+            d.AddRange(BE16(cur));
+            d.AddRange(BE16(MaxPower));
+            d.AddRange(BE16(MinPower));
+            return d.ToArray();
+        }
+
+        /// <summary>
+        /// The version reply: bootloader, hardware (model, antenna code), date, firmware, protocol mask (GEN2).
+        /// </summary>
+        private byte[] VersionData()
+        {
+            byte antcode = (byte)Math.Max(0, (int)Math.Log2(Ports));
+            return new byte[] { 0x01, 0x00, 0x00, 0x00, Model, antcode, 0x00, 0x00, 0x20, 0x24, 0x01, 0x01,
+                0x01, 0x02, 0x03, 0x04, 0x00, 0x00, 0x00, 0x10 };
+        }
+
+        private byte[] GetAntennas(Session s, byte[] p)
+        {
+            List<byte> d = new List<byte> { p[0] };
+            for (int ant = 1; ant <= Ports; ant++)
+            {
+                d.Add((byte)ant);
+                if (p[0] == 0x03)
+                {
+                    ushort[] pw = AntPower.TryGetValue(ant, out ushort[] v) ? v : new[] { ReadPower, WritePower };
+                    d.AddRange(BE16(pw[0]));
+                    d.AddRange(BE16(pw[1]));
+                }
+                else
+                    d.Add(1);
+            }
+            return Reply(0x61, d.ToArray());
+        }
+
+        /// <summary>
+        /// 91 00 [tx][rx]: the one antenna for tag operations and searches; 91 02 [tx][rx]...: the search antennas;
+        /// 91 04 [ant][read][write][settle]...: the antennas' powers.
+        /// </summary>
+        private byte[] SetAntennas(Session s, byte[] p)
+        {
+            if (p[0] == 0x00)
+            {
+                TagopAnt = p[1];
+                SearchAnts.Clear();
+                SearchAnts.Add(p[1]);
+            }
+            else if (p[0] == 0x02)
+            {
+                SearchAnts.Clear();
+                for (int i = 1; i + 1 < p.Length; i += 2)
+                    SearchAnts.Add(p[i]);
+            }
+            else if (p[0] == 0x04)
+                for (int i = 1; i + 6 < p.Length + 1; i += 7)
+                    AntPower[p[i]] = new[] { U16(p, i + 1), U16(p, i + 3) };
+            return Reply(0x91, new byte[0]);
+        }
+
+        /// <summary>
+        /// 0x22: [option][flags u16][timeout u16] + password/mask + embedded reads. Fills the tag buffer with
+        /// the matching live tags on the search antennas; the reply counts them.
+        /// </summary>
+        private byte[] Inventory(Session s, byte[] p)
+        {
+            int pos = 5;
+            Select sel = ReadSelect(p[0], p, ref pos);
+            embedded = new List<int[]>();
+            if ((p[2] & 0x04) != 0 && pos + 5 < p.Length)
+            {
+                int n = p[pos];
+                pos += 6;
+                for (int i = 0; i < n && pos + 5 < p.Length; i++, pos += 6)
+                    embedded.Add(new int[] { p[pos], (int)U32(p, pos + 1), p[pos + 5] });
+            }
+            found.Clear();
+            inventoryStart = DateTime.Now;
+            bool byAnt = Config.TryGetValue(0, out byte unique) && unique == 0;
+            foreach (SimTag t in Tags)
+            {
+                if (t.Killed || !sel.Matches(t))
+                    continue;
+                List<int> ants = SearchAnts.FindAll(a => a == t.Antenna);
+                if (ants.Count == 0)
+                    continue;
+                found.Add(new Sighting { Tag = t, Ant = t.Antenna, Count = byAnt ? 1 : ants.Count });
+            }
+            if (found.Count == 0)
+                return Reply(0x22, new byte[0]);
+            return Reply(0x22, new byte[] { p[0], p[1], (byte)(p[2] & ~0x10), (byte)found.Count });
+        }
+
+        /// <summary>
+        /// 0x29 [flags u16] 00: as many buffered records as fit in one reply, laid out by the flags.
+        /// </summary>
+        private byte[] TagBuffer(Session s, byte[] p)
+        {
+            ushort flags = U16(p, 0);
+            List<byte> d = new List<byte> { p[0], p[1], 0x00, 0x00 };
+            int k = 0;
+            while (found.Count > 0)
+            {
+                byte[] rec = Record(found[0], flags);
+                if (d.Count + rec.Length > 249)
+                    break;
+                d.AddRange(rec);
+                found.RemoveAt(0);
+                k++;
+            }
+            d[3] = (byte)k;
+            return Reply(0x29, d.ToArray());
+        }
+
+        private byte[] Record(Sighting f, ushort flags)
+        {
+            List<byte> r = new List<byte>();
+            if ((flags & 0x01) != 0) r.Add((byte)f.Count);
+            if ((flags & 0x02) != 0) r.Add((byte)f.Tag.Rssi);
+            if ((flags & 0x04) != 0) r.Add((byte)(f.Ant & 0x0F));
+            if ((flags & 0x08) != 0) r.AddRange(new byte[] { 0x0D, 0xF7, 0x32 });
+            if ((flags & 0x10) != 0) r.AddRange(BE32((uint)(DateTime.Now - inventoryStart).TotalMilliseconds));
+            if ((flags & 0x20) != 0) r.AddRange(new byte[] { 0x00, 0x00 });
+            if ((flags & 0x80) != 0)
+            {
+                List<byte> e = new List<byte>();
+                foreach (int[] g in embedded)
+                    e.AddRange(SimTag.Bytes(f.Tag.Bank(g[0]), g[1], g[2]));
+                r.AddRange(BE16(e.Count * 8));
+                r.AddRange(e);
+            }
+            if ((flags & 0x100) != 0) r.AddRange(new byte[] { (byte)(ChipIdOn ? 0xAA : 0x00), 0x01 });
+            byte[] id = SimTag.Bytes(f.Tag.Epc, 1, f.Tag.Epc.Length - 1);
+            r.AddRange(BE16((id.Length + 2) * 8));
+            r.AddRange(id);
+            r.AddRange(BE16(f.Tag.Epc[0]));
+            return r.ToArray();
+        }
+    }
+}
