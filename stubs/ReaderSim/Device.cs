@@ -202,7 +202,7 @@ namespace ReaderSim
         /// </summary>
         private byte[] HandleVendor(Session s, byte[] payload)
         {
-            int mark = payload.Length > 11 && payload[10] == 0xAA ? 10 : 8;
+            int mark = Encoding.ASCII.GetString(payload, 0, Math.Min(10, payload.Length)) == "Moduletech" ? 10 : 8;
             if (payload.Length < mark + 2 || payload[mark] != 0xAA)
                 throw new SimError(InvalidParameter);
             byte sub = payload[mark + 1];

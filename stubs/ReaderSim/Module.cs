@@ -4,7 +4,8 @@ using System.Collections.Generic;
 namespace ReaderSim
 {
     /// <summary>
-    /// The module's identity, antennas, reader configuration, power and inventory.
+    /// The module's identity, antennas, reader configuration, power, region, protocol, Gen2 settings, GPIO,
+    /// boot state and inventory.
     /// </summary>
     public partial class Device
     {
@@ -16,6 +17,14 @@ namespace ReaderSim
         public readonly List<int> SearchAnts = new List<int>();
         public int TagopAnt = 1;
         public bool ChipIdOn;
+        /// <summary>Region code and hop mode as 97 set them (67 reads them back).</summary>
+        public byte[] RegionSetting = { 0x01 };
+        /// <summary>Module protocol code (63/93): 5 GEN2, 3 ISO 18000-6B, 16 GB.</summary>
+        public ushort Protocol = 5;
+        /// <summary>Gen2 settings of 6B/9B 05 key, by key: session 00, target 01, encoding 02, Q 12, query A1.</summary>
+        public readonly Dictionary<byte, byte[]> Gen2Setting = new Dictionary<byte, byte[]>();
+        /// <summary>Set by 09 (start bootloader), cleared by 04 (boot firmware).</summary>
+        public bool InBootloader;
 
         private class Sighting
         {
@@ -31,7 +40,7 @@ namespace ReaderSim
         private void RegisterModule()
         {
             Ops[0x03] = (s, p) => Reply(0x03, VersionData());
-            Ops[0x04] = (s, p) => Reply(0x04, VersionData());
+            Ops[0x04] = (s, p) => { InBootloader = false; return Reply(0x04, VersionData()); };
             Ops[0x61] = GetAntennas;
             Ops[0x91] = SetAntennas;
             Ops[0x6A] = (s, p) => Reply(0x6A, new byte[] { 0x01, p[1], Config.TryGetValue(p[1], out byte v) ? v : (byte)0 });
@@ -40,6 +49,15 @@ namespace ReaderSim
             Ops[0x64] = (s, p) => Reply(0x64, Power(WritePower));
             Ops[0x92] = (s, p) => { ReadPower = U16(p, 0); return Reply(0x92, new byte[0]); };
             Ops[0x94] = (s, p) => { WritePower = U16(p, 0); return Reply(0x94, new byte[0]); };
+            Ops[0x67] = (s, p) => Reply(0x67, RegionSetting);
+            Ops[0x97] = (s, p) => { RegionSetting = p; return Reply(0x97, new byte[0]); };
+            Ops[0x63] = (s, p) => Reply(0x63, BE16(Protocol));
+            Ops[0x93] = (s, p) => { Protocol = U16(p, 0); return Reply(0x93, new byte[0]); };
+            Ops[0x6B] = (s, p) => Reply(0x6B, Concat(new[] { p[0], p[1] }, Gen2Setting.TryGetValue(p[1], out byte[] g) ? g : new byte[] { 0 }));
+            Ops[0x9B] = (s, p) => { Gen2Setting[p[1]] = p[2..]; return Reply(0x9B, new byte[0]); };
+            Ops[0x66] = (s, p) => Reply(0x66, new[] { (byte)(Gpi & 1), (byte)((Gpi >> 1) & 1), (byte)((Gpi >> 2) & 1), (byte)((Gpi >> 3) & 1) });
+            Ops[0x96] = (s, p) => { Gpo[p[0] % Gpo.Length] = p[1] != 0; return Reply(0x96, new byte[0]); };
+            Ops[0x09] = (s, p) => { InBootloader = true; return Reply(0x09, new byte[0]); };
             Ops[0x22] = Inventory;
             Ops[0x29] = TagBuffer;
             Subs[0x5C] = (s, a) =>

@@ -869,7 +869,7 @@ namespace ModuleLibrary
         {
             List<byte> threaddata = new List<byte>();
             threaddata.Add((byte)0xAA);
-            threaddata.AddRange(System.Text.Encoding.ASCII.GetBytes("Lanmebex"));
+            threaddata.AddRange(System.Text.Encoding.ASCII.GetBytes("Moduletech"));
             threaddata.Add((byte)0xAA);
             threaddata.Add((byte)79);
             threaddata.Add((byte)0x01);
@@ -890,7 +890,7 @@ namespace ModuleLibrary
             m_FastMode = 0;
             List<byte> threaddata = new List<byte>();
             threaddata.Add((byte)0xAA);
-            threaddata.AddRange(System.Text.Encoding.ASCII.GetBytes("Lanmebex"));
+            threaddata.AddRange(System.Text.Encoding.ASCII.GetBytes("Moduletech"));
             threaddata.Add((byte)0xAA);
             if (m_IsExFastmode)
             {
@@ -1097,7 +1097,7 @@ namespace ModuleLibrary
         {
             List<byte> threaddata = new List<byte>();
             threaddata.Add((byte)0xAA);
-            threaddata.AddRange(System.Text.Encoding.ASCII.GetBytes("Lanmebex"));
+            threaddata.AddRange(System.Text.Encoding.ASCII.GetBytes("Moduletech"));
             threaddata.Add((byte)0xAA);
             threaddata.Add((byte)74);
             threaddata.Add((byte)((pwr >> 8) & 0xFF));
@@ -1134,7 +1134,7 @@ namespace ModuleLibrary
             {
                 List<byte> threaddata = new List<byte>();
                 threaddata.Add((byte)0xAA);
-                threaddata.AddRange(System.Text.Encoding.ASCII.GetBytes("Lanmebex"));
+                threaddata.AddRange(System.Text.Encoding.ASCII.GetBytes("Moduletech"));
                 threaddata.Add((byte)0xAA);
                 if (m_IsExFastmode)
                     threaddata.Add(0x59);
@@ -2028,7 +2028,7 @@ namespace ModuleLibrary
         {
             List<byte> data = new List<byte>();
             data.Add((byte)0xAA);
-            data.AddRange(System.Text.Encoding.ASCII.GetBytes("Lanmebex"));
+            data.AddRange(System.Text.Encoding.ASCII.GetBytes("Moduletech"));
             data.Add((byte)0xAA);
             data.Add((byte)129);
             data.Add((byte)17);
@@ -2049,7 +2049,7 @@ namespace ModuleLibrary
         {
             List<byte> data = new List<byte>();
             data.Add((byte)0xAA);
-            data.AddRange(System.Text.Encoding.ASCII.GetBytes("Lanmebex"));
+            data.AddRange(System.Text.Encoding.ASCII.GetBytes("Moduletech"));
             data.Add((byte)0xAA);
             data.Add((byte)129);
             data.Add((byte)81);
@@ -2383,7 +2383,7 @@ namespace ModuleLibrary
         {
             List<byte> fitdata = new List<byte>();
             fitdata.Add((byte)0xAA);
-            fitdata.AddRange(System.Text.Encoding.ASCII.GetBytes("Lanmebex"));
+            fitdata.AddRange(System.Text.Encoding.ASCII.GetBytes("Moduletech"));
             fitdata.Add((byte)0xAA);
             fitdata.Add((byte)76);
 
@@ -2978,7 +2978,7 @@ namespace ModuleLibrary
         {
             List<byte> data = new List<byte>();
             data.Add((byte)0xAA);
-            data.AddRange(System.Text.Encoding.ASCII.GetBytes("Lanmebex")); 
+            data.AddRange(System.Text.Encoding.ASCII.GetBytes("Moduletech")); 
             byte[] inv = LanmeBex.ByteConv.EncodeU16(0xAA5A);
             data.AddRange(inv);
             data.Add((byte)0);
@@ -3171,7 +3171,7 @@ namespace ModuleLibrary
         {            
             List<byte> data = new List<byte>();
             data.Add((byte)0xAA);
-            data.AddRange(System.Text.Encoding.ASCII.GetBytes("Lanmebex"));
+            data.AddRange(System.Text.Encoding.ASCII.GetBytes("Moduletech"));
             data.Add((byte)0xAA);
             data.Add((byte)91);
 
@@ -3228,7 +3228,7 @@ namespace ModuleLibrary
         {
             List<byte> data = new List<byte>();
             data.Add((byte)0xAA);
-            data.AddRange(System.Text.Encoding.ASCII.GetBytes("Lanmebex"));
+            data.AddRange(System.Text.Encoding.ASCII.GetBytes("Moduletech"));
             data.Add((byte)0xAA);
             data.Add((byte)92);
             data.Add((byte)0);
@@ -3247,7 +3247,7 @@ namespace ModuleLibrary
         {
             List<byte> data = new List<byte>();
             data.Add((byte)0xAA);
-            data.AddRange(System.Text.Encoding.ASCII.GetBytes("Lanmebex"));
+            data.AddRange(System.Text.Encoding.ASCII.GetBytes("Moduletech"));
             data.Add((byte)0xAA);
             data.Add((byte)92);
             data.Add((byte)0);
@@ -3262,7 +3262,7 @@ namespace ModuleLibrary
         {
             List<byte> data = new List<byte>();
             data.Add((byte)0xAA);
-            data.AddRange(System.Text.Encoding.ASCII.GetBytes("Lanmebex"));
+            data.AddRange(System.Text.Encoding.ASCII.GetBytes("Moduletech"));
             data.Add((byte)0xAA);
             data.Add((byte)0x40);
             data.Add((byte)0xB2);
@@ -3280,7 +3280,7 @@ namespace ModuleLibrary
         {
             List<byte> data = new List<byte>();
             data.Add((byte)0xAA);
-            data.AddRange(System.Text.Encoding.ASCII.GetBytes("Lanmebex"));
+            data.AddRange(System.Text.Encoding.ASCII.GetBytes("Moduletech"));
             data.Add((byte)0xAA);
             data.Add((byte)0x40);
             data.Add((byte)0xB2);
@@ -3296,7 +3296,7 @@ namespace ModuleLibrary
         {
             List<byte> data = new List<byte>();
             data.Add((byte)0xAA);
-            data.AddRange(System.Text.Encoding.ASCII.GetBytes("Lanmebex"));
+            data.AddRange(System.Text.Encoding.ASCII.GetBytes("Moduletech"));
             data.Add((byte)0xAA);
             data.Add((byte)0x40);
             data.Add((byte)179);
@@ -3315,7 +3315,7 @@ namespace ModuleLibrary
         {
             List<byte> data = new List<byte>();
             data.Add((byte)0xAA);
-            data.AddRange(System.Text.Encoding.ASCII.GetBytes("Lanmebex"));
+            data.AddRange(System.Text.Encoding.ASCII.GetBytes("Moduletech"));
             data.Add((byte)0xAA);
             data.Add((byte)0x40);
             data.Add((byte)179);
@@ -3333,7 +3333,7 @@ namespace ModuleLibrary
         {
             List<byte> data = new List<byte>();
             data.Add((byte)0xAA);
-            data.AddRange(System.Text.Encoding.ASCII.GetBytes("Lanmebex"));
+            data.AddRange(System.Text.Encoding.ASCII.GetBytes("Moduletech"));
             data.Add((byte)0xAA);
             data.Add((byte)0x40);
             data.Add((byte)179);
@@ -3348,7 +3348,7 @@ namespace ModuleLibrary
         {
             List<byte> data = new List<byte>();
             data.Add((byte)0xAA);
-            data.AddRange(System.Text.Encoding.ASCII.GetBytes("Lanmebex"));
+            data.AddRange(System.Text.Encoding.ASCII.GetBytes("Moduletech"));
             data.Add((byte)0xAA);
             data.Add((byte)0x40);
             data.Add((byte)179);
@@ -3363,7 +3363,7 @@ namespace ModuleLibrary
         {
             List<byte> data = new List<byte>();
             data.Add((byte)0xAA);
-            data.AddRange(System.Text.Encoding.ASCII.GetBytes("Lanmebex"));
+            data.AddRange(System.Text.Encoding.ASCII.GetBytes("Moduletech"));
             data.Add((byte)0xAA);
             data.Add((byte)0x40);
             data.Add((byte)180);
@@ -3389,7 +3389,7 @@ namespace ModuleLibrary
         {
             List<byte> data = new List<byte>();
             data.Add((byte)0xAA);
-            data.AddRange(System.Text.Encoding.ASCII.GetBytes("Lanmebex"));
+            data.AddRange(System.Text.Encoding.ASCII.GetBytes("Moduletech"));
             data.Add((byte)0xAA);
             data.Add((byte)0x40);
             data.Add((byte)180);
@@ -3410,7 +3410,7 @@ namespace ModuleLibrary
         {
             List<byte> data = new List<byte>();
             data.Add((byte)0xAA);
-            data.AddRange(System.Text.Encoding.ASCII.GetBytes("Lanmebex"));
+            data.AddRange(System.Text.Encoding.ASCII.GetBytes("Moduletech"));
             data.Add((byte)0xAA);
             data.Add((byte)91);
 
@@ -3430,7 +3430,7 @@ namespace ModuleLibrary
         {
             List<byte> data = new List<byte>();
             data.Add((byte)0xAA);
-            data.AddRange(System.Text.Encoding.ASCII.GetBytes("Lanmebex"));
+            data.AddRange(System.Text.Encoding.ASCII.GetBytes("Moduletech"));
             data.Add((byte)0xAA);
             data.Add(0x40);
             data.Add(0xB5);
@@ -3447,7 +3447,7 @@ namespace ModuleLibrary
         {
             List<byte> data = new List<byte>();
             data.Add((byte)0xAA);
-            data.AddRange(System.Text.Encoding.ASCII.GetBytes("Lanmebex"));
+            data.AddRange(System.Text.Encoding.ASCII.GetBytes("Moduletech"));
             data.Add((byte)0xAA);
             data.Add(0x40);
             data.Add(0xB5);
@@ -3635,7 +3635,7 @@ namespace ModuleLibrary
             if (onoff != 0)
             {
                 data.Add((byte)0xAA);
-                data.AddRange(System.Text.Encoding.ASCII.GetBytes("Lanmebex"));           
+                data.AddRange(System.Text.Encoding.ASCII.GetBytes("Moduletech"));           
                 data.Add((byte)0xAA);
                 data.Add((byte)4);
                 data.Add((byte)12);
@@ -3646,7 +3646,7 @@ namespace ModuleLibrary
                 SendM5eCommand(data.ToArray(),350);
                 data.Clear();
                 data.Add((byte)0xAA);
-                data.AddRange(System.Text.Encoding.ASCII.GetBytes("Lanmebex"));            
+                data.AddRange(System.Text.Encoding.ASCII.GetBytes("Moduletech"));            
                 data.Add((byte)0xAA);
                 data.Add((byte)0x27);
                 data.AddRange(ByteConv.EncodeU32((uint)0));
@@ -3659,7 +3659,7 @@ namespace ModuleLibrary
                 data.Clear();
             }       
             data.Add((byte)0xAA);
-            data.AddRange(System.Text.Encoding.ASCII.GetBytes("Lanmebex"));
+            data.AddRange(System.Text.Encoding.ASCII.GetBytes("Moduletech"));
             data.Add((byte)0xAA);
             data.Add((byte)0x31);
             data.Add((byte)(onoff));
@@ -3674,7 +3674,7 @@ namespace ModuleLibrary
 
             List<byte> data = new List<byte>();
             data.Add((byte)0xAA);
-            data.AddRange(Encoding.ASCII.GetBytes("Lanmebex"));
+            data.AddRange(Encoding.ASCII.GetBytes("Moduletech"));
             data.Add((byte)0xAA);
             data.Add((byte)4);
             data.Add((byte)0xE7);
@@ -3748,7 +3748,7 @@ namespace ModuleLibrary
             data.Clear();
            
             data.Add((byte)0xAA);
-            data.AddRange(System.Text.Encoding.ASCII.GetBytes("Lanmebex")); 
+            data.AddRange(System.Text.Encoding.ASCII.GetBytes("Moduletech")); 
             data.Add((byte)0xAA);
             data.Add((byte)0x27);
             data.AddRange(ByteConv.EncodeU32((uint)0));
