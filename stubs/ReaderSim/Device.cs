@@ -44,6 +44,8 @@ namespace ReaderSim
         internal readonly object Lock = new object();
         internal readonly Dictionary<byte, Func<Session, byte[], byte[]>> Ops = new Dictionary<byte, Func<Session, byte[], byte[]>>();
         internal readonly Dictionary<byte, Func<Session, byte[], byte[]>> Subs = new Dictionary<byte, Func<Session, byte[], byte[]>>();
+        /// <summary>Settings behind vendor sub-code 0x40, by their own code (args[0]).</summary>
+        internal readonly Dictionary<byte, Func<Session, byte[], byte[]>> Sub40 = new Dictionary<byte, Func<Session, byte[], byte[]>>();
         internal readonly Dictionary<string, Func<Session, byte[], byte[]>> Ascii = new Dictionary<string, Func<Session, byte[], byte[]>>();
         internal readonly Dictionary<string, Func<List<byte>, int>> AsciiLength = new Dictionary<string, Func<List<byte>, int>>();
 
@@ -56,6 +58,13 @@ namespace ReaderSim
                 epcs = new[] { "E20000000000000000000001", "E20000000000000000000002", "E20000000000000000000003" };
             foreach (string epc in epcs)
                 Tags.Add(new SimTag(Convert.FromHexString(epc), Tags.Count));
+            Subs[0x40] = (s, a) =>
+            {
+                Func<Session, byte[], byte[]> h;
+                if (a.Length == 0 || !Sub40.TryGetValue(a[0], out h))
+                    throw new SimError(Unimplemented);
+                return h(s, a);
+            };
             RegisterModule();
             RegisterBoard();
             RegisterStreaming();
