@@ -73,6 +73,7 @@ namespace ReaderSim
             RegisterStorage();
             RegisterCalibration();
             RegisterFirmware();
+            RegisterSerial();
         }
 
         partial void RegisterStreaming();
@@ -81,6 +82,7 @@ namespace ReaderSim
         partial void RegisterStorage();
         partial void RegisterCalibration();
         partial void RegisterFirmware();
+        partial void RegisterSerial();
 
         public void Start(string ip, int port = 8080)
         {
