@@ -702,6 +702,7 @@ namespace LanmeBex
             try
             {
                 rd.InitMrdr(uriString, region, rt);
+                rd.bs = rd.Getbytestream__();
                 rd.path_init = uriString;
                 rd.rg_init = region;
                 rd.type_init = rt;
