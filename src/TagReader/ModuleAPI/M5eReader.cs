@@ -596,7 +596,7 @@ namespace LanmeBex
 
                         ParamAdd("SupportedProtocols",
                         new Setting(typeof(TagProtocol[]), null, false,
-                             delegate(object val) { return Version.SupportedProtocols; },
+                             delegate(object val) { return Array.ConvertAll(Version.SupportedProtocols, TranslateProtocol); },
                              null));
 
                         ParamAdd("SupportedRegions",
@@ -622,7 +622,7 @@ namespace LanmeBex
                                      {
                                          pvtM5e.isPc = false;
                                      }
-                                     return (TagProtocol)res[1];
+                                     return TranslateProtocol((ModuleLibrary.TagProtocol)res[1]);
                                  }
                              },
                              delegate(object val)
@@ -4360,6 +4360,8 @@ namespace LanmeBex
                     return TagProtocol.ISO180006B;
                 case ModuleLibrary.TagProtocol.UCODE:
                     return TagProtocol.ISO180006B_UCODE;
+                case ModuleLibrary.TagProtocol.GB:
+                    return TagProtocol.GB;
                 default:
                     throw new OpFaidedException(Reader_ErrCode.FAULT_MSG_INVALID_PARAMETER_VALUE);
             }
