@@ -87,7 +87,6 @@ namespace ReaderSim
         public void Start(string ip, int port = 8080)
         {
             listener = new TcpListener(IPAddress.Parse(ip), port);
-            listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             listener.Start();
             new Thread(Accept) { IsBackground = true }.Start();
         }
