@@ -1862,7 +1862,7 @@ namespace LanmeBex
 
         private Dictionary<string, Setting> _params = null;
 
-        private Dictionary<string, object> SettingDic = new Dictionary<string, object>();
+        internal Dictionary<string, object> SettingDic = new Dictionary<string, object>();
 
         #region 发生实际操作的异常情况处理
 
@@ -2327,7 +2327,7 @@ namespace LanmeBex
                 return 4;
         }
 
-        private Dictionary<string, Setting> Params
+        internal Dictionary<string, Setting> Params
         {
             get
             {
