@@ -507,6 +507,7 @@ namespace ModuleLibrary{
 						fr.Add((uint)data[i] << 24 | (uint)data[i + 1] << 16 | (uint)data[i + 2] << 8 | data[i + 3]);
 					}
 					return fr.ToArray();
+				case SubCmdCodeE.TGAPROTOCOL:
 				case SubCmdCodeE.BAUDRATE:
 					int baudrate = ((data[start] << 24) | (data[start + 1] << 16) | (data[start + 2] << 8) | data[start + 3]);
 					return baudrate;
