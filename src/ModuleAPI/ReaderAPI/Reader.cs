@@ -1863,7 +1863,7 @@ namespace LanmeBex
 
         private Dictionary<string, Setting> _params = null;
 
-        private Dictionary<string, object> SettingDic = new Dictionary<string, object>();
+        internal Dictionary<string, object> SettingDic = new Dictionary<string, object>();
 
         #region 发生实际操作的异常情况处理
 
@@ -2328,7 +2328,7 @@ namespace LanmeBex
                 return 4;
         }
 
-        private Dictionary<string, Setting> Params
+        internal Dictionary<string, Setting> Params
         {
             get
             {
