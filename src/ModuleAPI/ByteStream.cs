@@ -3,6 +3,7 @@ using System.IO;
 using System.IO.Ports;
 using System.Net.Sockets;
 using System.Threading;
+using LanmeBex;
 
 namespace ModuleLibrary
 {
@@ -271,5 +272,26 @@ namespace ModuleLibrary
     internal class ARM7SerialOverTcpByteStream : SerialOverTcpByteStream
     {
         public bool IsConnect { get { return IsOpen; } }
+
+        /// <summary>
+        /// The board's network address, from its custom parameter block.
+        /// </summary>
+        public override void GetUrlAddr(ref string ip, ref string subnet, ref string gateway, ref byte[] mac, ref int port)
+        {
+            ReaderIPInfo info = Reader.GetA7CustomParams(SourUrl).IPInfo;
+            ip = info.IP;
+            subnet = info.SUBNET;
+            gateway = info.GATEWAY;
+            mac = info.MACADDR;
+            port = 8080;
+        }
+
+        public override void SetUrlAddr(string ip, string subnet, string gateway, byte[] mac, int port)
+        {
+            Reader.A7CustomParams p = Reader.GetA7CustomParams(SourUrl);
+            p.IPInfo = ReaderIPInfo.Create(ip, subnet, gateway, port);
+            p.IPInfo.MACADDR = mac;
+            Reader.SetA7CustomParams(SourUrl, p);
+        }
     }
 }

@@ -38,7 +38,8 @@ namespace ReaderSim
         /// <summary>GPI levels, bit 0 = GPI1.</summary>
         public byte Gpi;
         public readonly bool[] Gpo = new bool[6];
-        /// <summary>Bytes of the ARM7 board's custom parameter block (IOGET 01/02).</summary>
+        /// <summary>Bytes of the ARM7 board's custom parameter block (IOGET 01/02); Start puts the board's
+        /// address in it (mask 255.255.255.0, gateway .1), region NA, no antennas, hop table or user params.</summary>
         public byte[] A7Block = new byte[48];
 
         internal readonly object Lock = new object();
@@ -86,6 +87,9 @@ namespace ReaderSim
 
         public void Start(string ip, int port = 8080)
         {
+            byte[] addr = IPAddress.Parse(ip).GetAddressBytes();
+            Concat(addr, new byte[] { 255, 255, 255, 0 }, addr[..3], new byte[] { 1, 0x02, 0, 0, 0, 0, addr[3] }).CopyTo(A7Block, 0);
+            A7Block[45] = 0x01;
             listener = new TcpListener(IPAddress.Parse(ip), port);
             listener.Start();
             new Thread(Accept) { IsBackground = true }.Start();

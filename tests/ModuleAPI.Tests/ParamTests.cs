@@ -36,6 +36,9 @@ namespace ModuleAPI.Tests
                 Trip("AntPowerConf", new[] { new AntPower(1, 2000, 1900), new AntPower(2, 2100, 1800) },
                     () => dev.AntPower.OrderBy(p => p.Key).Select(p => new AntPower((byte)p.Key, p.Value[0], p.Value[1])).ToArray());
                 Assert.Equal(new[] { 1, 2 }, (int[])rd.ParamGet("ConnectedAntennas"));
+                Assert.Equal("127.0.0.40", ((ReaderIPInfo)rd.ParamGet("IPAddress")).IP);
+                rd.ParamSet("IPAddress", ReaderIPInfo.Create(new byte[] { 10, 0, 0, 7 }, new byte[] { 255, 0, 0, 0 }, new byte[] { 10, 0, 0, 1 }, new byte[6]));
+                Assert.Equal(new byte[] { 10, 0, 0, 7, 255, 0, 0, 0, 10, 0, 0, 1 }, dev.A7Block[..12]);
                 rd.ParamSet("setRegulatoryOpAnt", 2);
                 Assert.Equal(2, dev.TagopAnt);
                 Trip("Region", Region.EU, () => dev.RegionSetting[0] == 2 ? Region.EU : Region.UNSPEC);
