@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace ReaderSim
 {
@@ -17,6 +18,16 @@ namespace ReaderSim
         public int Antenna;
         public sbyte Rssi;
         public bool Killed;
+        /// <summary>Gen2 lock state, bits as Gen2LockBit (TagOps.cs LockBit): a bank's lock bit, its perm bit one lower.</summary>
+        public ushort Lock;
+        /// <summary>Block permalock mask of USER (0x2E), a bit a word: bit 15 of [0] is USER word 0.</summary>
+        public ushort[] PermaLock = new ushort[8];
+        /// <summary>NXP read protect and EAS bits; Impinj Monza 4 QT word; Alien Higgs3 read lock (bit i: USER words 4i..4i+3).</summary>
+        public bool ReadProtect, Eas;
+        public ushort Qt;
+        public byte ReadLock;
+        /// <summary>ISO 18000-6B: the byte addresses LOCK has locked (the 6B memory is USER's bytes).</summary>
+        public readonly HashSet<int> LockedBytes = new HashSet<int>();
 
         public SimTag(byte[] epc, int index)
         {

@@ -1753,7 +1753,7 @@ namespace LanmeBex
                                Gen2.Gen2TagFilter k1 = new Gen2.Gen2TagFilter(0x01, new byte[] { 0x80 }, Gen2.MemBank.EPC, 0x0204, false);
                                ParamSet("Singulation", k1);
                                EmbededCmdData k11 = new EmbededCmdData(Gen2.MemBank.TID, 0x0000, 6 * 2);
-                               ParamSet("EmbededCmdOfInventory", k11);
+                               ParamSet("EmbededCmdOfInventory", new EmbededCmdData[] { k11 });
                                pvtM5e.m_NxpU8 = 1;
                                break;
                            case 2:
@@ -4280,6 +4280,7 @@ namespace LanmeBex
         {
             if (data == null)
                 throw new OpFaidedException(Reader_ErrCode.INVALID_READER_PARAMETER);
+            PrepForTagop();
             byte[] ret = new byte[data.Length * 2];
             for (int i = 0; i < data.Length; i++)
             {
@@ -4303,6 +4304,7 @@ namespace LanmeBex
             UInt16 optimeout = 1000;
             if (gwm == Gen2.WriteMode.BLOCK_ONLY)
             {
+                PrepForTagop();
                 accp = (UInt32)(ParamGet__("AccessPassword"));
                 optimeout = (ushort)ParamGet__("OpTimeout");
             }
