@@ -202,7 +202,7 @@ namespace ModuleLibrary
             return MakeSingulationBytes(bank, address, bitCount, data, false);
         }
 
-        protected internal SingulationBytes MakeSingulationBytes(Gen2.MemBank bank, uint address, int bitCount, byte[] data, bool invert)
+        protected internal static SingulationBytes MakeSingulationBytes(Gen2.MemBank bank, uint address, int bitCount, byte[] data, bool invert)
         {
             SingulationBytes sing = new SingulationBytes();
             byte sel = BankToSelectOption(bank);
@@ -228,7 +228,7 @@ namespace ModuleLibrary
             return sing;
         }
 
-        protected byte BankToSelectOption(Gen2.MemBank bank)
+        protected static byte BankToSelectOption(Gen2.MemBank bank)
         {
             switch (bank)
             {
@@ -239,7 +239,7 @@ namespace ModuleLibrary
             throw new OpFaidedException(Reader_ErrCode.FAULT_MSG_INVALID_PARAMETER_VALUE);
         }
 
-        private byte[] Truncate(byte[] inBytes, int byteCount)
+        private static byte[] Truncate(byte[] inBytes, int byteCount)
         {
             if (byteCount > inBytes.Length) throw new ArgumentOutOfRangeException("byteCount can't be greater than inBytes.Length");
             if (byteCount == inBytes.Length) return inBytes;
