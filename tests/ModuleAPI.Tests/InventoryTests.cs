@@ -34,6 +34,10 @@ namespace ModuleAPI.Tests
                 rd.ParamSet("EmbededCmdOfInventory", new[] { new EmbededCmdData(MemBank.USER, 4, 4) });
                 TagReadData first = rd.Read(500).Single(t => t.EPCString == Convert.ToHexString(dev.Tags[0].EpcBytes));
                 Assert.Equal(new byte[] { 0x01, 0x04, 0x01, 0x05 }, first.EbdData);
+                rd.ParamSet("EmbededCmdOfInventory", null);
+                rd.ParamSet("EmdSecureDataOfInventory", new EmdSecureReadData(EmdSecureReadData.ESRD_TagType.ESRD_Alien_Higgs3, MemBank.USER, 8, 2, 0));
+                first = rd.Read(500).Single(t => t.EPCString == Convert.ToHexString(dev.Tags[0].EpcBytes));
+                Assert.Equal(new byte[] { 0x01, 0x08, 0x01, 0x09 }, first.EbdData);
 
                 rd.ParamSet("ReadPlan", new SimpleReadPlan(new int[0]));
                 ModuleException e = Assert.ThrowsAny<ModuleException>(() => rd.Read(500));
