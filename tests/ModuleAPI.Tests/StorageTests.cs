@@ -100,6 +100,9 @@ namespace ModuleAPI.Tests
                 Assert.Equal(LanmeBex.TagProtocol.GEN2, rd.ParamGet("ModuleSave_ProtocolConfig_Current_Protocol"));
                 Assert.Equal(Enumerable.Range(1, conf.Length), conf.Select(c => (int)rd.ParamGet("ModuleSave_ReaderConfig_" + c)));
 
+                rd.ParamSet("ModuleSave_Boost", true);
+                Assert.True((bool)rd.ParamGet("ModuleSave_Boost") && dev.Boost);
+
                 rd.ParamSet("ModuleSave_ReaderConfig_default", true);
                 rd.ParamSet("ModuleSave_ProtocolConfig_default", true);
                 Assert.Equal(0x5A, rd.ParamGet("ModuleSave_ReaderConfig_Transmit_Mode"));
