@@ -53,6 +53,12 @@ namespace ReaderSim
         private TcpListener listener;
         private readonly List<Session> sessions = new List<Session>();
 
+        /// <summary>Connections open now.</summary>
+        public int Connections
+        {
+            get { lock (sessions) return sessions.Count; }
+        }
+
         public Device(IEnumerable<string> epcs = null)
         {
             if (epcs == null)
@@ -99,13 +105,19 @@ namespace ReaderSim
         {
             listener.Stop();
             lock (sessions)
-                foreach (Session s in sessions)
+                foreach (Session s in sessions.ToArray())
                     s.Close();
         }
 
         public void Dispose()
         {
             Stop();
+        }
+
+        internal void Closed(Session s)
+        {
+            lock (sessions)
+                sessions.Remove(s);
         }
 
         private void Accept()
@@ -395,6 +407,7 @@ namespace ReaderSim
             {
                 OnClose();
                 Close();
+                Dev.Closed(this);
             }
         }
 
