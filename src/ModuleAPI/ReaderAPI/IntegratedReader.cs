@@ -15,14 +15,32 @@ namespace LanmeBex
         {
         }
 
+        private NeportM5eReader rd = new NeportM5eReader();
+
+        /// <summary>
+        /// Opens the board's module as the maintenance handle of Reader.Create does (a serial port at baudrate).
+        /// </summary>
         public static IntegratedReader Create(string uri, int baudrate)
         {
-            throw new OpFaidedException(Reader_ErrCode.err_Not_Support_Op);
+            IntegratedReader ir = new IntegratedReader();
+            ir.rd.InitMrdr(uri.ToLower().StartsWith("com") && !uri.Contains(":") ? uri + ":" + baudrate : uri, ReaderType.INTEGRATEDREADER_SERIAL);
+            ir.rd.bs = ir.rd.Getbytestream__();
+            return ir;
         }
 
+        /// <summary>
+        /// The module's firmware, through M5eReader.FirmwareLoad; the link closes afterwards.
+        /// </summary>
         public void FirmwareLoad(string file, Reader.FirmwareUpdate uiupdate)
         {
-            throw new OpFaidedException(Reader_ErrCode.err_Not_Support_Op);
+            try
+            {
+                rd.FirmwareLoad(file, uiupdate);
+            }
+            finally
+            {
+                rd.Disconnect();
+            }
         }
     }
 }

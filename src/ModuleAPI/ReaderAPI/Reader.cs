@@ -893,7 +893,7 @@ namespace LanmeBex
             try
             {
                 if (hd.board == MaindBoard_Type.MAINBOARD_ARM7)
-                    hd.module = Module_Type.MODOULE_NONE;
+                    hd.module = Module_Type.MODOULE_ARM7;
                 rd = Reader.Create(hd, uriString);
                 sw = (string)rd.ParamGet("SoftwareVersion");
                 rd.Disconnect();
@@ -1017,11 +1017,11 @@ namespace LanmeBex
         {
             ARM7BootLoaderCommands app = new ARM7BootLoaderCommands(rdraddr);
 
-            string[] ss = btfile.Split('\\');
+            string[] ss = btfile.Split(Path.DirectorySeparatorChar);
             string s1 = "";
             for (int i = 0; i < ss.Length - 1; i++)
             {
-                s1 += ss[i] + "\\";
+                s1 += ss[i] + Path.DirectorySeparatorChar;
             }
             app.FirmwareLoad(s1 + "m5e_cbt_1.0.0.0.maf", uiupdate, true, 29000);
             Thread.Sleep(2500);
