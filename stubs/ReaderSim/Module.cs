@@ -25,6 +25,8 @@ namespace ReaderSim
         public readonly Dictionary<byte, byte[]> Gen2Setting = new Dictionary<byte, byte[]>();
         /// <summary>Set by 09 (start bootloader), cleared by 04 (boot firmware).</summary>
         public bool InBootloader;
+        /// <summary>Firmware version of the version reply (bytes 12..15).</summary>
+        public byte[] FirmwareVersion = { 0x01, 0x02, 0x03, 0x04 };
 
         private class Sighting
         {
@@ -85,8 +87,8 @@ namespace ReaderSim
         private byte[] VersionData()
         {
             byte antcode = (byte)Math.Max(0, (int)Math.Log2(Ports));
-            return new byte[] { 0x01, 0x00, 0x00, 0x00, Model, antcode, 0x00, 0x00, 0x20, 0x24, 0x01, 0x01,
-                0x01, 0x02, 0x03, 0x04, 0x00, 0x00, 0x00, 0x10 };
+            return Concat(new byte[] { 0x01, 0x00, 0x00, 0x00, Model, antcode, 0x00, 0x00, 0x20, 0x24, 0x01, 0x01 },
+                FirmwareVersion, new byte[] { 0x00, 0x00, 0x00, 0x10 });
         }
 
         private byte[] GetAntennas(Session s, byte[] p)
