@@ -5,7 +5,8 @@ using System.Text;
 namespace ReaderSim
 {
     /// <summary>
-    /// What the device keeps: the module's flash sectors (bootloader opcodes 02, 07, 0D), the ARM7 board's
+    /// What the device keeps: the module's flash sectors (bootloader opcodes 02, 07, 0D; writing sector 2 from
+    /// address 0 sets the firmware version), the ARM7 board's
     /// saved-configuration banks (CONFIGRX/CONFIGWX), and the module-save settings behind vendor sub-code 0x40.
     /// </summary>
     public partial class Device
@@ -13,11 +14,12 @@ namespace ReaderSim
         /// <summary>M5e flash status words: bad erase password, bad write password, undefined sector.</summary>
         public const ushort FlashBadErasePassword = 0x0300, FlashBadWritePassword = 0x0301, FlashUndefinedSector = 0x0302;
 
-        /// <summary>Flash by sector: 2 holds the module firmware, 3 the user's 2 KB. Erased bytes read FF.</summary>
-        public readonly Dictionary<byte, byte[]> Flash = new Dictionary<byte, byte[]> { [2] = Erased(0x40000), [3] = Erased(2048) };
+        /// <summary>Flash by sector: 1 the bootloader, 2 the module firmware, 3 the user's 2 KB. Erased bytes read FF.</summary>
+        public readonly Dictionary<byte, byte[]> Flash = new Dictionary<byte, byte[]> { [1] = Erased(0x10000), [2] = Erased(0x40000), [3] = Erased(2048) };
         /// <summary>Erase and write passwords of each sector.</summary>
         private static readonly Dictionary<byte, uint[]> FlashPasswords = new Dictionary<byte, uint[]>
         {
+            [1] = new uint[] { 0x08959121, 0x02254410 },
             [2] = new uint[] { 0x08959121, 0x02254410 },
             [3] = new uint[] { 0x79138766, 0x76346700 },
         };
@@ -56,6 +58,8 @@ namespace ReaderSim
                 if (U32(p, 0) != FlashPasswords[p[8]][1])
                     throw new SimError(FlashBadWritePassword);
                 Array.Copy(p, 9, sector, Within(sector, U32(p, 4), p.Length - 9), p.Length - 9);
+                if (p[8] == 2 && U32(p, 4) == 0)
+                    FirmwareVersion = p[9..13];
                 return Reply(0x0D, new byte[0]);
             };
             // 02 [address u32][sector][length]: the bytes; a reply holds at most 249

@@ -49,7 +49,7 @@ namespace ModuleAPI.Tests
                 byte[] image = Image(300, 0x02, 0x05, 0x00, 0x07);
                 Reader rd = Reader.Create("127.0.0.73", Region.NA, 2);
                 rd.FirmwareLoad(File_("module.bin", image), p => progress.Add(p));
-                Assert.Equal(image, dev.Flash[2]);
+                Assert.Equal(image, dev.Flash[2][..image.Length]);
                 Assert.False(dev.InBootloader);
                 Assert.Equal(1.0f, progress.Last());
 
@@ -73,7 +73,7 @@ namespace ModuleAPI.Tests
                 dev.Start("127.0.0.74");
                 byte[] image = Image(500, 0x03, 0x01, 0x00, 0x02);
                 Reader.FirmwareLoadEx("127.0.0.74", File_("board.bin", BoardHeader, image), p => progress.Add(p));
-                Assert.Equal(image, dev.Flash[2]);
+                Assert.Equal(image, dev.Flash[2][..image.Length]);
                 Assert.False(dev.InBootloader);
                 Assert.Equal(1.0f, progress.Last());
                 Assert.Equal("03.01.00.02", Reader.GetSoftVersion("127.0.0.74"));
@@ -91,7 +91,7 @@ namespace ModuleAPI.Tests
                 string file = File_("module.mote", System.Text.Encoding.ASCII.GetBytes("Moduletech"), new byte[2 + 4 + 4 + 8 + 4],
                     BE32(image.Length), BE32(chip.Length), new byte[8], image, chip);
                 Reader.MoteFirmwareLoadEx("127.0.0.75", file, p => progress.Add(p));
-                Assert.Equal(image, dev.Flash[2]);
+                Assert.Equal(image, dev.Flash[2][..image.Length]);
                 Assert.Equal(new byte[] { 0x04, 0x00, 0x00, 0x01 }, dev.FirmwareVersion);
                 Assert.Equal(chip, dev.ChipData);
                 Assert.Equal(3, dev.ChipChunks);
@@ -107,7 +107,7 @@ namespace ModuleAPI.Tests
                 dev.Start("127.0.0.76");
                 byte[] image = Image(132, 0x05, 0x00, 0x01, 0x00);
                 Reader.FirmwareLoadEx("127.0.0.76", File_("module.bin", image), p => progress.Add(p));
-                Assert.Equal(image, dev.Flash[2]);
+                Assert.Equal(image, dev.Flash[2][..image.Length]);
                 Assert.Equal(new byte[] { 0x05, 0x00, 0x01, 0x00 }, dev.FirmwareVersion);
                 Assert.Equal(1.0f, progress.Last());
             }
@@ -124,8 +124,8 @@ namespace ModuleAPI.Tests
                 File_("m5e_cbt_1.0.0.0.maf", BoardHeader, Image(100, 0x0C, 0x0B, 0x00, 0x00));
                 File_("m5e_wbt_1.0.0.0.maf", BoardHeader, wbt);
                 Reader.BootloaderLoad("127.0.0.77", File_("boot.maf", BoardHeader, boot), p => progress.Add(p));
-                Assert.Equal(boot, dev.Flash[1]);
-                Assert.Equal(wbt, dev.Flash[2]);
+                Assert.Equal(boot, dev.Flash[1][..boot.Length]);
+                Assert.Equal(wbt, dev.Flash[2][..wbt.Length]);
                 Assert.False(dev.InBootloader);
                 Assert.Equal(1.0f, progress.Last());
 
@@ -161,12 +161,12 @@ namespace ModuleAPI.Tests
                 byte[] image = Image(500, 0x01, 0x03, 0x00, 0x00);
                 Reader rd = Reader.Create("127.0.0.79", Region.NA, 2);
                 rd.FirmwareLoad(File_("m5e.sim", System.Text.Encoding.ASCII.GetBytes("TM-SPaik"), BE32(2), BE32(image.Length), image), p => progress.Add(p));
-                Assert.Equal(image, dev.Flash[2]);
+                Assert.Equal(image, dev.Flash[2][..image.Length]);
                 Assert.Equal("01.03.00.00", rd.ParamGet("SoftwareVersion"));
 
                 ModuleException e = Assert.ThrowsAny<ModuleException>(() => rd.FirmwareLoad(File_("bad.sim", System.Text.Encoding.ASCII.GetBytes("TM-XPaik"), BE32(2), BE32(4), image), null));
                 Assert.Equal((int)Reader_ErrCode.FAULT_MSG_INVALID_PARAMETER_VALUE, e.ErrCode);
-                Assert.Equal(image, dev.Flash[2]);
+                Assert.Equal(image, dev.Flash[2][..image.Length]);
                 rd.Disconnect();
             }
         }
