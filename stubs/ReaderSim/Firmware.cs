@@ -5,7 +5,7 @@ namespace ReaderSim
 {
     /// <summary>
     /// The bootloader: program state 0C; application flash writes 01 from AppBase into sector 2 and their check
-    /// 08 (erase 07 and sector writes 0D are Storage.cs's); ready-to-update (vendor 40 AB); the board's EEPROM
+    /// 08 (erase 07 and sector writes 0D are Storage.cs's); the board's EEPROM
     /// commands (EE); YITIJI when Integrated. The firmware version (bytes 12..15 of the version reply) is the
     /// application image's first four bytes.
     /// </summary>
@@ -47,7 +47,6 @@ namespace ReaderSim
                 FirmwareVersion = Flash[2][0..4];
                 return Reply(0x08, new byte[0]);
             };
-            Sub40.TryAdd(0xAB, (s, a) => a);
             // [cmdid][content]: 01 [addr u16][bytes] writes, 02 [addr u16][count] reads
             Ops[0xEE] = (s, p) =>
             {

@@ -5,7 +5,7 @@ using System.Threading;
 namespace ReaderSim
 {
     /// <summary>
-    /// dotnet run --project stubs/ReaderSim -- [--ip 127.0.0.1] [--board arm7|serial] [--ports 2]
+    /// dotnet run --project stubs/ReaderSim -- [--ip 127.0.0.1] [--board arm7|serial|integrated] [--ports 2]
     ///     [--gpi bits] [--tag EPCHEX]...
     /// </summary>
     public static class Program
@@ -25,6 +25,7 @@ namespace ReaderSim
             Device dev = new Device(tags.Count > 0 ? tags : null);
             if (opts.ContainsKey("--ip")) ip = opts["--ip"];
             if (opts.ContainsKey("--board")) dev.Board = opts["--board"];
+            if (dev.Board == "integrated") { dev.Board = "arm7"; dev.Integrated = true; }
             if (opts.ContainsKey("--ports")) dev.Ports = int.Parse(opts["--ports"]);
             if (opts.ContainsKey("--gpi")) dev.Gpi = Convert.ToByte(opts["--gpi"], 16);
             dev.Start(ip);
