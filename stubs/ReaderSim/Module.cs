@@ -28,14 +28,7 @@ namespace ReaderSim
         /// <summary>Firmware version of the version reply (bytes 12..15).</summary>
         public byte[] FirmwareVersion = { 0x01, 0x02, 0x03, 0x04 };
 
-        private class Sighting
-        {
-            public SimTag Tag;
-            public int Ant;
-            public int Count;
-        }
-
-        private readonly List<Sighting> found = new List<Sighting>();
+        private readonly List<SimTag> found = new List<SimTag>();
         private List<int[]> embedded = new List<int[]>();
         private DateTime inventoryStart;
 
@@ -141,33 +134,34 @@ namespace ReaderSim
         {
             int pos = 5;
             Select sel = ReadSelect(p[0], p, ref pos);
-            embedded = new List<int[]>();
-            if ((p[2] & 0x04) != 0 && pos + 5 < p.Length)
-            {
-                int n = p[pos];
-                pos += 6;
-                for (int i = 0; i < n && pos + 5 < p.Length; i++, pos += 6)
-                    embedded.Add(new int[] { p[pos], (int)U32(p, pos + 1), p[pos + 5] });
-            }
+            embedded = ReadEmbedded(p, pos, p[2]);
             found.Clear();
+            found.AddRange(Tags.FindAll(t => !t.Killed && sel.Matches(t) && SearchAnts.Contains(t.Antenna)));
             inventoryStart = DateTime.Now;
-            bool byAnt = Config.TryGetValue(0, out byte unique) && unique == 0;
-            foreach (SimTag t in Tags)
-            {
-                if (t.Killed || !sel.Matches(t))
-                    continue;
-                List<int> ants = SearchAnts.FindAll(a => a == t.Antenna);
-                if (ants.Count == 0)
-                    continue;
-                found.Add(new Sighting { Tag = t, Ant = t.Antenna, Count = byAnt ? 1 : ants.Count });
-            }
             if (found.Count == 0)
                 return Reply(0x22, new byte[0]);
             return Reply(0x22, new byte[] { p[0], p[1], (byte)(p[2] & ~0x10), (byte)found.Count });
         }
 
         /// <summary>
-        /// 0x29 [flags u16] 00: as many buffered records as fit in one reply, laid out by the flags.
+        /// The embedded reads of a search request (flags bit 04), after its password and mask:
+        /// [n][len] 28 [timeout u16] [format], then n × [bank][wordAddr u32][wordCnt].
+        /// </summary>
+        internal static List<int[]> ReadEmbedded(byte[] p, int pos, byte flags)
+        {
+            List<int[]> reads = new List<int[]>();
+            if ((flags & 0x04) == 0 || pos + 5 >= p.Length)
+                return reads;
+            int n = p[pos];
+            pos += 6;
+            for (int i = 0; i < n && pos + 5 < p.Length; i++, pos += 6)
+                reads.Add(new int[] { p[pos], (int)U32(p, pos + 1), p[pos + 5] });
+            return reads;
+        }
+
+        /// <summary>
+        /// 0x29 [flags u16] 00: as many buffered records as fit in one reply, laid out by the flags; the length
+        /// of PC + EPC + CRC is in bits.
         /// </summary>
         private byte[] TagBuffer(Session s, byte[] p)
         {
@@ -176,7 +170,9 @@ namespace ReaderSim
             int k = 0;
             while (found.Count > 0)
             {
-                byte[] rec = Record(found[0], flags);
+                SimTag t = found[0];
+                byte[] id = SimTag.Bytes(t.Epc, 1, t.Epc.Length - 1);
+                byte[] rec = Concat(Metadata(flags, t, inventoryStart, embedded), BE16((id.Length + 2) * 8), id, BE16(t.Epc[0]));
                 if (d.Count + rec.Length > 249)
                     break;
                 d.AddRange(rec);
@@ -187,28 +183,29 @@ namespace ReaderSim
             return Reply(0x29, d.ToArray());
         }
 
-        private byte[] Record(Sighting f, ushort flags)
+        /// <summary>
+        /// A tag's metadata in the flags' order: read count, RSSI, antenna, frequency, timestamp (ms since start),
+        /// phase, protocol, embedded data (u16 bits + bytes), chip id.
+        /// </summary>
+        internal byte[] Metadata(ushort flags, SimTag t, DateTime start, List<int[]> reads)
         {
             List<byte> r = new List<byte>();
-            if ((flags & 0x01) != 0) r.Add((byte)f.Count);
-            if ((flags & 0x02) != 0) r.Add((byte)f.Tag.Rssi);
-            if ((flags & 0x04) != 0) r.Add((byte)(f.Ant & 0x0F));
+            if ((flags & 0x01) != 0) r.Add(1);
+            if ((flags & 0x02) != 0) r.Add((byte)t.Rssi);
+            if ((flags & 0x04) != 0) r.Add((byte)(t.Antenna & 0x0F));
             if ((flags & 0x08) != 0) r.AddRange(new byte[] { 0x0D, 0xF7, 0x32 });
-            if ((flags & 0x10) != 0) r.AddRange(BE32((uint)(DateTime.Now - inventoryStart).TotalMilliseconds));
+            if ((flags & 0x10) != 0) r.AddRange(BE32((uint)(DateTime.Now - start).TotalMilliseconds));
             if ((flags & 0x20) != 0) r.AddRange(new byte[] { 0x00, 0x00 });
+            if ((flags & 0x40) != 0) r.Add((byte)Protocol);
             if ((flags & 0x80) != 0)
             {
                 List<byte> e = new List<byte>();
-                foreach (int[] g in embedded)
-                    e.AddRange(SimTag.Bytes(f.Tag.Bank(g[0]), g[1], g[2]));
+                foreach (int[] g in reads)
+                    e.AddRange(SimTag.Bytes(t.Bank(g[0]), g[1], g[2]));
                 r.AddRange(BE16(e.Count * 8));
                 r.AddRange(e);
             }
             if ((flags & 0x100) != 0) r.AddRange(new byte[] { (byte)(ChipIdOn ? 0xAA : 0x00), 0x01 });
-            byte[] id = SimTag.Bytes(f.Tag.Epc, 1, f.Tag.Epc.Length - 1);
-            r.AddRange(BE16((id.Length + 2) * 8));
-            r.AddRange(id);
-            r.AddRange(BE16(f.Tag.Epc[0]));
             return r.ToArray();
         }
     }

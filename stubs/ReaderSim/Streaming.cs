@@ -17,7 +17,7 @@ namespace ReaderSim
         {
             public ushort Wopt;
             public Select Sel;
-            public List<int[]> Embedded = new List<int[]>();
+            public List<int[]> Embedded;
             public DateTime Start = DateTime.Now;
         }
 
@@ -46,13 +46,7 @@ namespace ReaderSim
             TagStream st = new TagStream { Wopt = U16(a, off) };
             int pos = off + 5;
             st.Sel = ReadSelect(a[off + 2], a, ref pos);
-            if ((a[off + 4] & 0x04) != 0 && pos + 5 < a.Length)
-            {
-                int n = a[pos];
-                pos += 6;
-                for (int i = 0; i < n && pos + 5 < a.Length; i++, pos += 6)
-                    st.Embedded.Add(new int[] { a[pos], (int)U32(a, pos + 1), a[pos + 5] });
-            }
+            st.Embedded = ReadEmbedded(a, pos, a[off + 4]);
             s.Send(VendorReply(sub, new byte[0]));
             streams[s] = st;
             s.OnClose = () => EndStream(s, st);
@@ -96,29 +90,8 @@ namespace ReaderSim
         /// </summary>
         private byte[] TagFrame(TagStream st, SimTag t)
         {
-            ushort w = st.Wopt;
-            List<byte> d = new List<byte>(BE16(w));
-            if ((w & 0x01) != 0) d.Add(1);
-            if ((w & 0x02) != 0) d.Add((byte)t.Rssi);
-            if ((w & 0x04) != 0) d.Add((byte)(t.Antenna & 0x0F));
-            if ((w & 0x08) != 0) d.AddRange(new byte[] { 0x0D, 0xF7, 0x32 });
-            if ((w & 0x10) != 0) d.AddRange(BE32((uint)(DateTime.Now - st.Start).TotalMilliseconds));
-            if ((w & 0x20) != 0) d.AddRange(new byte[] { 0x00, 0x00 });
-            if ((w & 0x40) != 0) d.Add((byte)Protocol);
-            if ((w & 0x80) != 0)
-            {
-                List<byte> e = new List<byte>();
-                foreach (int[] g in st.Embedded)
-                    e.AddRange(SimTag.Bytes(t.Bank(g[0]), g[1], g[2]));
-                d.AddRange(BE16(e.Count * 8));
-                d.AddRange(e);
-            }
-            if ((w & 0x100) != 0) d.AddRange(new byte[] { (byte)(ChipIdOn ? 0xAA : 0x00), 0x01 });
             byte[] id = SimTag.Bytes(t.Epc, 1, t.Epc.Length - 1);
-            d.Add((byte)(id.Length + 2));
-            d.AddRange(id);
-            d.AddRange(BE16(t.Epc[0]));
-            return Reply(0xAA, d.ToArray());
+            return Reply(0xAA, Concat(BE16(st.Wopt), Metadata(st.Wopt, t, st.Start, st.Embedded), new[] { (byte)(id.Length + 2) }, id, BE16(t.Epc[0])));
         }
     }
 }
