@@ -25,7 +25,7 @@ namespace ReaderSim
     public partial class Device : IDisposable
     {
         public const ushort NoTagsFound = 0x0400, InvalidParameter = 0x0105, Unimplemented = 0x0101, MemoryLocked = 0x0424,
-            WrongKillPassword = 0x040C, WriteFailed = 0x0406;
+            WrongKillPassword = 0x040C;
         static readonly byte[] Signature = Encoding.ASCII.GetBytes("Moduletech");
 
         /// <summary>"arm7": an ARM7 mainboard; "serial": a module behind a serial adapter, silent on the board's commands.</summary>
