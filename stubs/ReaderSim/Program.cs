@@ -6,7 +6,7 @@ namespace ReaderSim
 {
     /// <summary>
     /// dotnet run --project stubs/ReaderSim -- [--ip 127.0.0.1] [--board arm7|serial|integrated] [--ports 2]
-    ///     [--gpi bits] [--tag EPCHEX]...
+    ///     [--model 00] [--gpi bits] [--tag EPCHEX]...
     /// </summary>
     public static class Program
     {
@@ -27,6 +27,7 @@ namespace ReaderSim
             if (opts.ContainsKey("--board")) dev.Board = opts["--board"];
             if (dev.Board == "integrated") { dev.Board = "arm7"; dev.Integrated = true; }
             if (opts.ContainsKey("--ports")) dev.Ports = int.Parse(opts["--ports"]);
+            if (opts.ContainsKey("--model")) dev.Model = Convert.ToByte(opts["--model"], 16);
             if (opts.ContainsKey("--gpi")) dev.Gpi = Convert.ToByte(opts["--gpi"], 16);
             dev.Start(ip);
             Console.WriteLine("reader stand-in on " + ip + ":8080, board " + dev.Board + ", " + dev.Tags.Count + " tags");

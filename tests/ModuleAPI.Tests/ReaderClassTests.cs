@@ -69,7 +69,8 @@ namespace ModuleAPI.Tests
             using (Device dev = new Device { Board = "serial" })
             {
                 dev.Start("127.0.0.60");
-                foreach (string uri in new[] { "127.0.0.60", SerialLink("127.0.0.60") })
+                string link = SerialLink("127.0.0.60");
+                foreach (string uri in new[] { "127.0.0.60", link })
                 {
                     dev.Gpo[1] = true;
                     Reader rd = Reader.Create(uri, Region.NA, 2);
@@ -89,7 +90,30 @@ namespace ModuleAPI.Tests
                     Assert.True(dev.Gpo[1] && dev.Gpo[3] && !dev.Gpo[2]);
                     rd.Disconnect();
                 }
+                Reader m6 = Reader.Create(link, 2);
+                Assert.IsType<M6eReader>(m6);
+                dev.Model = 0x42;
+                Assert.Equal(dev.Model, m6.SendandRev(VersionQuery, 1000)[5 + 4]);
+                m6.Disconnect();
             }
+        }
+
+        [Fact]
+        public void Arm7ReadersByTypeTakeTheirAntennasFromTheModule()
+        {
+            // no module code: ports 1..the module's antenna count; SLR1100 (A0 00): four antennas switched by GPO
+            foreach (var (type, model, ports, ip) in new[] { (ReaderType.MT_A7_TWOANTS, 0, 2, "127.0.0.64"), (ReaderType.MT_A7_FOURANTS, 0xA0, 1, "127.0.0.65") })
+                using (Device dev = new Device { Model = (byte)model, Ports = ports })
+                {
+                    dev.Start(ip);
+                    Reader rd = Reader.Create(ip, Region.NA, type);
+                    Assert.IsType<ARM7M5eReader>(rd);
+                    int[] ants = (int[])rd.ParamGet("AntennaPorts");
+                    Assert.Equal(type == ReaderType.MT_A7_TWOANTS ? 2 : 4, ants.Length);
+                    rd.ParamSet("ReadPlan", new SimpleReadPlan(ants));
+                    Assert.Equal(Epcs(dev, 0, 1, 2), rd.Read(500).Select(t => t.EPCString).OrderBy(e => e));
+                    rd.Disconnect();
+                }
         }
 
         [Fact]

@@ -701,6 +701,7 @@ namespace LanmeBex
             }
             try
             {
+                rd.hwdtls_ = HardWareDetector.GetHwVer(uriString);
                 rd.InitMrdr(uriString, region, rt);
                 rd.bs = rd.Getbytestream__();
                 rd.path_init = uriString;
@@ -1069,6 +1070,7 @@ namespace LanmeBex
                 else if (serialtype == 2)
                 {
                     rd = new M6eReader();
+                    rd.hwdtls_ = unitype;
                     type = ReaderType.M6_A7_FOURANTS;
                 }
                 else if (serialtype == 3)
