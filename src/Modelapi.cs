@@ -538,9 +538,9 @@ namespace ModuleLibrary{
 										return Gen2.Target.B;
 								}
 							case Param_Protocol.Gen2_M:
-								return (int)(data[start + 2]);
+								return data.Length == start + 3 ? 0xFF00 | data[start + 2] : data[start + 2] << 8 | data[start + 3];
 							case Param_Protocol.Gen2_Q:
-								if ((int)data[start + 2] == 0x00)
+								if ((int)data[start + 2] == 0x00 && data.Length == start + 3)
 								{
 									return -1;
 								}
@@ -578,7 +578,7 @@ namespace ModuleLibrary{
                     else if (data[start] == 0x04)
                         st = LanmeBex.Region.IN;
                     else
-						st = LanmeBex.Region.OPEN;
+						st = M5eReader.RegionToTM((Region)data[start]);
 					return st;
 				case SubCmdCodeE.RUNTOAPP:
 					uint rtapp = ((uint)data[start + 0] << 24 | (uint)data[start + 1] << 16 | (uint)data[start + 2] << 8 | data[start + 3]);

@@ -75,11 +75,11 @@ namespace ModuleAPI.Tests
                 rd.ParamSet("ModuleSave_Baudrate", 230400);
                 rd.ParamSet("ModuleSave_Ant_Power_Time", new ushort[] { 3000, 2800, 100, 2500, 2400, 200 });
                 rd.ParamSet("ModuleSave_Ant_port", new[] { 1, 2 });
-                rd.ParamSet("ModuleSave_Region", Region.PRC);
+                rd.ParamSet("ModuleSave_Region", Region.EU);
                 rd.ParamSet("ModuleSave_Frenqency", new[] { 920125, 920625, 921125 });
                 rd.ParamSet("ModuleSave_Frenqency_time", 200);
-                rd.ParamSet("ModuleSave_ProtocolConfig_Gen2_M", (int)Gen2Modes.Rf_mode_3);
-                rd.ParamSet("ModuleSave_ProtocolConfig_Gen2_Q", -1);
+                rd.ParamSet("ModuleSave_ProtocolConfig_Gen2_M", (int)Gen2Modes.Rf_mode_12);
+                rd.ParamSet("ModuleSave_ProtocolConfig_Gen2_Q", 4);
                 rd.ParamSet("ModuleSave_ProtocolConfig_Gen2_Session", Session.Session2);
                 rd.ParamSet("ModuleSave_ProtocolConfig_Gen2_Target", Target.B);
                 rd.ParamSet("ModuleSave_ProtocolConfig_Current_Protocol", LanmeBex.TagProtocol.GEN2);
@@ -90,15 +90,23 @@ namespace ModuleAPI.Tests
                 Assert.Equal(230400, rd.ParamGet("ModuleSave_Baudrate"));
                 Assert.Equal(new ushort[] { 1, 3000, 2800, 100, 2, 2500, 2400, 200 }, ((ushort[])rd.ParamGet("ModuleSave_Ant_Power_Time"))[4..]);
                 Assert.Equal(new byte[] { 1, 1, 2, 2 }, dev.ModuleSaved["91 02"][4..]);
-                Assert.Equal(Region.PRC, rd.ParamGet("ModuleSave_Region"));
+                Assert.Equal(Region.EU, rd.ParamGet("ModuleSave_Region"));
                 Assert.Equal(new uint[] { 920125, 920625, 921125 }, (uint[])rd.ParamGet("ModuleSave_Frenqency"));
                 Assert.Equal(200, rd.ParamGet("ModuleSave_Frenqency_time"));
-                Assert.Equal((int)Gen2Modes.Rf_mode_3 & 0xFF, rd.ParamGet("ModuleSave_ProtocolConfig_Gen2_M"));
-                Assert.Equal(-1, rd.ParamGet("ModuleSave_ProtocolConfig_Gen2_Q"));
+                Assert.Equal((int)Gen2Modes.Rf_mode_12, rd.ParamGet("ModuleSave_ProtocolConfig_Gen2_M"));
+                Assert.Equal(4, rd.ParamGet("ModuleSave_ProtocolConfig_Gen2_Q"));
                 Assert.Equal(Session.Session2, rd.ParamGet("ModuleSave_ProtocolConfig_Gen2_Session"));
                 Assert.Equal(Target.B, rd.ParamGet("ModuleSave_ProtocolConfig_Gen2_Target"));
                 Assert.Equal(LanmeBex.TagProtocol.GEN2, rd.ParamGet("ModuleSave_ProtocolConfig_Current_Protocol"));
                 Assert.Equal(Enumerable.Range(1, conf.Length), conf.Select(c => (int)rd.ParamGet("ModuleSave_ReaderConfig_" + c)));
+
+                rd.ParamSet("ModuleSave_ProtocolConfig_Gen2_M", (int)Gen2Modes.mode_120);
+                rd.ParamSet("ModuleSave_ProtocolConfig_Gen2_Q", -1);
+                rd.Disconnect();
+                rd = Reader.Create("127.0.0.52", Region.NA, 2);
+                Assert.Equal(Region.EU, rd.ParamGet("ModuleSave_Region"));
+                Assert.Equal((int)Gen2Modes.mode_120, rd.ParamGet("ModuleSave_ProtocolConfig_Gen2_M"));
+                Assert.Equal(-1, rd.ParamGet("ModuleSave_ProtocolConfig_Gen2_Q"));
 
                 rd.ParamSet("ModuleSave_Boost", true);
                 Assert.True((bool)rd.ParamGet("ModuleSave_Boost") && dev.Boost);
@@ -107,7 +115,7 @@ namespace ModuleAPI.Tests
                 rd.ParamSet("ModuleSave_ProtocolConfig_default", true);
                 Assert.Equal(0x5A, rd.ParamGet("ModuleSave_ReaderConfig_Transmit_Mode"));
                 Assert.Equal(0x5A, rd.ParamGet("ModuleSave_ProtocolConfig_Gen2_Q"));
-                Assert.Equal(new byte[] { 0x06 }, dev.ModuleSaved["97"]);
+                Assert.Equal(new byte[] { 0x02 }, dev.ModuleSaved["97"]);
                 rd.ParamSet("ModuleSave_default", true);
                 Assert.Empty(dev.ModuleSaved);
                 rd.ParamSet("ModuleSave_readytoupdate", true);
