@@ -77,6 +77,16 @@ namespace ModuleAPI.Tests
                 Assert.False(dev.InBootloader);
                 Assert.Equal(1.0f, progress.Last());
                 Assert.Equal("03.01.00.02", Reader.GetSoftVersion("127.0.0.74"));
+
+                Reader rd = Reader.Create("127.0.0.74", Region.NA, 2);
+                image = Image(400, 0x03, 0x02, 0x00, 0x00);
+                rd.FirmwareLoad(File_("board2.bin", BoardHeader, image), null);
+                Assert.Equal(image, dev.Flash[2][..image.Length]);
+                rd.ParamSet("StartAPPFirmware", "");
+                Assert.Equal("03.02.00.00", Reader.GetSoftVersion("127.0.0.74"));
+                rd.ParamSet("ReadPlan", new SimpleReadPlan(new[] { 1, 2 }));
+                Assert.Equal(3, rd.Read(500).Length);
+                rd.Disconnect();
             }
         }
 
@@ -148,6 +158,16 @@ namespace ModuleAPI.Tests
                 Assert.Equal(new byte[] { 0xA1, 0xB2, 0xC3 }, rd.BoardEECommand(0x02, 1000, new byte[] { 0x00, 0x10, 0x03 }));
                 ModuleException e = Assert.ThrowsAny<ModuleException>(() => rd.BoardEECommand(0x02, 1000, new byte[] { 0x03, 0xFF, 0x03 }));
                 Assert.Equal((int)Reader_ErrCode.FAULT_MSG_INVALID_PARAMETER_VALUE, e.ErrCode);
+                rd.Disconnect();
+            }
+            using (Device dev = new Device { Board = "serial" })
+            {
+                dev.Start("127.0.0.80");
+                Reader rd = Reader.Create("127.0.0.80", Region.NA, 2);
+                rd.BoardEECommand(0x01, 1000, new byte[] { 0x00, 0x20, 0x5A });
+                Assert.Equal(new byte[] { 0x5A }, rd.BoardEECommand(0x02, 1000, new byte[] { 0x00, 0x20, 0x01 }));
+                rd.ParamSet("ReadPlan", new SimpleReadPlan(new[] { 1, 2 }));
+                Assert.Equal(3, rd.Read(500).Length);
                 rd.Disconnect();
             }
         }

@@ -2689,14 +2689,7 @@ namespace LanmeBex
 
         public virtual byte[] BoardEECommand(int cmdid, int timeout, byte[] content)
         {
-            try
-            {
                 return ARM7BootLoaderCommands.Hc32f460_EE_Commond(bs, timeout, cmdid, content);
-            }
-            finally
-            {
-                bs.Close();
-            }
         }
 
 

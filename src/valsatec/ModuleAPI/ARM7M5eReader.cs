@@ -224,6 +224,8 @@ namespace LanmeBex
 
         public override void FirmwareLoad(string filename, FirmwareUpdate uiupdate)
         {
+            if (btcommands == null)
+                btcommands = new ARM7BootLoaderCommands(path_);
             if (Type_ == ReaderType.UpFw_SLR1100 || Type_ == ReaderType.UpFw_SLR3200
           || Type_ == ReaderType.UpFw_SLR3000 || Type_ == ReaderType.UpFw_SLR3100 || Type_ == ReaderType.UpFw_SLR5100 || Type_ == ReaderType.UpFw_SLR5200)
                 btcommands.FirmwareLoad(filename, uiupdate, 115200, Type_);
