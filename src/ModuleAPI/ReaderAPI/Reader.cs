@@ -663,6 +663,7 @@ namespace LanmeBex
         {
             Reader rd = null;
             ReaderType rt = type;
+            HardwareDetails hd = HardWareDetector.GetHwVer(uriString);
             if (type == ReaderType.MT_FOURANTS || type == ReaderType.MT_ONEANT || type == ReaderType.MT_THREEANTS || type == ReaderType.MT_TWOANTS)
                 rd = new NeportM5eReader();
             else if (type == ReaderType.MT_A7_FOURANTS || type == ReaderType.MT_A7_TWOANTS)
@@ -675,7 +676,6 @@ namespace LanmeBex
             }
             else if (type == ReaderType.M56_A7_FOURANTS)
             {
-                HardwareDetails hd = HardWareDetector.GetHwVer(uriString);
                 if (hd.module == Module_Type.MODOULE_M5E)
                 {
                     rd = new ARM7M5eReader();
@@ -701,7 +701,7 @@ namespace LanmeBex
             }
             try
             {
-                rd.hwdtls_ = HardWareDetector.GetHwVer(uriString);
+                rd.hwdtls_ = hd;
                 rd.InitMrdr(uriString, region, rt);
                 rd.bs = rd.Getbytestream__();
                 rd.path_init = uriString;
