@@ -151,7 +151,7 @@ namespace ModuleLibrary
             if (RecvBuffer[len] != 0x7E)
                 throw new OpFaidedException(Reader_ErrCode.MSG_FORMAT_ERROR);
 
-            if (RecvBuffer[2] == 0xFF)
+            if (msgcode == 0xFF)
                 getError(RecvBuffer[0]);
 
             byte[] resp = new byte[len];
@@ -784,6 +784,9 @@ namespace ModuleLibrary
             Console.WriteLine("");
 #endif
 
+            byte msgcode = RecvBuffer[2];
+            if (RecvBuffer[0] != 0xBB)
+                throw new OpFaidedException(Reader_ErrCode.MSG_FORMAT_ERROR);
             int payloadlen = (RecvBuffer[3] << 8) | RecvBuffer[4];
             EnsureRecvCapacity(payloadlen + 1);
             ByteStream.ReadAll(bstream, RecvBuffer, 0, payloadlen + 1);
@@ -796,6 +799,10 @@ namespace ModuleLibrary
             }
             Console.WriteLine("");
 #endif
+            if (RecvBuffer[payloadlen] != 0x7E)
+                throw new OpFaidedException(Reader_ErrCode.MSG_FORMAT_ERROR);
+            if (msgcode == 0xFF)
+                getError(RecvBuffer[0]);
         }
     }
 }

@@ -210,8 +210,8 @@ namespace LanmeBex
 
             pr9000.cmdSetTxOffset(2300);
             pr9000.cmdSetTxDAPower(-600);//15dbm
-            lastTxPAPower = 2300;
-            pr9000.cmdSetRegion(pr9000Commands.Pr9000Region.US);//NA
+            lastTxPAPower = 1700;
+            pr9000.cmdSetRegion(CommRg2PrRg(region));
             pr9000.cmdSetFHSSLBTcontrol(false, false, 26667, 333, 33, 7400);
             pr9000.cmdSetcurrentRFchannel(26, 0);
 
@@ -377,7 +377,7 @@ namespace LanmeBex
             ParamAdd("RfPowerMax", new Setting(typeof(int), (int)1700, false, null, null));
             ParamAdd("RfPowerMin", new Setting(typeof(int), (int)1000, false, null, null));
             ParamAdd("SupportedProtocols", new Setting(typeof(TagProtocol[]),
-                TagProtocol.GEN2, false, null, null));
+                new TagProtocol[] { TagProtocol.GEN2 }, false, null, null));
             ParamAdd("SupportedRegions", new Setting(typeof(Region[]),
                 new Region[] { Region.NA, Region.EU3, Region.JP, 
                     Region.KR, Region.PRC, }, false, null, null));
@@ -468,7 +468,7 @@ namespace LanmeBex
                     || gfilter.FilterLength != gfilter.FilterData.Length)
                     throw new OpFaidedException(Reader_ErrCode.Invalid_func_param);
                 tagOpHdr = new pr9000Commands.TagOpCommParas(gfilter.FilterLength - 2);
-                tagOpHdr.PC = ByteConv.ToU16(gfilter.FilterData, 2);
+                tagOpHdr.PC = ByteConv.ToU16(gfilter.FilterData, 0);
                 tagOpHdr.UL = (UInt16)gfilter.FilterLength;
                 Array.Copy(gfilter.FilterData, 2, tagOpHdr.EPC, 0, gfilter.FilterLength - 2);
             }
@@ -512,7 +512,7 @@ namespace LanmeBex
             int adr = 0;
             int rt = 0;
             short cs = 0;
-            byte[] data = new byte[32];
+            byte[] data = new byte[p.Length / 2];
 
             if (p[0] != ':')
                 throw new Exception("Record Mark (:) Error");
