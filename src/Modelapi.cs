@@ -21,7 +21,7 @@ namespace ModuleLibrary{
 		private const byte Subcmd_get = 0x00;//获取
 		private const byte Subcmd_set = 0x01;//设定
 		private const uint defval = 0xA5A55A5A;
-		private bool isex10 = true;
+		private bool isex10 = false;
 
 #region 不同配置命令的参数
 		public enum SubCmdCodeE

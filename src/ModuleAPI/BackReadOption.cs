@@ -42,7 +42,7 @@ namespace LanmeBex
                 if (IsAntState) flags |= 0x01;
                 if (IsAntVSWR) flags |= 0x02;
                 if (IsModuleTemperature) flags |= 0x04;
-                if (ModuStatusCmd > 0) flags |= (ushort)(((ModuStatusCmd-1) & 0x02) << 1);// bit3和bit4
+                if (ModuStatusCmd > 0) flags |= (ushort)(((ModuStatusCmd-1) & 0x03) << 3);// bit3和bit4
                 return flags;
             }
             public bool IsAntState { get; set; }

@@ -310,8 +310,6 @@ namespace LanmeBex
             if (IsUniByAnt)
                 strKey += tag.Antenna.ToString();
 
-            strKey += m_DicTRD.Count.ToString();
-
             m_Mutex.WaitOne();
             if (m_DicTRD.ContainsKey(strKey))
             {

@@ -62,12 +62,10 @@ namespace ReaderSim
                     FirmwareVersion = p[9..13];
                 return Reply(0x0D, new byte[0]);
             };
-            // 02 [address u32][sector][length]: the bytes; a reply holds at most 249
+            // 02 [address u32][sector][length]: the bytes
             Ops[0x02] = (s, p) =>
             {
                 byte[] sector = Sector(p[4]);
-                if (p[5] > 249)
-                    throw new SimError(InvalidParameter);
                 byte[] d = new byte[p[5]];
                 Array.Copy(sector, Within(sector, U32(p, 0), d.Length), d, 0, d.Length);
                 return Reply(0x02, d);

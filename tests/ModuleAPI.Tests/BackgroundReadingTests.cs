@@ -69,6 +69,11 @@ namespace ModuleAPI.Tests
                     Thread.Sleep(20);
                     return got.Count == dev.Tags.Count;
                 }, 3000));
+                // the pool keeps one record a tag, with its reads counted together
+                Thread.Sleep(400);
+                TagReadData[] pooled = rd.AsyncGetTags().Where(t => t.EPC.Length > 0).ToArray();
+                Assert.Equal(dev.Tags.Count, pooled.Length);
+                Assert.All(pooled, t => Assert.True(t.ReadCount > 1));
                 rd.AsyncStopReading();
                 Assert.Equal(0, dev.Streams);
                 foreach (SimTag t in dev.Tags)

@@ -106,6 +106,13 @@ namespace ModuleAPI.Tests
                 Assert.Equal(chip, dev.ChipData);
                 Assert.Equal(3, dev.ChipChunks);
                 Assert.Equal(1.0f, progress.Last());
+
+                // with no progress callback
+                image = Image(260, 0x04, 0x00, 0x00, 0x02);
+                Reader.MoteFirmwareLoadEx("127.0.0.75", File_("module2.mote", System.Text.Encoding.ASCII.GetBytes("Moduletech"),
+                    new byte[2 + 4 + 4 + 8 + 4], BE32(image.Length), BE32(chip.Length), new byte[8], image, chip), null);
+                Assert.Equal(image, dev.Flash[2][..image.Length]);
+                Assert.Equal(chip, dev.ChipData);
             }
         }
 

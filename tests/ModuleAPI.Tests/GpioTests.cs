@@ -36,6 +36,14 @@ namespace ModuleAPI.Tests
                 Assert.False(dev.Gpo[4]);
                 Assert.Contains(trace, m => m.Contains("host to reader:FF 02 96 04 00"));
 
+                // while the module streams, a single pin is read through the streamed GIO answer
+                rd.ParamSet("ReadPlan", new SimpleReadPlan(new[] { 1, 2 }));
+                rd.AsyncStartReading((0x04 << 8) | 0x80);
+                Thread.Sleep(300);
+                Assert.True(rd.GPIGet(3));
+                Assert.False(rd.GPIGet(2));
+                rd.AsyncStopReading();
+
                 ModuleException e = Assert.ThrowsAny<ModuleException>(() => rd.GPIGet(5));
                 Assert.Equal((int)Reader_ErrCode.INVALID_READER_PARAMETER, e.ErrCode);
                 rd.Disconnect();

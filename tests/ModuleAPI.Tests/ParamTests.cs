@@ -83,7 +83,7 @@ namespace ModuleAPI.Tests
                 Assert.Equal(dev.NoiseFloor, st.noiseFloor);
                 Assert.Equal(dev.NoiseFloorTxOn, st.noiseFloorTxOn);
                 Assert.Equal("01.00.00.00", rd.ParamGet("BootloaderVersion"));
-                Assert.Equal("20.24.01.01", rd.ParamGet("SoftwareTimestamp"));
+                Assert.Equal("2024/01/01", rd.ParamGet("SoftwareTimestamp"));
                 Assert.Equal(string.Join(".", dev.BoardVersion), rd.ParamGet("MainboardSoftwareVersion"));
                 Assert.Equal(dev.ChipName, rd.ParamGet("ChipInformation"));
                 rd.ParamSet("FwBaudRate2", 230400);

@@ -137,6 +137,9 @@ namespace ModuleAPI.Tests
                 dev.Tags[2].Killed = true;
                 Assert.Null(rd.ReadSingle(500));
                 rd.Disconnect();
+
+                ModuleException e = Assert.ThrowsAny<ModuleException>(() => Reader.Create("127.0.0.61", Region.NA, ReaderType.A7_CUSTOM));
+                Assert.Equal((int)Reader_ErrCode.err_unknown_rdr_type, e.ErrCode);
             }
         }
 

@@ -21,6 +21,7 @@ namespace ModuleAPI.Tests
                 rd.SaveDataToReader(0x10, data);
                 Assert.Equal(data, dev.Flash[3][0x10..0x16]);
                 Assert.Equal(data, rd.ReadDataOnReader(0x10, 6));
+                Assert.Equal(dev.Flash[3][..255], rd.ReadDataOnReader(0, 255));
 
                 rd.EraseDataOnReader();
                 Assert.All(dev.Flash[3], b => Assert.Equal(0xFF, b));
@@ -65,7 +66,7 @@ namespace ModuleAPI.Tests
         [Fact]
         public void ModuleSaveSettingsRoundTrip()
         {
-            using (Device dev = new Device())
+            using (Device dev = new Device { Model = 0x33 })
             {
                 dev.Start("127.0.0.52");
                 Reader rd = Reader.Create("127.0.0.52", Region.NA, 2);
@@ -123,6 +124,15 @@ namespace ModuleAPI.Tests
 
                 ModuleException e = Assert.ThrowsAny<ModuleException>(() => rd.ParamSet("ModuleSave_Ant_Power_Time", new ushort[] { 3000, 2800 }));
                 Assert.Equal((int)Reader_ErrCode.bt_verify_params_err, e.ErrCode);
+                rd.Disconnect();
+            }
+            // a module outside the SIM family (SLR1100) takes its four antennas' powers in the order 1, 3, 2, 4
+            using (Device dev = new Device { Model = 0xA0, Ports = 1 })
+            {
+                dev.Start("127.0.0.54");
+                Reader rd = Reader.Create("127.0.0.54", Region.NA, 4);
+                rd.ParamSet("ModuleSave_Ant_Power_Time", new ushort[] { 3000, 2800, 100, 2900, 2700, 100, 2800, 2600, 100, 2700, 2500, 100 });
+                Assert.Equal(new byte[] { 1, 3, 2, 4 }, new[] { 4, 11, 18, 25 }.Select(i => dev.ModuleSaved["91 04"][i]));
                 rd.Disconnect();
             }
         }

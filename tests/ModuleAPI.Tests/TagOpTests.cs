@@ -238,6 +238,7 @@ namespace ModuleAPI.Tests
                 Assert.Equal(dev.Tags[2].Epc[1], t.PC);
                 Assert.Equal(dev.Tags[2].Rssi, t.Rssi);
                 Fails(Reader_ErrCode.FAULT_NO_TAGS_FOUND, () => rd.NXPU8(1000, "10000", "1", "10", "0", "00", Epc(dev.Tags[1])));
+                Fails(Reader_ErrCode.Invalid_func_param, () => rd.NXPU8(1000, "1000", "1", "10", "0", "00", Epc(dev.Tags[2])));
                 rd.ParamSet("NXPU8", 0);
                 Assert.Null(rd.ParamGet("EmbededCmdOfInventory"));
                 rd.Disconnect();

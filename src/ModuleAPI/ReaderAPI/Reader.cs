@@ -16,7 +16,7 @@ namespace LanmeBex
         public List<ModuleReadData> listMRD= new List<ModuleReadData>();        //读标签缓存
         protected Thread m_backreadth = null;           //后台读线程
         protected volatile bool m_IsAsyncReading = false;   //是否正在后台读
-        protected bool m_IsAsyncBackThRunning = false;      //后台读线程是否正常运行
+        protected volatile bool m_IsAsyncBackThRunning = false;      //后台读线程是否正常运行
         protected int m_AsyncReadError = 0;             //读标签发生错误,如果为0 则正常
         public event EventHandler<TagsReadEventArgs> TagsRead = null;
         public event EventHandler<ReadExceptionEventArgs> ReadException = null;
@@ -112,7 +112,7 @@ namespace LanmeBex
             }
             catch (Exception ex)
             {
-                return;
+                throw;
             }
             pstr = model.HarderVer05;
             var pstr2 = model.HarderVer05;
@@ -142,7 +142,7 @@ namespace LanmeBex
             }
             catch (Exception ex)
             {
-                return;
+                throw;
             }
             //最大发射功率dBm
             byte[] maxbytes = BitConverter.GetBytes((short)model.MaxPower);
@@ -180,6 +180,7 @@ namespace LanmeBex
             }
             catch (Exception ex)
             {
+                throw;
             }
         }
 
@@ -394,14 +395,16 @@ namespace LanmeBex
             {
                 byte[] rbuf = new byte[6];
 
-                TcpClient client = new TcpClient(uriString, 8080);
-                NetworkStream stream = client.GetStream();
+                using TcpClient client = new TcpClient(uriString, 8080);
+                using NetworkStream stream = client.GetStream();
                 stream.ReadTimeout = 2000; //time to wait time 2sec
 
                 stream.Write(part0.ToArray(), 0, part0.Count); //send data
                 stream.Read(rbuf, 0, 6); //recvice data
                 stream.Close();
                 client.Close();
+                if (rbuf[4] != 0 || rbuf[5] != 0)
+                    throw new OpFaidedException((Reader_ErrCode)ByteConv.ToU16(rbuf, 4));
             }
             catch (Exception ex)
             {
@@ -699,6 +702,8 @@ namespace LanmeBex
             {
                 rd = new R902Reader.ARM7R902Reader();
             }
+            if (rd == null)
+                throw new OpFaidedException(Reader_ErrCode.err_unknown_rdr_type);
             try
             {
                 rd.hwdtls_ = hd;
@@ -779,6 +784,8 @@ namespace LanmeBex
             {
                 rd = new R902Reader.ARM7R902Reader();
             }
+            if (rd == null)
+                throw new OpFaidedException(Reader_ErrCode.err_unknown_rdr_type);
             try
             {
                 rd.hwdtls_ = cp.hd;
@@ -1968,7 +1975,7 @@ namespace LanmeBex
                 set
                 {
                     AntPower[] val = value;
-                    if (val.Length == 0 && val.Length > 4)
+                    if (val.Length == 0 || val.Length > 4)
                         throw new OpFaidedException(Reader_ErrCode.Invalid_parameter);
                     Pwrs_ = val;
                 }

@@ -2296,6 +2296,7 @@ namespace LanmeBex
             {
                 m_IsAsyncReading = false;
                 m_AsyncReadError = 37409;
+                m_IsAsyncBackThRunning = false;
                 return;
             }
             byte[] iswholdbuff = new byte[5000];
@@ -2465,7 +2466,7 @@ namespace LanmeBex
             this.IsRecvHeartBeat = false;
             this.m_AsyncReadError = 0;
             this.m_IsAsyncReading = true;
-            this.m_IsAsyncBackThRunning = false;
+            this.m_IsAsyncBackThRunning = true;
             this.m_backreadth = new Thread(new ThreadStart(DoBackRead));
             this.m_backreadth.IsBackground = true;
             this.m_backreadth.Start();
@@ -3465,7 +3466,7 @@ namespace LanmeBex
                                 r2ret1.GetData(Build_ToOp_Cmds(R2000Command.R2000CmdCode.WriteFlash, lasFw.To_CmdData()));
                                 lastlength -= readlength;
                                 readAddress += (uint)readlength;
-                                uiupdate.Invoke((float)(readAddress - address) / (float)datalength);
+                                uiupdate?.Invoke((float)(readAddress - address) / (float)datalength);
                             }
                         }
                         catch (Exception ex)
@@ -3512,7 +3513,7 @@ namespace LanmeBex
                 }
                 else
                 {
-                    BinaryReader fsStream = new BinaryReader(new StreamReader(filename).BaseStream);
+                    using (BinaryReader fsStream = new BinaryReader(new StreamReader(filename).BaseStream))
                     {
                         uint glodtag = ByteIO.ReadU32(fsStream);
                         uint gldlan = ByteIO.ReadU32(fsStream);
@@ -3739,7 +3740,7 @@ namespace LanmeBex
                             r2ret1.GetData(Build_ToOp_Cmds(R2000Command.R2000CmdCode.WriteFlash, lasFw.To_CmdData()));
                             lastlength -= readlength;
                             readAddress += (uint)readlength;
-                            uiupdate.Invoke((float)(readAddress - address) / (float)totallength);
+                            uiupdate?.Invoke((float)(readAddress - address) / (float)totallength);
                         }
                         Console.WriteLine();
                     }
@@ -3823,9 +3824,9 @@ namespace LanmeBex
                         }
                         catch (Exception)
                         {
-                            return;
+                            throw;
                         }
-                        uiupdate.Invoke((float)((long)(readAddress - address) + uploads.Pos) / (float)totallength);
+                        uiupdate?.Invoke((float)((long)(readAddress - address) + uploads.Pos) / (float)totallength);
                     }
                     r2ret1.GetData(Build_ToOp_Cmds(R2000Command.R2000CmdCode.ReadyWriteFlash));
                     Thread.Sleep(500);
@@ -3833,7 +3834,7 @@ namespace LanmeBex
             }
             else
             {
-                BinaryReader fsStream = new BinaryReader(new StreamReader(filename).BaseStream);
+                using (BinaryReader fsStream = new BinaryReader(new StreamReader(filename).BaseStream))
                 {
                     uint glodtag = ByteIO.ReadU32(fsStream);
                     uint gldlan = ByteIO.ReadU32(fsStream);

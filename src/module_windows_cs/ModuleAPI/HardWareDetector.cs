@@ -282,7 +282,15 @@ namespace LanmeBex
                     bs.Close();
                     return hd;
                 }
-                ByteStream.ReadAll(bs, data, 5, l + 2);
+                try
+                {
+                    ByteStream.ReadAll(bs, data, 5, l + 2);
+                }
+                catch (Exception ex)
+                {
+                    bs.Close();
+                    throw ex;
+                }
                 byte[] crc = m5eCommands.calcReturnCRC(data);
 
                 if (crc[0] != data[5 + l] || crc[1] != data[6 + l]
@@ -620,7 +628,7 @@ namespace LanmeBex
             }
             catch (OpFaidedException ex)
             {
-                if (ex.ErrCode == (int)Reader_ErrCode.err_reader_atWork) throw ex;
+                if (ex.ErrCode == (int)Reader_ErrCode.err_reader_atWork) { bs.Close(); throw ex; }
                 else
                     hd.board = Reader.MaindBoard_Type.MAINBOARD_SERIAL;
             }
@@ -629,7 +637,10 @@ namespace LanmeBex
                     if (ReaderConfig.Is_No_DetectArm7)
                     {
                         if (IsIPAddress(url) )
+                        {
+                            bs.Close();
                             throw new OpFaidedException(Reader_ErrCode.err_unknown_rdr_type);
+                        }
                     }
                     hd.board = Reader.MaindBoard_Type.MAINBOARD_SERIAL;
                     

@@ -97,6 +97,8 @@ namespace LanmeBex
             {
                 if (pin < 1 || pin > 4)
                     throw new OpFaidedException(Reader_ErrCode.INVALID_READER_PARAMETER);
+                if (m_IsAsyncReading)
+                    return GPIGet__()[pin - 1].State;
 
                 byte[] commandSend = { 0x49, 0x4F, 0x47, 0x45, 0x54 };    //IOGET
                 pvtM5e.m5e.Write(commandSend, 0, commandSend.Length);

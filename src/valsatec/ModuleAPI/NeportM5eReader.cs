@@ -51,7 +51,9 @@ namespace LanmeBex
             }
             catch
             {
-                Version.Firmware = "unknown";
+                if (Version != null)
+                    Version.Firmware = "unknown";
+                throw;
             }
         }
         internal override void InitMrdr(string path, Region region, ReaderType type)
@@ -110,7 +112,7 @@ namespace LanmeBex
                     break;
                 case ReaderType.MT_ONEANT:
                     if (hwdtls_.module.ToString().IndexOf("SIM") != -1 || hwdtls_.module.ToString().IndexOf("SFM") != -1
-                        || hwdtls_.ToString().IndexOf("FDM") != -1 || hwdtls_.module == 0 || hwdtls_.IsSelfcheckants)
+                        || hwdtls_.module.ToString().IndexOf("FDM") != -1 || hwdtls_.module == 0 || hwdtls_.IsSelfcheckants)
                     {
                         for (int i = 0, j = hwdtls_.selfcheckants; i < j; i++)
                             tabAntsByGPO.Add(i + 1, new AntByGPO(i + 1, 0, 0, i + 1));

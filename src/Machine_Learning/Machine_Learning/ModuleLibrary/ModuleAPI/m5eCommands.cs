@@ -317,7 +317,7 @@ namespace ModuleLibrary
                 System.Diagnostics.Debug.WriteLine(copyrequestpacket);
                 #endregion
 
-                byte[] pbApplBuf = new byte[256];
+                byte[] pbApplBuf = new byte[255 + 7];
                 int iLen = 0;
 
                 try
@@ -547,7 +547,7 @@ namespace ModuleLibrary
                 default: vi.Model = "Unknown"; break;
             }
 
-            vi.FirmwareDate = FourByteVersionToString(rsp, 8);
+            vi.FirmwareDate = FourByteDateToString(rsp, 8);
 
             vi.Firmware = FourByteVersionToString(rsp, 12);
 
@@ -2988,7 +2988,7 @@ namespace ModuleLibrary
             if (epcTxt.Length != 5)
             {
                 //Invalid data length.
-                Console.WriteLine("EPC输入框内容长度必须是5");
+                throw new OpFaidedException(Reader_ErrCode.Invalid_func_param, "EPC输入框内容长度必须是5");
             }
             data.Add((byte)0); //Searchmode
             data.Add((byte)1); //antenna
@@ -3524,6 +3524,8 @@ namespace ModuleLibrary
                     pvtStats.noiseFloorTxOn = noiseFloorTxOns.ToArray();
                     pvtStats.numPorts = numPorts;
                 }
+                else
+                    break;
             }
             return pvtStats;
         }
