@@ -90,7 +90,7 @@ namespace ModuleLibrary
         {
             byte[] databuf = null;
             int remainrealen = (int)readlen;
-            int retrriedcnt = 0;
+            int copiedlen = 0;
             while (remainrealen > 0)
             {
                 if (remainrealen > 200)
@@ -110,7 +110,7 @@ namespace ModuleLibrary
                 }
                 if (savedata == null)
                     return new byte[0];
-                if (retrriedcnt == 0 && address == 0)
+                if (copiedlen == 0 && address == 0)
                 {
                     remainrealen = LanmeBex.ByteConv.ToU16(savedata, 0);
                     if (remainrealen > 2048 || (savedata[2] != 1))
@@ -123,14 +123,14 @@ namespace ModuleLibrary
                 remainrealen -= 200;
                 if (remainrealen > 0)
                 {
-                    System.Array.Copy(savedata, 0, databuf, retrriedcnt, 200);
-                    retrriedcnt += 200;
+                    System.Array.Copy(savedata, 0, databuf, copiedlen, 200);
+                    copiedlen += 200;
                     address += 200;
                 }
                 else
                 {
-                    System.Array.Copy(savedata, 0, databuf, retrriedcnt, 200 + remainrealen);
-                    retrriedcnt += 200 + remainrealen;
+                    System.Array.Copy(savedata, 0, databuf, copiedlen, 200 + remainrealen);
+                    copiedlen += 200 + remainrealen;
                 }
             }
             return databuf;
