@@ -102,7 +102,7 @@ namespace ModuleLibrary
                 try
                 {
                     savedata = ReadFlashSector(3,
-                                (uint)(address), (byte)(readlen));
+                                (uint)(address), readlen);
                 }
                 catch 
                 {
