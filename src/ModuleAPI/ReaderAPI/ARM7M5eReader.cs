@@ -119,8 +119,8 @@ namespace LanmeBex
         {
             lock (pvtM5e._commLock)
             {
-                int gpwTarget = (int)ParamGet__("GpoTarget");
-                if (gpwTarget == 1)
+                int gpoTarget = (int)ParamGet__("GpoTarget");
+                if (gpoTarget == 1)
                 {
                     base.GPOSet__(pin, state);
                     return;
