@@ -256,7 +256,7 @@ namespace ModuleLibrary
         ///<returns>反回参数</returns>
         private byte[] SendM5eCommand(List<byte> list)
         {
-            return SendM5eCommand(list.ToArray(), 350);
+            return SendM5eCommand(list.ToArray(), SIMPLE_CMD_FIX_TIMEOUT);
         }
 
         private byte[] SendM5eCommand(byte[] data, int exetm)//lastting for additional instruction execution time
@@ -465,7 +465,7 @@ namespace ModuleLibrary
 
         private byte[] SendM5eCommand(byte[] data)
         {
-            return SendM5eCommand(data, 350);
+            return SendM5eCommand(data, SIMPLE_CMD_FIX_TIMEOUT);
         }
         #endregion
 
@@ -476,7 +476,7 @@ namespace ModuleLibrary
             byte[] reqcode = new byte[1];
             reqcode[0] = 0x09;
 
-            byte[] rsp = SendM5eCommand(reqcode, 3000);
+            byte[] rsp = SendM5eCommand(reqcode, CMD_BOOTLOADER_TIMEOUT);
         }
 
         public byte[] getVersion_2()
@@ -493,7 +493,7 @@ namespace ModuleLibrary
             byte[] reqcode = new byte[1];
             reqcode[0] = 0x04;
 
-            byte[] rsp = SendM5eCommand(reqcode, 2000);
+            byte[] rsp = SendM5eCommand(reqcode, CMD_BOOTFIRMWARE_TIMEOUT);
         }
 
         public VersionInfo getVersion()
@@ -882,7 +882,7 @@ namespace ModuleLibrary
             threaddata.Add(AsyncGetSubcrc(threaddata, 11, threaddata.Count-11));
 
             threaddata.Add((byte)0xBB);
-            SendM5eCommand(threaddata.ToArray(),350);
+            SendM5eCommand(threaddata.ToArray(),SIMPLE_CMD_FIX_TIMEOUT);
         }
 
         internal void AsyncStartReading(SearchFlags searchflag, int option, SingulationBytes singulation, uint accessPassword, EmbededCmdData[] edata,bool IsMultiFilters,BackReadOption bro)
@@ -998,7 +998,7 @@ namespace ModuleLibrary
             //sub crc calulate
             threaddata.Add(AsyncGetSubcrc(threaddata, 11, threaddata.Count-11));
             threaddata.Add((byte)0xBB);
-            SendM5eCommand(threaddata.ToArray(), 350);
+            SendM5eCommand(threaddata.ToArray(), SIMPLE_CMD_FIX_TIMEOUT);
         }
 
         private void ProcessCommand(BackReadOption bro, List<byte> list)
@@ -2409,7 +2409,7 @@ namespace ModuleLibrary
             fitdata.Add(AsyncGetSubcrc(fitdata, 11, fitdata.Count-11));
             fitdata.Add((byte)0xBB);
 
-            SendM5eCommand(fitdata.ToArray(), 350);
+            SendM5eCommand(fitdata.ToArray(), SIMPLE_CMD_FIX_TIMEOUT);
         }
 
         // Sets EAS bit in the tag
@@ -3645,7 +3645,7 @@ namespace ModuleLibrary
                 data.AddRange(ByteConv.EncodeU32((uint)pwr));
                 data.Add(AsyncGetSubcrc(data, 11, data.Count - 11));
                 data.Add((byte)0xBB);
-                SendM5eCommand(data.ToArray(),350);
+                SendM5eCommand(data.ToArray(),SIMPLE_CMD_FIX_TIMEOUT);
                 data.Clear();
                 data.Add((byte)0xAA);
                 data.AddRange(System.Text.Encoding.ASCII.GetBytes("Moduletech"));            
@@ -3656,7 +3656,7 @@ namespace ModuleLibrary
 
                 data.Add(AsyncGetSubcrc(data, 11, data.Count - 11));
                 data.Add((byte)0xBB);
-                SendM5eCommand(data.ToArray(), 350);
+                SendM5eCommand(data.ToArray(), SIMPLE_CMD_FIX_TIMEOUT);
 
                 data.Clear();
             }       
@@ -3668,7 +3668,7 @@ namespace ModuleLibrary
             data.Add(AsyncGetSubcrc(data, 11, data.Count - 11));
             data.Add((byte)0xBB);
 
-            SendM5eCommand(data.ToArray(),350);
+            SendM5eCommand(data.ToArray(),SIMPLE_CMD_FIX_TIMEOUT);
         }
 
         public string ChipInformation()
@@ -3690,7 +3690,7 @@ namespace ModuleLibrary
             data.Add((byte)0);
             data.Add(AsyncGetSubcrc(data, 11, data.Count - 11));
             data.Add(0xBB);
-            byte[] pc = SendM5eCommand(data.ToArray(),350);
+            byte[] pc = SendM5eCommand(data.ToArray(),SIMPLE_CMD_FIX_TIMEOUT);
 
             for (int i = 0; i < pc.Length;i++)
             {
@@ -3758,7 +3758,7 @@ namespace ModuleLibrary
 
             data.Add(AsyncGetSubcrc(data, 11, data.Count - 11));
             data.Add((byte)0xBB);
-            SendM5eCommand(data.ToArray(),350);
+            SendM5eCommand(data.ToArray(),SIMPLE_CMD_FIX_TIMEOUT);
         }
 
         public void turnCWOff()
