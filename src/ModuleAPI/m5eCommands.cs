@@ -374,7 +374,7 @@ namespace ModuleLibrary
                     throw new OpFaidedException(Reader_ErrCode.err_IO_By_Accident, "no data read one step");
                 }
 
-                byte nLen = pbApplBuf[1];
+                byte nLen = pbApplBuf[LENGTH_RESPONSE_OFFSET];
                 int nRspPkgLen = nLen + 1 + 1 + 1 + 2 + 2;
 
                 try
@@ -434,7 +434,7 @@ namespace ModuleLibrary
                 }
 
                 #region check opcode
-                if (pbApplBuf[2] != opcode)
+                if (pbApplBuf[OPCODE_RESPONSE_OFFSET] != opcode)
                 {
                     System.Diagnostics.Debug.WriteLine("sssssssssssssss55555:rev " + pbApplBuf[2].ToString("X2") + " not send" + opcode.ToString("X2"));
                     FlushDummyData2Mod();
@@ -454,7 +454,7 @@ namespace ModuleLibrary
 
                 //向上层代码反馈错误码
                 ushort error = 0;
-                error = ByteConv.ToU16(pbApplBuf, 3);
+                error = ByteConv.ToU16(pbApplBuf, STATUS_RESPONSE_OFFSET);
                 getError(error);
 
                 responses = new byte[nRspPkgLen];
@@ -824,8 +824,8 @@ namespace ModuleLibrary
             data.Add(sector);
             data.Add(readlen);
             byte[] rsp = SendM5eCommand(data.ToArray(), CMD_WRITEFLASHSECTOR_TIMEOUT);
-            byte[] sectordata = new byte[rsp[1]];
-            Array.Copy(rsp, 5, sectordata, 0, rsp[1]);
+            byte[] sectordata = new byte[rsp[LENGTH_RESPONSE_OFFSET]];
+            Array.Copy(rsp, ARGS_RESPONSE_OFFSET, sectordata, 0, rsp[LENGTH_RESPONSE_OFFSET]);
             return sectordata;
         }
 
@@ -1834,7 +1834,7 @@ namespace ModuleLibrary
         {
             byte[] cmdGetRemainingTags = new byte[]{ 0x29 };
             byte[] ret = SendM5eCommand(cmdGetRemainingTags);
-            ushort remainTags = ByteConv.ToU16(ret, 5);
+            ushort remainTags = ByteConv.ToU16(ret, ARGS_RESPONSE_OFFSET);
             ushort totaltags = ByteConv.ToU16(ret, 7);
             int realtags = totaltags - remainTags;
             return realtags;
@@ -2626,10 +2626,10 @@ namespace ModuleLibrary
             byte[] rsp = SendM5eCommand(antennaConfiguration);
             AntennaConfiguration ac = new AntennaConfiguration();
 
-            int offset = 5;
+            int offset = ARGS_RESPONSE_OFFSET;
             ac.pvtTxAntenna = rsp[offset++];
             ac.pvtRxAntenna = rsp[offset++];
-            int numAnts = rsp[1] - 2;
+            int numAnts = rsp[LENGTH_RESPONSE_OFFSET] - 2;
             ac.pvtPortTerminated = new bool[numAnts];
             for (int j = 0; j < numAnts; j++)
             {
