@@ -3829,7 +3829,7 @@ namespace ModuleLibrary
         /// <returns>calculated parity bit</returns>
         internal static byte[] calcCRC(byte[] command)
         {
-            UInt16 crc = calcCRC8(0xffff, command[1]);
+            UInt16 crc = calcCRC8(MSG_CRC_INIT, command[1]);
             crc = calcCRC8(crc, command[2]);
             byte[] sendBuffer = new byte[2];
             if (command[1] != 0)
@@ -3846,7 +3846,7 @@ namespace ModuleLibrary
 
         internal static byte[] calcReturnCRC(byte[] command)
         {
-            UInt16 crc = calcCRC8(0xffff, command[1]);
+            UInt16 crc = calcCRC8(MSG_CRC_INIT, command[1]);
             crc = calcCRC8(crc, command[2]);
             byte[] sendBuffer = new byte[2];
             for (int i = 0; i < command[1] + 2; i++)
@@ -3971,7 +3971,7 @@ namespace ModuleLibrary
                 temp = (byte)(ch & remainder);
                 if (temp != 0) beginner += 0x1;
 
-                if (leader != 0) beginner ^= 0x1021;
+                if (leader != 0) beginner ^= MSG_CCITT_CRC_POLY;
 
                 remainder >>= 1;
 
