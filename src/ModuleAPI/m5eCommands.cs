@@ -895,7 +895,7 @@ namespace ModuleLibrary
             if (m_IsExFastmode)
             {
                 threaddata.Add(ReaderConfig.SubCmdCode_AsyncStartReading_EFMode);
-                threaddata.Add((byte)ex10params.ex10_type);
+                threaddata.Add(ex10params.ex10_type);
                 for (int i = 0; i < 15; i++)
                     threaddata.Add(0);
                 if (ex10params.ex10Configuration != null)
@@ -3056,7 +3056,7 @@ namespace ModuleLibrary
             data.Add(AsyncGetSubcrc(data, 11, data.Count - 11));
             data.Add((byte)0xBB);
 
-            byte[] response = SendM5eCommand(data.ToArray(), (int)1000);
+            byte[] response = SendM5eCommand(data.ToArray(), 1000);
 
             if (response[0] != 0xFF)
                 Console.WriteLine("NO FF");
@@ -3112,7 +3112,7 @@ namespace ModuleLibrary
             data[0] = 0x65;
             data[1] = 0x02;
             byte[] rspdata = SendM5eCommand(data);
-            return ((int)(rspdata[6] << 24) | (rspdata[7] << 16) | (rspdata[8] << 8) | rspdata[9]);
+            return ((rspdata[6] << 24) | (rspdata[7] << 16) | (rspdata[8] << 8) | rspdata[9]);
         }
 
         public int getRfHopAntTime01()
@@ -3121,7 +3121,7 @@ namespace ModuleLibrary
             data[0] = 0x65;
             data[1] = 0x01;
             byte[] rspdata = SendM5eCommand(data);
-            return ((int)(rspdata[6] << 24) | (rspdata[7] << 16) | (rspdata[8] << 8) | rspdata[9]);
+            return ((rspdata[6] << 24) | (rspdata[7] << 16) | (rspdata[8] << 8) | rspdata[9]);
         }
 
         public void setRfHopAntTime(int tm)
@@ -3192,8 +3192,8 @@ namespace ModuleLibrary
             data.Add(0x95);
             data.Add(0x11);
       
-            data.AddRange(ByteConv.EncodeU16((ushort)value1));
-            data.AddRange(ByteConv.EncodeU16((ushort)value2));
+            data.AddRange(ByteConv.EncodeU16(value1));
+            data.AddRange(ByteConv.EncodeU16(value2));
 
             SendM5eCommand(data);
 
@@ -3218,9 +3218,9 @@ namespace ModuleLibrary
             byte[] data = SendM5eCommand(new byte[] { 0x6B, 0x05, 0x02 });
             int val = (int)data[7];
             if (data.Length == 10)
-                val = (int)(0xFF00 | (int)data[7]);
+                val = 0xFF00 | (int)data[7];
             else if (data.Length == 11)
-                val = (int)((int)data[7] << 8 | (int)data[8]);
+                val = (int)data[7] << 8 | (int)data[8];
             return val;
         }
 
@@ -3469,7 +3469,7 @@ namespace ModuleLibrary
             byte[] data = SendM5eCommand(new byte[] { 0x6B, 0x05, 0x12 });
             if ((data[7] == 0x00) && (data.Length == 10))//firmware 1.2.8
                 return -1;
-            else return (int)((int)data[7] << 8 | (int)data[8]);
+            else return (int)data[7] << 8 | (int)data[8];
         }
 
         public LanmeBex.ReaderStatistics CmdGetReaderStatistics(ReaderStatisticsFlag statsFlag)
