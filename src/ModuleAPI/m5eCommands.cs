@@ -453,9 +453,7 @@ namespace ModuleLibrary
                 System.Diagnostics.Debug.WriteLine(copypbuf);
 
                 //向上层代码反馈错误码
-                ushort error = 0;
-                error = ByteConv.ToU16(pbApplBuf, STATUS_RESPONSE_OFFSET);
-                getError(error);
+                getError(ByteConv.ToU16(pbApplBuf, STATUS_RESPONSE_OFFSET));
 
                 responses = new byte[nRspPkgLen];
                 Array.Copy(pbApplBuf, responses, nRspPkgLen);
@@ -559,8 +557,7 @@ namespace ModuleLibrary
             {
                 if (0 != (pmask & ((uint)1 << j)))
                 {
-                    int p = j + 1;
-                    protocols.Add(p);
+                    protocols.Add(j + 1);
                 }
             }
             vi.SupportedProtocols = (TagProtocol[])(protocols.ToArray(typeof(int)));
@@ -1259,8 +1256,7 @@ namespace ModuleLibrary
 
             try
             {
-                byte[] inreq = SendM5eCommand(data.ToArray(), timeout);
-                byte[] inrsp = getDataFromM5eResponse(inreq);
+                byte[] inrsp = getDataFromM5eResponse(SendM5eCommand(data.ToArray(), timeout));
                 if (inrsp.Length == 0)
                 {
                     return 0;
@@ -1836,8 +1832,7 @@ namespace ModuleLibrary
             byte[] ret = SendM5eCommand(cmdGetRemainingTags);
             ushort remainTags = ByteConv.ToU16(ret, ARGS_RESPONSE_OFFSET);
             ushort totaltags = ByteConv.ToU16(ret, 7);
-            int realtags = totaltags - remainTags;
-            return realtags;
+            return totaltags - remainTags;
         }
 
         #endregion
@@ -2080,10 +2075,7 @@ namespace ModuleLibrary
                 data.AddRange(sing.Mask);
             data.Add(AsyncGetSubcrc(data, 11, data.Count - 11));
             data.Add((byte)0xBB);
-            byte[] response = SendM5eCommand(data.ToArray());
-
-            //receive data
-            return response;
+            return SendM5eCommand(data.ToArray());
 
         }
 
@@ -2585,8 +2577,7 @@ namespace ModuleLibrary
             byte[] commandHardwareInfo = new byte[] { 0x10, 0, 0};
             try
             {
-                byte[] rsp = getDataFromM5eResponse(SendM5eCommand(commandHardwareInfo));
-                return ParseHardwareInfo(rsp);
+                return ParseHardwareInfo(getDataFromM5eResponse(SendM5eCommand(commandHardwareInfo)));
             }
             catch (System.Exception)
             {
@@ -2705,8 +2696,7 @@ namespace ModuleLibrary
         public TxPowerInfo getReadTxPower(byte option)
         {
             byte[] data = new byte[] { 0x62, option };
-            byte[] response = getDataFromM5eResponse(SendM5eCommand(data));
-            return ParseTxPowerInfo(response);
+            return ParseTxPowerInfo(getDataFromM5eResponse(SendM5eCommand(data)));
         }
 
         protected TxPowerInfo ParseTxPowerInfo(byte[] rsp)
@@ -2979,8 +2969,7 @@ namespace ModuleLibrary
             List<byte> data = new List<byte>();
             data.Add((byte)0xAA);
             data.AddRange(System.Text.Encoding.ASCII.GetBytes("Moduletech")); 
-            byte[] inv = LanmeBex.ByteConv.EncodeU16(0xAA5A);
-            data.AddRange(inv);
+            data.AddRange(LanmeBex.ByteConv.EncodeU16(0xAA5A));
             data.Add((byte)0);
 
             data.Add((byte)7);//payload length
@@ -3805,9 +3794,7 @@ namespace ModuleLibrary
             req[0] = (byte) 255; /* SerialTransportM5e.SOH */
             req[1] = (byte)(data.Length - 1);
             Array.Copy(data, 0, req, 2 , data.Length);
-            byte[] csp = new byte[2];
-            csp = calcCRC(req);
-            Array.Copy(csp, 0, req, data.Length + 2, 2);
+            Array.Copy(calcCRC(req), 0, req, data.Length + 2, 2);
             return req;
         }
 
