@@ -1143,20 +1143,20 @@ namespace ModuleLibrary
 
                 m5e.Write(senddata, 0, threaddata.Count+4);
 
-                string recvtrace = "host to reader :"+isrecv.ToString()+" ";
+                string sendtrace = "host to reader :"+isrecv.ToString()+" ";
                 for (int i = 0; i < senddata.Length; i++)
                 {
-                    recvtrace += senddata[i].ToString("X2");
-                    recvtrace += " ";
+                    sendtrace += senddata[i].ToString("X2");
+                    sendtrace += " ";
                 }
-                System.Diagnostics.Debug.WriteLine(recvtrace);
+                System.Diagnostics.Debug.WriteLine(sendtrace);
                 if (isrecv)
                 {
                     System.Threading.Thread.Sleep(1500);
                     try
                     {
-                        byte[] g = new byte[255];
-                        m5e.Atom_Read(g, 0, 255);
+                        byte[] leftover = new byte[255];
+                        m5e.Atom_Read(leftover, 0, 255);
                     }
                     catch { }
                 }
