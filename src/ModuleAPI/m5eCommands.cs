@@ -2933,14 +2933,14 @@ namespace ModuleLibrary
             else
             {
                 string Details = "";
-                int year = pvtArray[0] * 10 + pvtArray[1];
-                int month1 = pvtArray[2] * 10 + pvtArray[3];
-                int months = year * 100 + month1;
-                int month3 = pvtArray[4] * 10 + pvtArray[5];
+                int century = pvtArray[0] * 10 + pvtArray[1];
+                int yearOfCentury = pvtArray[2] * 10 + pvtArray[3];
+                int year = century * 100 + yearOfCentury;
+                int month = pvtArray[4] * 10 + pvtArray[5];
                 int day = pvtArray[6] * 10 + pvtArray[7];
                 try
                 {
-                    DateTime time = new DateTime(months, month3, day);
+                    DateTime time = new DateTime(year, month, day);
                     for (int i = 2; i < 12; i++)
                     {
                         Details += pvtArray[i].ToString("");
