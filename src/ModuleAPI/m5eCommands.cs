@@ -3679,18 +3679,18 @@ namespace ModuleLibrary
             data.Add((byte)0);
             data.Add(AsyncGetSubcrc(data, 11, data.Count - 11));
             data.Add(0xBB);
-            byte[] pc = SendM5eCommand(data.ToArray(),SIMPLE_CMD_FIX_TIMEOUT);
+            byte[] rsp = SendM5eCommand(data.ToArray(),SIMPLE_CMD_FIX_TIMEOUT);
 
-            for (int i = 0; i < pc.Length;i++)
+            for (int i = 0; i < rsp.Length;i++)
             {
-                Console.Write(pc[i].ToString("X2")+" ");
+                Console.Write(rsp[i].ToString("X2")+" ");
             }
 
-            if (pc != null && pc.Length >= 49
-                && pc[0] == 0xFF && pc[3] == 0x00 && pc[4] == 0x00)
+            if (rsp != null && rsp.Length >= 49
+                && rsp[0] == 0xFF && rsp[3] == 0x00 && rsp[4] == 0x00)
             {
                 byte[] name = new byte[32];
-                Array.Copy(pc, 17, name, 0, 32);
+                Array.Copy(rsp, 17, name, 0, 32);
 
                 bool isEmpty = true;
                 for (int i = 0; i < name.Length; i++)
