@@ -305,7 +305,7 @@ namespace ModuleLibrary
 
                 m5e.Write(requestPacket, 0, (data.Length + 4));
 
-                #region xxx
+                #region debug
                 string copyrequestpacket = "";
                 System.Diagnostics.Debug.WriteLine(
                            System.DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss.fff") + "--host to reader:");
@@ -343,12 +343,12 @@ namespace ModuleLibrary
                     try
                     {
                         int len = ByteStream.ReadAll(m5e, pbApplBuf, iLen, 255 - 1);
-                        string strinff = "";
+                        string resthex = "";
                         for (int i1 = iLen; i1 < (len + iLen); i1++)
                         {
-                            strinff += pbApplBuf[i1].ToString("X2");
+                            resthex += pbApplBuf[i1].ToString("X2");
                         }
-                        System.Diagnostics.Debug.WriteLine(strinff);
+                        System.Diagnostics.Debug.WriteLine(resthex);
                     }
                     catch
                     {
