@@ -3922,9 +3922,9 @@ namespace ModuleLibrary
             byte[] rs;
 
             byte leader;
-            byte remainder = 0;
+            byte bitmask = 0;
 
-            remainder = 0x80;
+            bitmask = 0x80;
 
             byte temp = 0x00;
 
@@ -3955,12 +3955,12 @@ namespace ModuleLibrary
 
                 beginner <<= 1;
 
-                temp = (byte)(ch & remainder);
+                temp = (byte)(ch & bitmask);
                 if (temp != 0) beginner += 0x1;
 
                 if (leader != 0) beginner ^= MSG_CCITT_CRC_POLY;
 
-                remainder >>= 1;
+                bitmask >>= 1;
 
             }
 
