@@ -2053,9 +2053,9 @@ namespace LanmeBex
 
         private byte[] getResp(byte opcode)
         {
-            bool sensoR902 = false;
+            bool isSLReader = false;
             if (this is SLReader)
-                sensoR902 = true;
+                isSLReader = true;
             byte[] rbuf = new byte[1000];
             int pos = 0;
             bs.Read(rbuf, pos, 5);
@@ -2077,7 +2077,7 @@ namespace LanmeBex
 
             //检测opcode
             int oppos = 2;
-            if (sensoR902)
+            if (isSLReader)
             {
                 oppos = 3;
             }
@@ -2102,19 +2102,19 @@ namespace LanmeBex
                 }
             }
             int len = rbuf[1 + headerpos];
-            if (sensoR902)
+            if (isSLReader)
                 len = ((((int)rbuf[1 + headerpos]) << 8) | ((int)rbuf[2 + headerpos]));
-            if (pos + len + (sensoR902 ? 3 : 2) + headerpos > rbuf.Length)
+            if (pos + len + (isSLReader ? 3 : 2) + headerpos > rbuf.Length)
             {
                 Thread.Sleep(1500);
                 bs.ClearRecvBuffer();
                 throw new OpFaidedException(Reader_ErrCode.interal_Msg_Format_err);
             }
-            if (sensoR902)
+            if (isSLReader)
                 bs.Read(rbuf, pos, len + 3 + headerpos);
             else
                 bs.Read(rbuf, pos, len + 2 + headerpos);
-            byte[] Destbuf = new byte[7 + (sensoR902 ? (len + 1) : len)];
+            byte[] Destbuf = new byte[7 + (isSLReader ? (len + 1) : len)];
             Array.Copy(rbuf, headerpos, Destbuf, 0, Destbuf.Length);
 
             string resp = DateTime.Now.ToString() + ":" + DateTime.Now.Millisecond.ToString() + "--reader to host:";
@@ -2143,7 +2143,7 @@ namespace LanmeBex
                 bs.ClearRecvBuffer();
                 throw new OpFaidedException(Reader_ErrCode.MSG_CRC_ERROR);
             }
-            if (sensoR902)
+            if (isSLReader)
             {
                 if (Destbuf[4] + Destbuf[5] != 0)
                 {
