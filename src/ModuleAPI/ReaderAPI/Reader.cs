@@ -2154,7 +2154,7 @@ namespace LanmeBex
             {
                 if (Destbuf[3] + Destbuf[4] != 0)
                 {
-                    throw new OpFaidedException((Reader_ErrCode)(int)((Destbuf[3]) << 8 | (int)Destbuf[4]));
+                    throw new OpFaidedException((Reader_ErrCode)((Destbuf[3]) << 8 | (int)Destbuf[4]));
                 }
             }
             return Destbuf;
@@ -2205,8 +2205,7 @@ namespace LanmeBex
             bs.readTimeout = timeout;
             try
             {
-                var a90 = getResp((byte)(data[opcodepos]));
-                return a90;
+                return getResp(data[opcodepos]);
             }
             catch (OpFaidedException opf)
             {
@@ -2257,9 +2256,9 @@ namespace LanmeBex
             bs.readTimeout = timeout;
             try
             {
-                byte[] a90 = new byte[5];
-                bs.Read(a90, 0, 5);
-                return a90;
+                byte[] reply = new byte[5];
+                bs.Read(reply, 0, 5);
+                return reply;
             }
             catch (OpFaidedException opf)
             {
