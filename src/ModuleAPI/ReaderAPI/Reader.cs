@@ -231,16 +231,16 @@ namespace LanmeBex
                 bs.Close();
 
                 A7CustomParams Params = new A7CustomParams();
-                byte[] tmp = new byte[4];
-                byte[] tmp1 = new byte[4];
-                byte[] tmp2 = new byte[4];
-                byte[] tmp3 = new byte[6];
+                byte[] ip = new byte[4];
+                byte[] subnet = new byte[4];
+                byte[] gateway = new byte[4];
+                byte[] mac = new byte[6];
                 int pos = 0;
-                System.Array.Copy(rbuf, pos, tmp, 0, 4); pos += 4;
-                System.Array.Copy(rbuf, pos, tmp1, 0, 4); pos += 4;
-                System.Array.Copy(rbuf, pos, tmp2, 0, 4); pos += 4;
-                System.Array.Copy(rbuf, pos, tmp3, 0, 6); pos += 6;
-                Params.IPInfo = ReaderIPInfo.Create(tmp, tmp1, tmp2, tmp3);
+                System.Array.Copy(rbuf, pos, ip, 0, 4); pos += 4;
+                System.Array.Copy(rbuf, pos, subnet, 0, 4); pos += 4;
+                System.Array.Copy(rbuf, pos, gateway, 0, 4); pos += 4;
+                System.Array.Copy(rbuf, pos, mac, 0, 6); pos += 6;
+                Params.IPInfo = ReaderIPInfo.Create(ip, subnet, gateway, mac);
                 Params.Pwrs = new AntPower[4];
                 for (int i = 0; i < 4; i++)
                 {
@@ -382,15 +382,15 @@ namespace LanmeBex
                 payload.AddRange(i.Val);
             }
 
-            List<byte> part0 = new List<byte>();
+            List<byte> frame = new List<byte>();
             byte[] cmds = new byte[] { (byte)'I', (byte)'O', (byte)'G', (byte)'E', (byte)'T' };
-            part0.AddRange(cmds);
-            part0.Add((byte)2);
+            frame.AddRange(cmds);
+            frame.Add((byte)2);
 
             int length = iparray.Count + payload.Count;
-            part0.AddRange(ByteConv.EncodeU16((ushort)length));
-            part0.AddRange(iparray);
-            part0.AddRange(payload);
+            frame.AddRange(ByteConv.EncodeU16((ushort)length));
+            frame.AddRange(iparray);
+            frame.AddRange(payload);
             try
             {
                 byte[] rbuf = new byte[6];
@@ -399,7 +399,7 @@ namespace LanmeBex
                 using NetworkStream stream = client.GetStream();
                 stream.ReadTimeout = 2000; //time to wait time 2sec
 
-                stream.Write(part0.ToArray(), 0, part0.Count); //send data
+                stream.Write(frame.ToArray(), 0, frame.Count); //send data
                 stream.Read(rbuf, 0, 6); //recvice data
                 stream.Close();
                 client.Close();
