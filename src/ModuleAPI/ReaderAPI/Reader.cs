@@ -2702,30 +2702,30 @@ namespace LanmeBex
 
         public static byte[] BoardEECommand(string addr, int cmdid, int timeout, byte[] content)
         {
-            ByteStream URL = null;
+            ByteStream stream = null;
             addr = addr.ToLower();
             if (addr.StartsWith("com"))
             {
                 if (!addr.Contains(":"))
                     addr += ":115200";
-                URL = new SerialByteStream();
-                URL.PhySpeed = int.Parse(addr.Split(new char[] { ':' })[1]);
+                stream = new SerialByteStream();
+                stream.PhySpeed = int.Parse(addr.Split(new char[] { ':' })[1]);
             }
             else if (addr.StartsWith("usb"))
-                URL = new UsbHidBytesStream();
+                stream = new UsbHidBytesStream();
             else
-                URL = new ARM7SerialOverTcpByteStream();
-            URL.SourUrl = addr;
+                stream = new ARM7SerialOverTcpByteStream();
+            stream.SourUrl = addr;
             try
             {
-                URL.SetConnectTimeout(3000);
-                URL.SetReconnectCnt(1);
-                URL.Open();
-                return ARM7BootLoaderCommands.Hc32f460_EE_Commond(URL, timeout, cmdid, content);
+                stream.SetConnectTimeout(3000);
+                stream.SetReconnectCnt(1);
+                stream.Open();
+                return ARM7BootLoaderCommands.Hc32f460_EE_Commond(stream, timeout, cmdid, content);
             }
             finally
             {
-                URL.Close();
+                stream.Close();
             }
         }
 
