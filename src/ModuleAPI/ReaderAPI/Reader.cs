@@ -976,15 +976,15 @@ namespace LanmeBex
                     {
                         var readdata = binReader.ReadBytes(10);
                         byte[] cmp = { 0x4D, 0x6F, 0x64, 0x75, 0x6C, 0x65, 0x74, 0x65, 0x63, 0x68 };
-                        bool read = (readdata.Length == 10);
+                        bool headerMatches = (readdata.Length == 10);
                         for (int i = 0; i < readdata.Length; i++)
                         {
-                            if (!read)
+                            if (!headerMatches)
                                 break;
                             if (readdata[i] != cmp[i])
-                                read = false;
+                                headerMatches = false;
                         }
-                        if (!read)
+                        if (!headerMatches)
                             throw new InvalidOperationException("文件头错误");
                     }
                 }
