@@ -115,8 +115,7 @@ namespace LanmeBex
                 throw;
             }
             pstr = model.HarderVer05;
-            var pstr2 = model.HarderVer05;
-            var ifparam2 = Int32.Parse(pstr2, System.Globalization.NumberStyles.HexNumber);
+            var ifparam2 = Int32.Parse(model.HarderVer05, System.Globalization.NumberStyles.HexNumber);
             adAddr = 0x60;
             cmd = R2000_calibration.R2000cmd.OEMwrite;
             oemdata = new R2000_calibration.OEM_DATA(adAddr, ifparam2);
