@@ -343,7 +343,7 @@ namespace ModuleLibrary{
 								idpower[lenpower++] = data[start++];
 								do
 								{
-									idpower[lenpower++] = (byte)(data[start++]);
+									idpower[lenpower++] = data[start++];
 									idpower[lenpower++] = (UInt16)((data[start] << 8) | data[start + 1]);
 									idpower[lenpower++] = (UInt16)((data[start + 2] << 8) | data[start + 3]);
 									idpower[lenpower++] = (UInt16)((data[start + 4] << 8) | data[start + 5]);
@@ -360,7 +360,7 @@ namespace ModuleLibrary{
 								idpower[lenpower++] = data[start++];
 								do
 								{
-									idpower[lenpower++] = (byte)(data[start++]);
+									idpower[lenpower++] = data[start++];
 									idpower[lenpower++] = (UInt16)((data[start] << 8) | data[start + 1]);
 									idpower[lenpower++] = (UInt16)((data[start + 2] << 8) | data[start + 3]);
 									idpower[lenpower++] = (UInt16)((data[start + 4] << 8) | data[start + 5]);
@@ -377,7 +377,7 @@ namespace ModuleLibrary{
 								idpower[lenpower++] = data[start++];
 								do
 								{
-									idpower[lenpower++] = (byte)(data[start++]);
+									idpower[lenpower++] = data[start++];
 									idpower[lenpower++] = (UInt16)((data[start] << 8) | data[start + 1]);
 									idpower[lenpower++] = (UInt16)((data[start + 2] << 8) | data[start + 3]);
 									idpower[lenpower++] = (UInt16)((data[start + 4] << 8) | data[start + 5]);
@@ -394,7 +394,7 @@ namespace ModuleLibrary{
 								idpower[lenpower++] = data[start++];
 								do
 								{
-									idpower[lenpower++] = (byte)(data[start++]);
+									idpower[lenpower++] = data[start++];
 									idpower[lenpower++] = (UInt16)((data[start] << 8) | data[start + 1]);
 									idpower[lenpower++] = (UInt16)((data[start + 2] << 8) | data[start + 3]);
 									idpower[lenpower++] = (UInt16)((data[start + 4] << 8) | data[start + 5]);
@@ -411,7 +411,7 @@ namespace ModuleLibrary{
 								idpower[lenpower++] = data[start++];
 								do
 								{
-									idpower[lenpower++] = (byte)(data[start++]);
+									idpower[lenpower++] = data[start++];
 									idpower[lenpower++] = (UInt16)((data[start] << 8) | data[start + 1]);
 									idpower[lenpower++] = (UInt16)((data[start + 2] << 8) | data[start + 3]);
 									idpower[lenpower++] = (UInt16)((data[start + 4] << 8) | data[start + 5]);
@@ -428,7 +428,7 @@ namespace ModuleLibrary{
 								int lenpower = 1;
 								do
 								{
-									idpower[lenpower++] = (byte)(data[start++]);
+									idpower[lenpower++] = data[start++];
 									idpower[lenpower++] = (UInt16)((data[start] << 8) | data[start + 1]);
 									idpower[lenpower++] = (UInt16)((data[start + 2] << 8) | data[start + 3]);
 									idpower[lenpower++] = (UInt16)((data[start + 4] << 8) | data[start + 5]);
@@ -457,7 +457,7 @@ namespace ModuleLibrary{
 								idpower[lenpower++] = data[start++];
 								do
 								{
-									idpower[lenpower++] = (byte)(data[start++]);
+									idpower[lenpower++] = data[start++];
 									idpower[lenpower++] = (UInt16)((data[start] << 8) | data[start + 1]);
 									idpower[lenpower++] = (UInt16)((data[start + 2] << 8) | data[start + 3]);
 									idpower[lenpower++] = (UInt16)((data[start + 4] << 8) | data[start + 5]);
@@ -474,7 +474,7 @@ namespace ModuleLibrary{
 								idpower[lenpower++] = data[start++];
 								do
 								{
-									idpower[lenpower++] = (byte)(data[start++]);
+									idpower[lenpower++] = data[start++];
 									idpower[lenpower++] = (UInt16)((data[start] << 8) | data[start + 1]);
 									idpower[lenpower++] = (UInt16)((data[start + 2] << 8) | data[start + 3]);
 									idpower[lenpower++] = (UInt16)((data[start + 4] << 8) | data[start + 5]);
