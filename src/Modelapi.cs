@@ -234,8 +234,7 @@ namespace ModuleLibrary{
 			Thread.Sleep(time);
 			try
 			{
-				byte[] ret = this.getResp2(data[2]);
-				return ret;
+				return this.getResp2(data[2]);
 			}
 			catch (OpFaidedException ex)
 			{
@@ -498,8 +497,7 @@ namespace ModuleLibrary{
 						return 0x5A;
 					if (data[start] == 0x01)
 					{
-						int freq = ((data[start + 1] << 24) | (data[start + 2] << 16) | (data[start + 3] << 8) | data[start + 4]);
-						return freq;
+						return ((data[start + 1] << 24) | (data[start + 2] << 16) | (data[start + 3] << 8) | data[start + 4]);
 					}
 					List<uint> fr = new List<uint>();
 					for (int i = start; i < data.Length; i += 4)
@@ -509,8 +507,7 @@ namespace ModuleLibrary{
 					return fr.ToArray();
 				case SubCmdCodeE.TGAPROTOCOL:
 				case SubCmdCodeE.BAUDRATE:
-					int baudrate = ((data[start] << 24) | (data[start + 1] << 16) | (data[start + 2] << 8) | data[start + 3]);
-					return baudrate;
+					return ((data[start] << 24) | (data[start + 1] << 16) | (data[start + 2] << 8) | data[start + 3]);
 				case SubCmdCodeE.PROTOCOL:
 					if (data[start] == 0x5A)
 					{
