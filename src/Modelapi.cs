@@ -257,7 +257,7 @@ namespace ModuleLibrary{
 			int add = 0;
 			for (int ii = 0; ii < 3; ii++)
 			{
-				if (getback[ii] == 0xFF)
+				if (getback[ii] == HeaderCode)
 				{
 					add = ii;
 					break;
@@ -598,7 +598,7 @@ namespace ModuleLibrary{
 		{
 			List<byte> data = new List<byte>();
 			data.Add(Subcmd_set);
-			uint uval = (uint)(val ? 0xA5A55A5A : 0x00);
+			uint uval = val ? defval : 0x00;
 			byte[] buf = BitConverter.GetBytes(uval);
 			Array.Reverse(buf);
 			data.AddRange(buf);
