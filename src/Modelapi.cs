@@ -101,7 +101,7 @@ namespace ModuleLibrary{
 
 		internal static ushort calcCRC8(ushort beginner, byte ch)
 		{
-			byte[] cmdNoCRC;
+			byte[] crcBytes;
 			byte[] arrayStructure = new byte[2];
 			Int32 i;
 			byte a;
@@ -111,9 +111,9 @@ namespace ModuleLibrary{
 			bool[] tmparry = new bool[16];
 			for (i = 0; i < 8; ++i)
 			{
-				cmdNoCRC = BitConverter.GetBytes(beginner);
-				Array.Reverse(cmdNoCRC);
-				System.Collections.BitArray bitStructure = new System.Collections.BitArray(cmdNoCRC);
+				crcBytes = BitConverter.GetBytes(beginner);
+				Array.Reverse(crcBytes);
+				System.Collections.BitArray bitStructure = new System.Collections.BitArray(crcBytes);
 
 				for (int j = 0; j < bitStructure.Count; j++)
 				{
