@@ -358,7 +358,7 @@ namespace LanmeBex
            
         }
        #region Test
-        const int MSG_END = 0xff;
+        const int MSG_HEADER = 0xff;
 
         static void AsyncFindNextHeader(byte[] MsgBuffer, int start, int datalen, out int nextpos)
         {
@@ -366,7 +366,7 @@ namespace LanmeBex
 
             while (nextpos != datalen)
             {
-                if (MsgBuffer[start + nextpos] == MSG_END)
+                if (MsgBuffer[start + nextpos] == MSG_HEADER)
                 {
                     nextpos++;
                     break;
@@ -392,7 +392,7 @@ namespace LanmeBex
                 if (TotDatalen - j < 7)
                     break;
 
-                if (MsgBuffer[j + a] != MSG_END)
+                if (MsgBuffer[j + a] != MSG_HEADER)
                 {
                     AsyncFindNextHeader(MsgBuffer, j + 1, TotDatalen - j - 1, out i);
                     j += i;
@@ -401,19 +401,19 @@ namespace LanmeBex
                 }
                 a++;
 
-                int opcode = MsgBuffer[j + a++];
+                int datalen = MsgBuffer[j + a++];
 
-                if (opcode + 7 > TotDatalen - j)
+                if (datalen + 7 > TotDatalen - j)
                 {
                     Debug.WriteLine("short bytes  " + Environment.TickCount);
                     break; 
                 }
 
                 byte[] t_crc = new byte[2];
-                byte[] nowmd_work = new byte[opcode + 5];
-                Array.Copy(MsgBuffer, j, nowmd_work, 0, opcode + 5);
+                byte[] nowmd_work = new byte[datalen + 5];
+                Array.Copy(MsgBuffer, j, nowmd_work, 0, datalen + 5);
                 t_crc = ModuleLibrary.m5eCommands.calcReturnCRC(nowmd_work);
-                if ((t_crc[0] != MsgBuffer[j + opcode + 5]) || (t_crc[1] != MsgBuffer[j + opcode + 6]))
+                if ((t_crc[0] != MsgBuffer[j + datalen + 5]) || (t_crc[1] != MsgBuffer[j + datalen + 6]))
                 {
                     AsyncFindNextHeader(MsgBuffer, j + 1, TotDatalen - j - 1, out i);
                     j += i;
@@ -443,7 +443,7 @@ namespace LanmeBex
                     return 1;
                 }
 
-                j += opcode + 7;
+                j += datalen + 7;
             }
 
             TotMsglen = j;
