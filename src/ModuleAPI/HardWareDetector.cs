@@ -410,9 +410,9 @@ namespace LanmeBex
                 }
 
                 byte[] t_crc = new byte[2];
-                byte[] nowmd_work = new byte[datalen + 5];
-                Array.Copy(MsgBuffer, j, nowmd_work, 0, datalen + 5);
-                t_crc = ModuleLibrary.m5eCommands.calcReturnCRC(nowmd_work);
+                byte[] crcdata = new byte[datalen + 5];
+                Array.Copy(MsgBuffer, j, crcdata, 0, datalen + 5);
+                t_crc = ModuleLibrary.m5eCommands.calcReturnCRC(crcdata);
                 if ((t_crc[0] != MsgBuffer[j + datalen + 5]) || (t_crc[1] != MsgBuffer[j + datalen + 6]))
                 {
                     AsyncFindNextHeader(MsgBuffer, j + 1, TotDatalen - j - 1, out i);
