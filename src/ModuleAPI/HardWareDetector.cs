@@ -322,7 +322,7 @@ namespace LanmeBex
                 else if (st == 0x31200000) hd.module = Reader.Module_Type.MODOULE_SIM7700V1;
                 else if (st == 0x31200001) hd.module = Reader.Module_Type.MODOULE_SIM7700V2;
 
-                if (data[9] == 166)
+                if (data[9] == MODEL_SLR5300)
                 {
                     hd.selfcheckants = 1;
                     if (data[11] == 2 && data[12] == 0)
@@ -799,7 +799,7 @@ namespace LanmeBex
                 else if (st == 0x31200000) hd.module = Reader.Module_Type.MODOULE_SIM7700V1;
                 else if (st == 0x31200001) hd.module = Reader.Module_Type.MODOULE_SIM7700V2;
 
-                if (data[9] == 166) //SLR5300
+                if (data[9] == MODEL_SLR5300) //SLR5300
                 {
                     hd.selfcheckants = 1;
                     if (data[11] == 2 && data[12] == 0)
