@@ -101,12 +101,12 @@ namespace LanmeBex
             hd.logictype = ReaderType.MT_TWOANTS;
             hd.selfcheckants = 0;
 
-            bool isArm7Onvol = false;
+            bool isArm7OverTcp = false;
 
             ByteStream bs = null;
             if (url.ToLower().Contains("com")) bs = new SerialByteStream();
             else if (url.ToLower().Contains("usb")) bs = new UsbHidBytesStream();
-            else { bs = new ARM7SerialOverTcpByteStream(); isArm7Onvol= true; }
+            else { bs = new ARM7SerialOverTcpByteStream(); isArm7OverTcp= true; }
             bs.SourUrl = url.ToLower();
             bs.SetReconnectCnt(2);
             bs.SetConnectTimeout(1000);
@@ -114,7 +114,7 @@ namespace LanmeBex
             try { bs.Open(); }
             catch (Exception ex)
             {
-                if (isArm7Onvol)
+                if (isArm7OverTcp)
                 { 
                     
                     
@@ -211,7 +211,7 @@ namespace LanmeBex
             }
             catch
             {
-                if (isArm7Onvol)
+                if (isArm7OverTcp)
                 {
                     hd.board = Reader.MaindBoard_Type.MAINBOARD_ARM7;
                     bs.Close();
