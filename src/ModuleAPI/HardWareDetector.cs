@@ -256,9 +256,9 @@ namespace LanmeBex
                         ByteStream.ReadAll(bs, data, 0, 7);
                         byte[] cmd2 = new byte[] { 0xaa, 0x00, 0x44, 0x1d, 0x4b };
                         bs.Write(cmd2, 0, cmd2.Length);
-                        byte[] ddd = new byte[10];
-                        ByteStream.ReadAll(bs, ddd, 0, ddd.Length);
-                        if (ddd[4] == 'R' && ddd[5] == 0x01)
+                        byte[] cmd2rsp = new byte[10];
+                        ByteStream.ReadAll(bs, cmd2rsp, 0, cmd2rsp.Length);
+                        if (cmd2rsp[4] == 'R' && cmd2rsp[5] == 0x01)
                         {
                             hd.module = Reader.Module_Type.MODOULE_R2000;
                         }
@@ -677,9 +677,9 @@ namespace LanmeBex
                         ByteStream.ReadAll(bs, data, 0, 7);
                         byte[] cmd2 = new byte[] { 0xaa, 0x00, 0x44, 0x1d, 0x4b };
                         bs.Write(cmd2, 0, cmd2.Length);
-                        byte[] ddd = new byte[10];
-                        ByteStream.ReadAll(bs, ddd, 0, ddd.Length);
-                        if (ddd[4] == 'R' && ddd[5] == 0x01)
+                        byte[] cmd2rsp = new byte[10];
+                        ByteStream.ReadAll(bs, cmd2rsp, 0, cmd2rsp.Length);
+                        if (cmd2rsp[4] == 'R' && cmd2rsp[5] == 0x01)
                         {
                             hd.module = Reader.Module_Type.MODOULE_R2000;
                         }
