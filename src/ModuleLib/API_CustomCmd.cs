@@ -154,7 +154,7 @@ namespace LanmeBex.CustomCmd
             BPL_Lock = 1
         }
 
-        private Cmd_Type tpye_;
+        private Cmd_Type type_;
         private UInt16 BlkBitMap_;
         private byte[] AccessPwd_;
 
@@ -162,10 +162,10 @@ namespace LanmeBex.CustomCmd
         {
             BlkBitMap_ = blkbitmap;
             AccessPwd_ = pwd;
-            tpye_ = type;
+            type_ = type;
         }
 
-        internal byte Type { get { return (byte)tpye_; } }
+        internal byte Type { get { return (byte)type_; } }
         internal UInt16 BlkBitMap { get { return BlkBitMap_; } }
         internal byte[] AccessPwd { get { return AccessPwd_; } }
     }
