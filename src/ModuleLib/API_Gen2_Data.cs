@@ -46,7 +46,7 @@ namespace LanmeBex.Gen2
             get
             {
                 if (filterlen_ == -1)
-                    return (int)(filterdata_.Length * 8);
+                    return filterdata_.Length * 8;
 
                 return filterlen_;
             }
