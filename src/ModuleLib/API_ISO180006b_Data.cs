@@ -39,7 +39,7 @@ namespace LanmeBex.ISO180006b
 
         public int FilterBank
         {
-            get { return (int)4; }
+            get { return (int)MemBank.ISO180006BMEM; }
         }
 
         public int FilterAddress
@@ -102,7 +102,7 @@ namespace LanmeBex.ISO180006b
 
         public int FilterBank
         {
-            get { return (int)4; }
+            get { return (int)MemBank.ISO180006BMEM; }
         }
 
         public int FilterAddress
