@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using ModuleLibrary;
 
 namespace LanmeBex
 {
@@ -10,15 +11,15 @@ namespace LanmeBex
             public ushort ToFlags()
             {
                 ushort flags = 0;
-                if (IsReadCnt) flags |= 0x01;
-                if (IsRSSI) flags |= 0x02;
-                if (IsAntennaID) flags |= 0x04;
-                if (IsFrequency) flags |= 0x08;
-                if (IsTimestamp) flags |= 0x10;
+                if (IsReadCnt) flags |= m5eCommands.TAG_METADATA_READCOUNT;
+                if (IsRSSI) flags |= m5eCommands.TAG_METADATA_RSSI;
+                if (IsAntennaID) flags |= m5eCommands.TAG_METADATA_ANTENNAID;
+                if (IsFrequency) flags |= m5eCommands.TAG_METADATA_FREQUENCY;
+                if (IsTimestamp) flags |= m5eCommands.TAG_METADATA_TIMESTAMP;
                 if (IsRFU) flags |= 0x20;
-                if (ISProtocolID) flags |= 0x40;
-                if (IsEmdData) flags |= 0x80;
-                if (ISChipID) flags |= 0x100;
+                if (ISProtocolID) flags |= m5eCommands.TAG_METADATA_PROTOCOL;
+                if (IsEmdData) flags |= m5eCommands.TAG_EMBEDED_DATA;
+                if (ISChipID) flags |= m5eCommands.TAG_EMBEDED_CHIPID;
                 return flags;
             }
             public bool IsReadCnt { get; set; }                                   
