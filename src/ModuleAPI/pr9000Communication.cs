@@ -115,7 +115,7 @@ namespace ModuleLibrary
 #endif
 
                 msgcode = RecvBuffer[2];
-                if (RecvBuffer[0] != 0xBB || RecvBuffer[1] != 0x02)
+                if (RecvBuffer[0] != Msg_Preamble || RecvBuffer[1] != Msg_Type_Notif)
                 {
                     throw new OpFaidedException(Reader_ErrCode.MSG_FORMAT_ERROR);
                 }
@@ -148,10 +148,10 @@ namespace ModuleLibrary
                 bstream.readTimeout = oldrdtimeout;
             }
 
-            if (RecvBuffer[len] != 0x7E)
+            if (RecvBuffer[len] != End_Mark)
                 throw new OpFaidedException(Reader_ErrCode.MSG_FORMAT_ERROR);
 
-            if (msgcode == 0xFF)
+            if (msgcode == Command_Failure_Code)
                 getError(RecvBuffer[0]);
 
             byte[] resp = new byte[len];
@@ -168,13 +168,13 @@ namespace ModuleLibrary
         {
             ushort payloadlen = (ushort)Payload.Length;
             List<byte> bytes = new List<byte>();
-            bytes.Add(0xBB);
+            bytes.Add(Msg_Preamble);
             bytes.Add(pr9000Commands.Msg_Type_Cmd);
             bytes.Add(MsgCode);
             bytes.Add((byte)((payloadlen >> 8) & 0xFF));
             bytes.Add((byte)(payloadlen & 0xFF));
             bytes.AddRange(Payload);
-            bytes.Add(0x7E);
+            bytes.Add(End_Mark);
             byte[] nbytes = bytes.ToArray();
 
 #if DEBUG
@@ -218,7 +218,7 @@ namespace ModuleLibrary
 
                     msgcode = RecvBuffer[2];
                     msgtype = RecvBuffer[1];
-                    if (RecvBuffer[0] != 0xBB)
+                    if (RecvBuffer[0] != Msg_Preamble)
                     {
                         throw new OpFaidedException(Reader_ErrCode.MSG_FORMAT_ERROR);
                     }
@@ -236,16 +236,16 @@ namespace ModuleLibrary
                     Console.WriteLine("");
 #endif
 
-                    if (msgtype == 0x01)    // (Msg_Type_Resp)
+                    if (msgtype == Msg_Type_Resp)
                     {
                         Debug.WriteLine("enter msgtype == Msg_Type_Resp");
-                        if (RecvBuffer[payloadlen] != 0x7E)
+                        if (RecvBuffer[payloadlen] != End_Mark)
                             throw new OpFaidedException(Reader_ErrCode.MSG_FORMAT_ERROR);
                         if (msgcode == MsgCode)
                         {
                             break;
                         }
-                        else if (msgcode == 0xFF)   // (Command_Failure_Code)
+                        else if (msgcode == Command_Failure_Code)
                         {
                             Debug.WriteLine("Command_Failure_Code: " + RecvBuffer[0]);
                             getError(RecvBuffer[0]);
@@ -754,11 +754,11 @@ namespace ModuleLibrary
         public void cmdSendFWPkg(ushort address, byte[] data)
         {
             List<byte> sendbytes = new List<byte>();
-            sendbytes.Add(0xBB);
+            sendbytes.Add(Msg_Preamble);
             sendbytes.Add((byte)(address >> 8));
             sendbytes.Add((byte)(address & 0xFF));
             sendbytes.AddRange(data);
-            sendbytes.Add(0x7E);
+            sendbytes.Add(End_Mark);
             byte[] nbytes = sendbytes.ToArray();
 
 #if DEBUG
@@ -785,7 +785,7 @@ namespace ModuleLibrary
 #endif
 
             byte msgcode = RecvBuffer[2];
-            if (RecvBuffer[0] != 0xBB)
+            if (RecvBuffer[0] != Msg_Preamble)
                 throw new OpFaidedException(Reader_ErrCode.MSG_FORMAT_ERROR);
             int payloadlen = (RecvBuffer[3] << 8) | RecvBuffer[4];
             EnsureRecvCapacity(payloadlen + 1);
@@ -799,9 +799,9 @@ namespace ModuleLibrary
             }
             Console.WriteLine("");
 #endif
-            if (RecvBuffer[payloadlen] != 0x7E)
+            if (RecvBuffer[payloadlen] != End_Mark)
                 throw new OpFaidedException(Reader_ErrCode.MSG_FORMAT_ERROR);
-            if (msgcode == 0xFF)
+            if (msgcode == Command_Failure_Code)
                 getError(RecvBuffer[0]);
         }
     }
