@@ -530,8 +530,7 @@ namespace ModuleLibrary
 
         public Pr9000Region cmdGetCurrentRegion()
         {
-            byte[] Payload = new byte[0];
-            byte[] info = SendRecvPr9000Command(Get_Region_Code, Payload);
+            byte[] info = SendRecvPr9000Command(Get_Region_Code, new byte[0]);
             return (Pr9000Region)info[0];
         }
 
@@ -551,8 +550,7 @@ namespace ModuleLibrary
         }
         public void cmdSetTypeCSelectParas(SelectParas paras)
         {
-            byte[] payload = paras.MakeSelectParasBytes();
-            SendRecvPr9000Command(Set_TypeC_A_I_Select_Parameters_Code, payload);
+            SendRecvPr9000Command(Set_TypeC_A_I_Select_Parameters_Code, paras.MakeSelectParasBytes());
         }
 
         public QueryParas cmdGetTypeCQueryParas()
@@ -565,8 +563,7 @@ namespace ModuleLibrary
 
         public void cmdSetTypeCQueryParas(QueryParas paras)
         {
-            byte[] payload = paras.MakeQueryParasBytes();
-            SendRecvPr9000Command(Set_TypeC_A_I_Query_Related_Parameters_Code, payload);
+            SendRecvPr9000Command(Set_TypeC_A_I_Query_Related_Parameters_Code, paras.MakeQueryParasBytes());
         }
 
         public void cmdReadTypeCTagIDMultiple(ushort rc)
@@ -591,8 +588,7 @@ namespace ModuleLibrary
             payload[8 + opparas.EPC.Length] = (byte)mbk;                        //membank
             ByteConv.FromU16(payload, opparas.EPC.Length + 9, startaddr);         //startaddr
             ByteConv.FromU16(payload, opparas.EPC.Length + 11, datalen);          //datalen
-            byte[] resp = SendRecvPr9000Command(Read_TypeC_Tag_Memory_Code, payload);
-            return resp;
+            return SendRecvPr9000Command(Read_TypeC_Tag_Memory_Code, payload);
         }
 
         public void cmdWriteTypeCTagData(uint rc, TagOpCommParas opparas, Gen2.MemBank mbk, ushort startaddr, byte[] data)
@@ -628,8 +624,7 @@ namespace ModuleLibrary
 
         public uint cmdGetcurrentRFchannel()
         {
-            byte[] payload = new byte[0];
-            byte[] resp = SendRecvPr9000Command(Get_current_RF_channel_Code, payload);
+            byte[] resp = SendRecvPr9000Command(Get_current_RF_channel_Code, new byte[0]);
             return resp[0];
         }
 
@@ -724,8 +719,7 @@ namespace ModuleLibrary
         public ushort cmdGetRSSI()
         {
             byte[] resp = SendRecvPr9000Command(Get_RSSI_Code, new byte[0]);
-            ushort rssivalue = ByteConv.ToU16(resp, 0);
-            return rssivalue;
+            return ByteConv.ToU16(resp, 0);
         }
 
         public ChannelsRssi cmdScanRSSI()
