@@ -308,18 +308,18 @@ namespace ModuleLibrary
 
             internal byte[] MakeSelectParasBytes()
             {
-                byte[] maskbytes = null;
+                byte[] selectparasbytes = null;
                 if (Length > 0)
-                    maskbytes = new byte[7 + ((Length - 1) / 8 + 1)];
+                    selectparasbytes = new byte[7 + ((Length - 1) / 8 + 1)];
                 else
-                    maskbytes = new byte[7];
-                maskbytes[0] = (byte)(((((int)Target) & 0x07) << 5) | ((((int)Action) & 0x07) << 2) | (int)Bank & 0x03);
-                ByteConv.FromU32(maskbytes, 1, Pointer);
-                maskbytes[5] = Length;
-                maskbytes[6] = (byte)((((int)Truncate) & 0x01) << 7);
+                    selectparasbytes = new byte[7];
+                selectparasbytes[0] = (byte)(((((int)Target) & 0x07) << 5) | ((((int)Action) & 0x07) << 2) | (int)Bank & 0x03);
+                ByteConv.FromU32(selectparasbytes, 1, Pointer);
+                selectparasbytes[5] = Length;
+                selectparasbytes[6] = (byte)((((int)Truncate) & 0x01) << 7);
                 if (Mask != null)
-                    Array.Copy(Mask, 0, maskbytes, 7, Mask.Length);
-                return maskbytes;
+                    Array.Copy(Mask, 0, selectparasbytes, 7, Mask.Length);
+                return selectparasbytes;
             }
 
             internal void ParseSelectBytes(byte[] selectparas)
@@ -521,10 +521,10 @@ namespace ModuleLibrary
             return info;
         }
 
-        public byte[] cmdGetReaderInfo(ReaderInfoKey infoyte)
+        public byte[] cmdGetReaderInfo(ReaderInfoKey infokey)
         {
             byte[] Payload = new byte[1];
-            Payload[0] = (byte)infoyte;
+            Payload[0] = (byte)infokey;
             return SendRecvPr9000Command(Get_Reader_Information_Code, Payload);
         }
 
