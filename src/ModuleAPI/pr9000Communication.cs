@@ -580,10 +580,10 @@ namespace ModuleLibrary
             SendRecvPr9000Command(Stop_Read_TypeC_Tag_ID_Multiple_Code, new byte[0]);
         }
 
-        public byte[] cmdReadTypeCTagMemory(uint rc, TagOpCommParas opparas, Gen2.MemBank mbk, ushort startaddr, ushort datalen)
+        public byte[] cmdReadTypeCTagMemory(uint passwd, TagOpCommParas opparas, Gen2.MemBank mbk, ushort startaddr, ushort datalen)
         {
             byte[] payload = new byte[4 + 4 + opparas.EPC.Length + 1 + 2 + 2];
-            ByteConv.FromU32(payload, 0, rc);                           //rc
+            ByteConv.FromU32(payload, 0, passwd);                           //passwd
             opparas.AddToPayLoad(payload, 4);                               //opparas
             payload[8 + opparas.EPC.Length] = (byte)mbk;                        //membank
             ByteConv.FromU16(payload, opparas.EPC.Length + 9, startaddr);         //startaddr
@@ -591,10 +591,10 @@ namespace ModuleLibrary
             return SendRecvPr9000Command(Read_TypeC_Tag_Memory_Code, payload);
         }
 
-        public void cmdWriteTypeCTagData(uint rc, TagOpCommParas opparas, Gen2.MemBank mbk, ushort startaddr, byte[] data)
+        public void cmdWriteTypeCTagData(uint passwd, TagOpCommParas opparas, Gen2.MemBank mbk, ushort startaddr, byte[] data)
         {
             byte[] payload = new byte[4 + 4 + opparas.EPC.Length + 1 + 2 + 2 + data.Length];
-            ByteConv.FromU32(payload, 0, rc);                           //rc
+            ByteConv.FromU32(payload, 0, passwd);                           //passwd
             opparas.AddToPayLoad(payload, 4);                               //opparas        
             payload[8 + opparas.EPC.Length] = (byte)mbk;                        //membank
             ByteConv.FromU16(payload, opparas.EPC.Length + 9, startaddr);         //startaddr
@@ -611,10 +611,10 @@ namespace ModuleLibrary
             SendRecvPr9000Command(Kill_TypeC_Tag_Code, payload);
         }
 
-        public void cmdLockTypeCTag(uint rc, TagOpCommParas opparas, ushort mask, ushort action)
+        public void cmdLockTypeCTag(uint passwd, TagOpCommParas opparas, ushort mask, ushort action)
         {
             byte[] payload = new byte[4 + 4 + opparas.EPC.Length + 2 + 1];
-            ByteConv.FromU32(payload, 0, rc);                           //rc
+            ByteConv.FromU32(payload, 0, passwd);                           //passwd
             opparas.AddToPayLoad(payload, 4);                               //opparas       
             payload[opparas.EPC.Length + 8] = (byte)((mask >> 6) & 0x0F);   //mask
             payload[opparas.EPC.Length + 9] = (byte)(((mask & 0x3F) << 2) | ((action >> 8) & 0x03));//carry at payload[9]  //mask and action        
