@@ -14,7 +14,7 @@ namespace LanmeBex
         private int nCmdCnt;
         private int nAddMax;
 
-        private enum TaskTye
+        private enum TaskType
         {
             Inventory =0,
             ReadSingle,
@@ -37,7 +37,7 @@ namespace LanmeBex
         /// issue inventory cmd, and summarize the EPCs found
         /// </summary>
         /// <returns></returns>
-        private TagReadData[] ReadTask(int milliseconds, TaskTye type)
+        private TagReadData[] ReadTask(int milliseconds, TaskType type)
         {
             int starttime = Environment.TickCount;
             System.Diagnostics.Debug.WriteLine("start inv:" + starttime);
@@ -104,7 +104,7 @@ namespace LanmeBex
                         TagDb.Add(tagreaddata);
 
                         //for single
-                        if (type == TaskTye.ReadSingle)
+                        if (type == TaskType.ReadSingle)
                         {
                             if (TagDb.Count == 1)
                             {
@@ -147,7 +147,7 @@ namespace LanmeBex
 
         public override TagReadData[] Read(int milliseconds)
         {
-            TagReadData[] TagDb = ReadTask(milliseconds,TaskTye.Inventory);
+            TagReadData[] TagDb = ReadTask(milliseconds,TaskType.Inventory);
             pr9000.cmdGetCurrentRegion();
             return TagDb;
         }
@@ -159,7 +159,7 @@ namespace LanmeBex
         /// <returns></returns>
         TagReadData[] ReadAtag(int milliseconds)
         {
-            return ReadTask(milliseconds, TaskTye.ReadSingle);
+            return ReadTask(milliseconds, TaskType.ReadSingle);
         }
 
         pr9000Commands pr9000 = null;
