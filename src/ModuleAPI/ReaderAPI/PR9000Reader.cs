@@ -43,10 +43,10 @@ namespace LanmeBex
             System.Diagnostics.Debug.WriteLine("start inv:" + starttime);
             DateTime basetime = DateTime.Now;
             byte antId = 1;//this reader have only one antenna.
-            UInt16 SelectedOnly = 1000;
+            UInt16 rc = 1000;
 
             //issue cmd
-            pr9000.cmdReadTypeCTagIDMultiple(SelectedOnly);
+            pr9000.cmdReadTypeCTagIDMultiple(rc);
             //variable to collect uniQue tag
             TagDb.Clear();
 
