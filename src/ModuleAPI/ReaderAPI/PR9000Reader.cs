@@ -374,15 +374,15 @@ namespace LanmeBex
                     pr9000.cmdSetRegion(CommRg2PrRg((Region)val));
                     return val;
                 }));
-            ParamAdd("RfPowerMax", new Setting(typeof(int), (int)1700, false, null, null));
-            ParamAdd("RfPowerMin", new Setting(typeof(int), (int)1000, false, null, null));
+            ParamAdd("RfPowerMax", new Setting(typeof(int), 1700, false, null, null));
+            ParamAdd("RfPowerMin", new Setting(typeof(int), 1000, false, null, null));
             ParamAdd("SupportedProtocols", new Setting(typeof(TagProtocol[]),
                 new TagProtocol[] { TagProtocol.GEN2 }, false, null, null));
             ParamAdd("SupportedRegions", new Setting(typeof(Region[]),
                 new Region[] { Region.NA, Region.EU3, Region.JP, 
                     Region.KR, Region.PRC, }, false, null, null));
             ParamAdd("TagopAntenna", new Setting(typeof(int),
-                (int) 1, true, null, null));
+                1, true, null, null));
             ParamAdd("TagopProtocol", new Setting(typeof(TagProtocol), 
                 TagProtocol.GEN2, true, null, null));
             ParamAdd("Gen2Mvalue", new Setting(typeof(int), null, true,
