@@ -63,11 +63,11 @@ namespace LanmeBex
                     #region analyze tagInfo
                     //analyze tagInfo
 
-                    //crc
-                    UInt16 CRC = ByteConv.ToU16(tagInfo, 0);
+                    //pc
+                    UInt16 pcbits = ByteConv.ToU16(tagInfo, 0);
                     
-                    //error code
-                    UInt16 errcode = ByteConv.ToU16(tagInfo, (tagInfo.Length - 2));
+                    //crc
+                    UInt16 crc = ByteConv.ToU16(tagInfo, (tagInfo.Length - 2));
                     
                     //EPCStr
                     string EPCStr = ByteFormat.ToHex(tagInfo).Substring(4, (tagInfo.Length - 4) * 2);
@@ -83,12 +83,12 @@ namespace LanmeBex
                         tagreaddata.pvtAntenna = antId;
 
                         // CRC
-                        tagreaddata.pvtCRC = errcode;
+                        tagreaddata.pvtCRC = crc;
 
                         //EPCBytes as tagdata
                         byte[] EPCbytes = new byte[tagInfo.Length - 4];
                         Array.Copy(tagInfo, 2, EPCbytes, 0, tagInfo.Length - 4);
-                        tagreaddata.pvtTagData = new Gen2.Gen2TagData(EPCbytes, CRC);
+                        tagreaddata.pvtTagData = new Gen2.Gen2TagData(EPCbytes, pcbits);
 
                         // tag seen time
                         tagreaddata.pvtReadOffset = notifytime - starttime;
