@@ -55,7 +55,7 @@ namespace LanmeBex
             while (true)
             {
                 pr9000.NotifyTimeout = timeout;
-                byte[] tagInfo = pr9000.GetPr9000NotifyMsg(34);
+                byte[] tagInfo = pr9000.GetPr9000NotifyMsg(pr9000Commands.Read_TypeC_Tag_ID_Single);
                 int notifytime = Environment.TickCount;
                 System.Diagnostics.Debug.WriteLine("get notification:" + notifytime);
                 if (tagInfo != null)
