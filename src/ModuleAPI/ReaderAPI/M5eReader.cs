@@ -2534,16 +2534,16 @@ namespace LanmeBex
                             esrd);
                         pvtM5e.isSearching = false;
                         List<TagReadData> rets = pvtM5e.getTagIDs(dt, tgtnum, isenEpcId);
-                        ushort addr = 0;
+                        ushort oldtimeout = 0;
                         object oldant = null;
                         if (chipid_2)
                         {
                             oldant = ParamGet__("TagopAntenna");
-                            addr = (ushort)ParamGet__("OpTimeout");
-                            int svaddr = 25 * emdatas[0].bytescnt;
-                            if (svaddr < 150)
-                                svaddr = 150;
-                            ParamSet__("OpTimeout", (ushort)svaddr);
+                            oldtimeout = (ushort)ParamGet__("OpTimeout");
+                            int readtimeout = 25 * emdatas[0].bytescnt;
+                            if (readtimeout < 150)
+                                readtimeout = 150;
+                            ParamSet__("OpTimeout", (ushort)readtimeout);
                         }
                         foreach (TagReadData td in rets)
                         {
@@ -2580,7 +2580,7 @@ namespace LanmeBex
                         }
                         if (chipid_2)
                         {
-                            ParamSet__("OpTimeout", addr);
+                            ParamSet__("OpTimeout", oldtimeout);
                             ParamSet__("TagopAntenna", oldant);
                         }
                         pvtM5e.isSearching = false;
