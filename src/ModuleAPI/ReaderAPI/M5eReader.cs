@@ -4173,9 +4173,9 @@ namespace LanmeBex
             R2000_calibration.Tagtemperture_DATA rc_tralnew = 
                 new R2000_calibration.Tagtemperture_DATA(alltime,timeselwait,timereadwait,target,bank,wordAddress,wordCount,ap,metaflag);
 
-            byte[] recvdata = rc.GetSendCmd(R2000_calibration.R2000cmd.Tagtemperture, rc_tralnew.ToByteData());
+            byte[] senddata = rc.GetSendCmd(R2000_calibration.R2000cmd.Tagtemperture, rc_tralnew.ToByteData());
             byte[] respone = null;
-            respone = SendandRev(recvdata, alltime + 1000);
+            respone = SendandRev(senddata, alltime + 1000);
             ushort revs = 0;
             byte[] newbytedata = rc.GetRevdData(respone, ref revs);
             if (revs == 0x00)
@@ -4198,12 +4198,12 @@ namespace LanmeBex
             R2000_calibration.TagLED_DATA rc_tralnew =
                 new R2000_calibration.TagLED_DATA(timeout,target,ap,metaflag,m_IsMultiSelectors);
 
-            byte[] recvdata = rc.GetSendCmd(R2000_calibration.R2000cmd.Tagled, rc_tralnew.ToByteData());
+            byte[] senddata = rc.GetSendCmd(R2000_calibration.R2000cmd.Tagled, rc_tralnew.ToByteData());
             byte[] respone = null;
             if (bevent)
-                respone = SendandRev(recvdata, ((timeout&0xFF00)>>8) * 100 + (timeout&0x00FF) * 100 + 1000);
+                respone = SendandRev(senddata, ((timeout&0xFF00)>>8) * 100 + (timeout&0x00FF) * 100 + 1000);
             else
-                respone = SendandRev(recvdata, timeout +1000);
+                respone = SendandRev(senddata, timeout +1000);
             ushort revs = 0;
             byte[] newbytedata = rc.GetRevdData(respone, ref revs);
             if (revs == 0x00)
