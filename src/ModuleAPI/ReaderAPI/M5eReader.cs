@@ -2299,7 +2299,7 @@ namespace LanmeBex
                 m_IsAsyncBackThRunning = false;
                 return;
             }
-            byte[] iswholdbuff = new byte[5000];
+            byte[] recvbuff = new byte[5000];
             m_IsAsyncBackThRunning = true;
             hbstart = DateTime.Now;
             dtwstart1 = DateTime.Now;
@@ -2320,8 +2320,8 @@ namespace LanmeBex
                     try
                     {
                         count = ser.Atom_Read(
-                        iswholdbuff, startpos,
-                        iswholdbuff.Length - startpos);
+                        recvbuff, startpos,
+                        recvbuff.Length - startpos);
                     }
                     catch (TimeoutException)
                     {
@@ -2358,7 +2358,7 @@ namespace LanmeBex
                     {
                         continue;
                     }
-                    ret = AsyncParseMsgBuffer(iswholdbuff, startpos + count, out realTotMsglen);
+                    ret = AsyncParseMsgBuffer(recvbuff, startpos + count, out realTotMsglen);
                     if (ret < 0)
                     {
                         pvtM5e.AsyncStopReading(false);
@@ -2375,7 +2375,7 @@ namespace LanmeBex
                         this.m_IsAsyncReading = false;
                         break;
                     }
-                    Array.Copy(iswholdbuff, realTotMsglen, iswholdbuff, 0, startpos + count - realTotMsglen);
+                    Array.Copy(recvbuff, realTotMsglen, recvbuff, 0, startpos + count - realTotMsglen);
                     startpos += (count - realTotMsglen);
                 }
                 Thread.Sleep(10);
@@ -3062,24 +3062,24 @@ namespace LanmeBex
         public byte[] getResp(byte opcode)
         {
             int startpos = 0;
-            byte[] iswholdbuf = new byte[1000];
-            ByteStream.ReadAll(this.pvtM5e.m5e, iswholdbuf, startpos, 5);
+            byte[] recvbuf = new byte[1000];
+            ByteStream.ReadAll(this.pvtM5e.m5e, recvbuf, startpos, 5);
             int ik = 0;
             for (int i = 0; i < 3; i++)
             {
-                if (iswholdbuf[i] == 0xff)
+                if (recvbuf[i] == 0xff)
                 {
                     ik = i;
                     break;
                 }
             }
-            if (iswholdbuf[startpos] != 0xFF)
+            if (recvbuf[startpos] != 0xFF)
             {
                 Thread.Sleep(1500);
                 pvtM5e.m5e.ClearRecvBuffer();
                 throw new OpFaidedException(Reader_ErrCode.interal_Msg_Format_err);
             }
-            if (iswholdbuf[2 + ik] != opcode)
+            if (recvbuf[2 + ik] != opcode)
             {
                 Thread.Sleep(1500);
                 pvtM5e.m5e.ClearRecvBuffer();
@@ -3087,19 +3087,19 @@ namespace LanmeBex
             }
             startpos += 5;
             int bodylen;
-            if (iswholdbuf[2 + ik] == 0x02)
-                bodylen = (iswholdbuf[1 + ik] * 4) + 2;
+            if (recvbuf[2 + ik] == 0x02)
+                bodylen = (recvbuf[1 + ik] * 4) + 2;
             else
-                bodylen = (iswholdbuf[1 + ik]) + 2;
-            if (startpos + bodylen > iswholdbuf.Length || ik + 7 + (int)iswholdbuf[1 + ik] > iswholdbuf.Length)
+                bodylen = (recvbuf[1 + ik]) + 2;
+            if (startpos + bodylen > recvbuf.Length || ik + 7 + (int)recvbuf[1 + ik] > recvbuf.Length)
             {
                 Thread.Sleep(1500);
                 pvtM5e.m5e.ClearRecvBuffer();
                 throw new OpFaidedException(Reader_ErrCode.interal_Msg_Format_err);
             }
-            ByteStream.ReadAll(this.pvtM5e.m5e, iswholdbuf, startpos, bodylen);
-            byte[] data = new byte[7 + (int)iswholdbuf[1 + ik]];
-            Array.Copy(iswholdbuf, ik, data, 0, data.Length);
+            ByteStream.ReadAll(this.pvtM5e.m5e, recvbuf, startpos, bodylen);
+            byte[] data = new byte[7 + (int)recvbuf[1 + ik]];
+            Array.Copy(recvbuf, ik, data, 0, data.Length);
 
             string dt = "Revd: ";
             for (int i = 0; i < data.Length; i++)
