@@ -2140,7 +2140,7 @@ namespace LanmeBex
         }
         int AsyncParseMsgBuffer(byte[] MsgBuffer, int TotDatalen, out int TotMsglen)
         {
-            int figpos, msglen, wpos;
+            int figpos, msglen, flagword;
             int curpos = 0;
             TotMsglen = 0;
 
@@ -2231,13 +2231,13 @@ namespace LanmeBex
                             Debug.WriteLine("recv setgpo data .................");
                         }else
                         {
-                            wpos = (ushort)((MsgBuffer[curpos + figpos] << 8) | (MsgBuffer[curpos + figpos + 1]));
-                            if (wpos == 0xCC33)
+                            flagword = (ushort)((MsgBuffer[curpos + figpos] << 8) | (MsgBuffer[curpos + figpos + 1]));
+                            if (flagword == 0xCC33)
                             {
                                 figpos += 2;
-                                int isModu = (MsgBuffer[curpos + figpos] << 24) | (MsgBuffer[curpos + figpos + 1] << 16)
+                                int moduStatus = (MsgBuffer[curpos + figpos] << 24) | (MsgBuffer[curpos + figpos + 1] << 16)
                                     | (MsgBuffer[curpos + figpos + 2] << 8) | (MsgBuffer[curpos + figpos + 3]);
-                                ModuleReadData rd = AsyncParseNextModule(MsgBuffer, curpos + 11, isModu);
+                                ModuleReadData rd = AsyncParseNextModule(MsgBuffer, curpos + 11, moduStatus);
                                 listMRD.Add(rd);
                                 curpos = curpos + (msglen + 7);
                                 hbstart = DateTime.Now;
@@ -2247,7 +2247,7 @@ namespace LanmeBex
                                 TagReadData trd;
                                 try
                                 {
-                                    trd = AsyncParseNextTag(MsgBuffer, curpos + figpos + 2, (ushort)wpos);
+                                    trd = AsyncParseNextTag(MsgBuffer, curpos + figpos + 2, (ushort)flagword);
                                 }
                                 catch (OpFaidedException)
                                 {
