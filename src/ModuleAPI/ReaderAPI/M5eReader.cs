@@ -2420,14 +2420,14 @@ namespace LanmeBex
         {
             if (this.m_AsyncReadError != 0)
             {
-                int m_e = m_AsyncReadError;
+                int errcode = m_AsyncReadError;
                 this.m_AsyncReadError = 0;
-                if (m_e == (int)Reader_ErrCode.interal_Msg_Format_err)
+                if (errcode == (int)Reader_ErrCode.interal_Msg_Format_err)
                     throw new OpFaidedException(Reader_ErrCode.interal_Msg_Format_err);
-                else if (m_e == -1)
+                else if (errcode == -1)
                     throw new OpFaidedException(Reader_ErrCode.err_IO_com);
                 else 
-                    throw new OpFaidedException((Reader_ErrCode)m_e);
+                    throw new OpFaidedException((Reader_ErrCode)errcode);
             }
             if (this.m_trdpool == null)
                 throw new OpFaidedException(Reader_ErrCode.async_invalid_op);
