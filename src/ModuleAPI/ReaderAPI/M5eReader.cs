@@ -2295,7 +2295,7 @@ namespace LanmeBex
             catch (Exception)
             {
                 m_IsAsyncReading = false;
-                m_AsyncReadError = 37409;
+                m_AsyncReadError = (int)Reader_ErrCode.err_readTimeout_not_set;
                 m_IsAsyncBackThRunning = false;
                 return;
             }
@@ -2311,7 +2311,7 @@ namespace LanmeBex
                     if ((DateTime.Now - hbstart).Seconds > 20)
                     {
                         m_IsAsyncReading = false;
-                        m_AsyncReadError = 36876;
+                        m_AsyncReadError = (int)Reader_ErrCode.bt_connection_lost;
                         break;
                     }
                 }
@@ -2338,7 +2338,7 @@ namespace LanmeBex
                                 case SocketError.ConnectionAborted:
                                     {
                                         m_IsAsyncReading = false;
-                                        m_AsyncReadError = 36876;
+                                        m_AsyncReadError = (int)Reader_ErrCode.bt_connection_lost;
                                     }
                                     break;
                                 default:
@@ -2350,7 +2350,7 @@ namespace LanmeBex
                     catch (Exception)
                     {
                         m_IsAsyncReading = false;
-                        m_AsyncReadError = 36875;
+                        m_AsyncReadError = (int)Reader_ErrCode.bt_back_read_failed;
 
                         break;
                     }
@@ -2388,7 +2388,7 @@ namespace LanmeBex
             catch (Exception)
             {
                 m_IsAsyncReading = false;
-                m_AsyncReadError = 37409;
+                m_AsyncReadError = (int)Reader_ErrCode.err_readTimeout_not_set;
                 return;
             }
         }
@@ -3142,7 +3142,7 @@ namespace LanmeBex
             }
             catch (OpFaidedException ex)
             {
-                if (36889 == ex.ErrCode && 0 == tryTimes)
+                if ((int)Reader_ErrCode.err_resend_once == ex.ErrCode && 0 == tryTimes)
                 {
                     tryTimes++;
                     Thread.Sleep(1500);
