@@ -1929,15 +1929,15 @@ namespace LanmeBex
             int pos = offset;
 
             TagReadData rData = new TagReadData();
-            if ((mateflag & 0x0001) == 0x0001)
+            if ((mateflag & m5eCommands.TAG_METADATA_READCOUNT) == m5eCommands.TAG_METADATA_READCOUNT)
                 rData.pvtReadCount = buf[pos++];
             else
                 rData.pvtReadCount = 1;
-            if ((mateflag & 0x0002) == 0x0002)
+            if ((mateflag & m5eCommands.TAG_METADATA_RSSI) == m5eCommands.TAG_METADATA_RSSI)
                 rData.pvtLqi = (sbyte)buf[pos++];
             else
                 rData.pvtLqi = 0;
-            if ((mateflag & 0x0004) == 0x0004)
+            if ((mateflag & m5eCommands.TAG_METADATA_ANTENNAID) == m5eCommands.TAG_METADATA_ANTENNAID)
             {
                 rData.pvtAntenna = buf[pos++] & 0x0F;
                 foreach (int id in tabAntsByGPO.Keys)
@@ -1953,7 +1953,7 @@ namespace LanmeBex
             }
             else
                 rData.pvtAntenna = 0;
-            if ((mateflag & 0x0008) == 0x0008)
+            if ((mateflag & m5eCommands.TAG_METADATA_FREQUENCY) == m5eCommands.TAG_METADATA_FREQUENCY)
             {
                 rData.pvtFrequency =
                     (buf[pos] << 16) |
@@ -1963,7 +1963,7 @@ namespace LanmeBex
             }
             else
                 rData.pvtFrequency = 0;
-            if ((mateflag & 0x0010) == 0x0010)
+            if ((mateflag & m5eCommands.TAG_METADATA_TIMESTAMP) == m5eCommands.TAG_METADATA_TIMESTAMP)
             {
                 rData.pvtReadOffset =
                     (buf[pos] << 24) |
@@ -1975,7 +1975,7 @@ namespace LanmeBex
             else
                 rData.pvtReadOffset = 0;
             rData.pvtBaseTime = DateTime.Now;
-            if ((mateflag & 0x0020) == 0x0020)
+            if ((mateflag & m5eCommands.TAG_METADATA_PHASE) == m5eCommands.TAG_METADATA_PHASE)
             {
                 if (!(pvtM5e.m5eunitype.module.ToString().IndexOf("SIM") == -1))//M6e sim
                 {
@@ -1987,12 +1987,12 @@ namespace LanmeBex
                 }
                 pos += 2;
             }
-            if ((mateflag & 0x0040) == 0x0040)
+            if ((mateflag & m5eCommands.TAG_METADATA_PROTOCOL) == m5eCommands.TAG_METADATA_PROTOCOL)
             {
                 rData.pvtProtocolId =
                     (sbyte)buf[pos++];
             }
-            if ((mateflag & 0x0080) == 0x0080)
+            if ((mateflag & m5eCommands.TAG_EMBEDED_DATA) == m5eCommands.TAG_EMBEDED_DATA)
             {
                 taglen = ((buf[pos] << 8) | buf[pos + 1]) / 8;
                 pos += 2;
@@ -2009,7 +2009,7 @@ namespace LanmeBex
             }
             else
                 rData.BankData = null;
-            if ((mateflag & 0x0100) == 0x0100)
+            if ((mateflag & m5eCommands.TAG_EMBEDED_CHIPID) == m5eCommands.TAG_EMBEDED_CHIPID)
             {
                 byte isnxp = buf[pos];
                 byte isochip = buf[pos + 1];
@@ -2071,7 +2071,7 @@ namespace LanmeBex
                 pos += epc.Length;
                 rData.pvtCRC = (UInt16)((buf[pos] << 8) | buf[pos + 1]);
                 pos += 2;
-                if ((mateflag & 0x0020) == 0x0020)
+                if ((mateflag & m5eCommands.TAG_METADATA_PHASE) == m5eCommands.TAG_METADATA_PHASE)
                 {
                     if (!(pvtM5e.m5eunitype.module != Reader.Module_Type.MODOULE_SIM7100 &&
                                   pvtM5e.m5eunitype.module != Reader.Module_Type.MODOULE_SIM7200 &&
