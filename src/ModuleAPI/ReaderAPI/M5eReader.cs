@@ -2764,7 +2764,7 @@ namespace LanmeBex
             public static byte[] Get_Build_ToOp_Cmds(R2000CmdCode Rcc)
             {
                 byte[] command = new byte[5];
-                command[0] = 0xFF;
+                command[0] = headerCode;
                 command[1] = 0;
                 command[2] = (byte)Rcc;
                 byte[] sendcrc = m5eCommands.calcCRC(command);
@@ -2776,7 +2776,7 @@ namespace LanmeBex
             public static byte[] Get_Build_ToOp_Cmds(R2000CmdCode Rcc, byte[] data)
             {
                 byte[] command = new byte[5 + data.Length];
-                command[0] = 0xFF;
+                command[0] = headerCode;
                 command[1] = (byte)(data.Length);
                 command[2] = (byte)Rcc;
                 for (int i = 0; i < data.Length; i++)
@@ -3067,13 +3067,13 @@ namespace LanmeBex
             int ik = 0;
             for (int i = 0; i < 3; i++)
             {
-                if (recvbuf[i] == 0xff)
+                if (recvbuf[i] == R2000Command.headerCode)
                 {
                     ik = i;
                     break;
                 }
             }
-            if (recvbuf[startpos] != 0xFF)
+            if (recvbuf[startpos] != R2000Command.headerCode)
             {
                 Thread.Sleep(1500);
                 pvtM5e.m5e.ClearRecvBuffer();
@@ -3161,7 +3161,7 @@ namespace LanmeBex
         public byte[] Build_ToOp_Cmds(R2000Command.R2000CmdCode Rcc)
         {
             byte[] command = new byte[5];
-            command[0] = 0xFF;
+            command[0] = R2000Command.headerCode;
             command[1] = 0;
             command[2] = (byte)Rcc;
             byte[] sendcrc = m5eCommands.calcCRC(command);
@@ -3229,7 +3229,7 @@ namespace LanmeBex
         public byte[] Build_ToOp_Cmds(R2000Command.R2000CmdCode Rcc, byte[] data)
         {
             byte[] command = new byte[5 + data.Length];
-            command[0] = 0xFF;
+            command[0] = R2000Command.headerCode;
             command[1] = (byte)data.Length;
             command[2] = (byte)Rcc;
 
