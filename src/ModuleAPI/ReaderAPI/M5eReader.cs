@@ -488,7 +488,7 @@ namespace LanmeBex
             new Setting(typeof(byte), null, true,
                  delegate(object val)
                  {
-                     return (byte)(this.pvtM5e.getQueryConmand());
+                     return this.pvtM5e.getQueryConmand();
                  },
                  delegate(object val)
                  {
@@ -500,7 +500,7 @@ namespace LanmeBex
             new Setting(typeof(int), null, true,
                  delegate(object val)
                  {                    
-                     return (int)(this.pvtM5e.getRfHopAntTime());
+                     return this.pvtM5e.getRfHopAntTime();
                  },
                  delegate(object val)
                  {
@@ -512,7 +512,7 @@ namespace LanmeBex
             new Setting(typeof(int), null, true,
                  delegate(object val)
                  {
-                     return (int)(this.pvtM5e.getRfHopAntTime01());
+                     return this.pvtM5e.getRfHopAntTime01();
                  },
                  delegate(object val)
                  {
@@ -727,7 +727,7 @@ namespace LanmeBex
                  delegate(object val) 
                  {
                      TagRssiFilter rf = (TagRssiFilter)(val);
-                     pvtM5e.setRssiSingulation(rf.enabled, (sbyte)rf.value);
+                     pvtM5e.setRssiSingulation(rf.enabled, rf.value);
                      return val;
                  }));
 
@@ -2910,12 +2910,12 @@ namespace LanmeBex
             {
 
                 ushort crc = calcCRC8(0xFFFF, command[1]);
-                crc = (ushort)(calcCRC8(crc, (byte)command[2]));
+                crc = calcCRC8(crc, command[2]);
                 byte[] bytCrc;
                 bytCrc = new byte[2];
                 for (int i = 0; i < command.Length - 3; i++)
                 {
-                    crc = (ushort)(calcCRC8(crc, (byte)command[i + 3]));
+                    crc = calcCRC8(crc, command[i + 3]);
                 }
                 bytCrc = BitConverter.GetBytes(crc);
                 Array.Reverse(bytCrc);
@@ -4111,7 +4111,7 @@ namespace LanmeBex
         internal override void WriteTagMemBytes__(TagFilter target,
         ISO180006b.MemBank bank, int address, byte[] data)
         {
-            WriteTagMemBytes_(target, 0x01, (int)address, data);
+            WriteTagMemBytes_(target, 0x01, address, data);
         }
 
         private byte[] ReadTagMemBytes_(TagFilter target,
@@ -4274,7 +4274,7 @@ namespace LanmeBex
             PrepForTagop();
             ushort t = (ushort)ParamGet__("OpTimeout");
             UInt32 accessPassword = (UInt32)(ParamGet__("AccessPassword"));
-            pvtM5e.writeTagData(t, (byte)memBank, (uint)address, data, accessPassword,target);
+            pvtM5e.writeTagData(t, memBank, (uint)address, data, accessPassword,target);
         }
 
         internal override byte[] WriteTagMemWords__(TagFilter target, Gen2.MemBank bank, int address, ushort[] data, bool IsReturnEPC)
