@@ -1193,8 +1193,7 @@ namespace LanmeBex
                         md.AddByteData(sendData);
                     }
                     while (!md.IsRevd) ;
-                    byte[] data = md.From_ByteData();
-                    return data;
+                    return md.From_ByteData();
                 },
                  delegate(object val)
                 {
@@ -1806,8 +1805,7 @@ namespace LanmeBex
 
         private static byte[] getMTbytes()
         {
-            byte[] r = new byte[] {0x4D,0x6F,0x64,0x75,0x6C,0x65,0x74,0x65,0x63,0x68};
-            return r;
+            return new byte[] {0x4D,0x6F,0x64,0x75,0x6C,0x65,0x74,0x65,0x63,0x68};
         }
         
         public override void Disconnect()
@@ -3137,8 +3135,7 @@ namespace LanmeBex
             try
             {
 
-                byte[] res = getResp(data[2]);
-                return res;
+                return getResp(data[2]);
             }
             catch (OpFaidedException ex)
             {
@@ -4180,10 +4177,8 @@ namespace LanmeBex
             byte[] newbytedata = rc.GetRevdData(respone, ref revs);
             if (revs == 0x00)
             {
-                R2000_calibration.Tagtemperture_DATA rc_rdnew =
-                     new R2000_calibration.Tagtemperture_DATA(newbytedata, 
+                return new R2000_calibration.Tagtemperture_DATA(newbytedata, 
                         wordCount, hwdtls_.module);
-                return rc_rdnew;
             }
             else
                 throw new OpFaidedException(Reader_ErrCode.OPFAILED, revs.ToString("X4"));
@@ -4208,9 +4203,7 @@ namespace LanmeBex
             byte[] newbytedata = rc.GetRevdData(respone, ref revs);
             if (revs == 0x00)
             {
-                R2000_calibration.TagLED_DATA rc_rdnew =
-                    new R2000_calibration.TagLED_DATA(newbytedata,hwdtls_.module);
-                return rc_rdnew;
+                return new R2000_calibration.TagLED_DATA(newbytedata,hwdtls_.module);
             }
             else
                 throw new OpFaidedException(Reader_ErrCode.OPFAILED, revs.ToString("X4"));
