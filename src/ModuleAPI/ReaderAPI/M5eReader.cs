@@ -1189,8 +1189,7 @@ namespace LanmeBex
                     {
                         List<byte> lb = new List<byte>();
                         lb.AddRange(Build_ToSubOp_Cmds(M5eReader.SLBSUBCmdCodeE.DATA_DECRYPT, null));
-                        byte[] sendData = this.pvtM5e.EncryptData(lb.ToArray());
-                        md.AddByteData(sendData);
+                        md.AddByteData(this.pvtM5e.EncryptData(lb.ToArray()));
                     }
                     while (!md.IsRevd) ;
                     return md.From_ByteData();
@@ -1208,7 +1207,7 @@ namespace LanmeBex
                         {
                             List<byte> lb = new List<byte>();
                             lb.AddRange(Build_ToSubOp_Cmds(M5eReader.SLBSUBCmdCodeE.DATA_ENCRYPT, cmddata));
-                            byte[] sendData = this.pvtM5e.EncryptData(lb.ToArray());
+                            this.pvtM5e.EncryptData(lb.ToArray());
                         }
                         else
                             break;
@@ -1793,8 +1792,7 @@ namespace LanmeBex
             l_b.Add(Subendcode);
             if(isopde)
                 l_l.Add((byte)0xAA);
-            byte[] mets = getMTbytes();
-            l_l.AddRange(mets);
+            l_l.AddRange(getMTbytes());
             l_l.AddRange(l_b);
             return l_l.ToArray();
         }
@@ -2235,8 +2233,7 @@ namespace LanmeBex
                                 figpos += 2;
                                 int moduStatus = (MsgBuffer[curpos + figpos] << 24) | (MsgBuffer[curpos + figpos + 1] << 16)
                                     | (MsgBuffer[curpos + figpos + 2] << 8) | (MsgBuffer[curpos + figpos + 3]);
-                                ModuleReadData rd = AsyncParseNextModule(MsgBuffer, curpos + 11, moduStatus);
-                                listMRD.Add(rd);
+                                listMRD.Add(AsyncParseNextModule(MsgBuffer, curpos + 11, moduStatus));
                                 curpos = curpos + (msglen + 7);
                                 hbstart = DateTime.Now;
                             }
@@ -2800,8 +2797,7 @@ namespace LanmeBex
                         if (length == 0) throw new OpFaidedException(Reader_ErrCode.FAULT_NO_TAGS_FOUND);
                         else
                         {
-                            string eee = BitConverter.ToString(data);
-                            throw new OpFaidedException(Reader_ErrCode.FAULT_NO_TAGS_FOUND, eee);
+                            throw new OpFaidedException(Reader_ErrCode.FAULT_NO_TAGS_FOUND, BitConverter.ToString(data));
                         }
                     case R2000CmdSatus.RSSI_High:
                         throw new HardwareAlertException(Reader_ErrCode.HIGH_RETURN);
@@ -2809,22 +2805,19 @@ namespace LanmeBex
                         if (length == 0) throw new OpFaidedException(Reader_ErrCode.OPTION_ERROR);
                         else
                         {
-                            string eee = BitConverter.ToString(data);
-                            throw new OpFaidedException(Reader_ErrCode.OPTION_ERROR, eee);
+                            throw new OpFaidedException(Reader_ErrCode.OPTION_ERROR, BitConverter.ToString(data));
                         }
                     case R2000CmdSatus.PWD_ERR_OR_TAG_NO_RESPONE:
                         if (length == 0) throw new OpFaidedException(Reader_ErrCode.PASSWORD_ERROR_OR_TAG_NO_RESPONE);
                         else 
                         {
-                            string eee = BitConverter.ToString(data);
-                            throw new OpFaidedException(Reader_ErrCode.PASSWORD_ERROR_OR_TAG_NO_RESPONE, eee);
+                            throw new OpFaidedException(Reader_ErrCode.PASSWORD_ERROR_OR_TAG_NO_RESPONE, BitConverter.ToString(data));
                         }
                     case R2000CmdSatus.TagNonsupportedOrLowPwr:
                         if (length == 0) throw new OpFaidedException(Reader_ErrCode.TAG_UNSPPORTED_OR_POWER_LOW);
                         else
                         {
-                            string eee = BitConverter.ToString(data);
-                            throw new OpFaidedException(Reader_ErrCode.TAG_UNSPPORTED_OR_POWER_LOW, eee);
+                            throw new OpFaidedException(Reader_ErrCode.TAG_UNSPPORTED_OR_POWER_LOW, BitConverter.ToString(data));
                         }
                     case R2000CmdSatus.MemOverranging:
                         throw new OpFaidedException(Reader_ErrCode.OVER_MEMORY_OR_PC_ERROR);
@@ -2832,15 +2825,13 @@ namespace LanmeBex
                         if (length == 0) throw new OpFaidedException(Reader_ErrCode.TAG_LOCKED);
                         else
                         {
-                            string eee = BitConverter.ToString(data);
-                            throw new OpFaidedException(Reader_ErrCode.TAG_LOCKED, eee);
+                            throw new OpFaidedException(Reader_ErrCode.TAG_LOCKED, BitConverter.ToString(data));
                         }
                     case R2000CmdSatus.TagOpFailed:
                         if (length == 0) throw new OpFaidedException(Reader_ErrCode.OPFAILED);
                         else
                         {
-                            string eee = BitConverter.ToString(data);
-                            throw new OpFaidedException(Reader_ErrCode.OPFAILED, eee);
+                            throw new OpFaidedException(Reader_ErrCode.OPFAILED, BitConverter.ToString(data));
                         }
                     case R2000CmdSatus.AntSetError:
                         throw new OpFaidedException(Reader_ErrCode.NO_ANTENNAS);
@@ -2854,8 +2845,7 @@ namespace LanmeBex
                         if (length == 0) throw new OpFaidedException(Reader_ErrCode.OPFAILED_BUTUNDINE);
                         else
                         {
-                            string eee = BitConverter.ToString(data);
-                            throw new OpFaidedException(Reader_ErrCode.OPFAILED_BUTUNDINE, eee);
+                            throw new OpFaidedException(Reader_ErrCode.OPFAILED_BUTUNDINE, BitConverter.ToString(data));
                         }
                 }
             }
