@@ -3096,10 +3096,10 @@ namespace LanmeBex
 
             byte[] calcrc = new byte[2];
 
-            byte[] sendcrcbyte = new byte[data.Length - 2];
-            Array.Copy(data, 0, sendcrcbyte, 0, sendcrcbyte.Length);
+            byte[] crcdata = new byte[data.Length - 2];
+            Array.Copy(data, 0, crcdata, 0, crcdata.Length);
 
-            calcrc = R2000Command.calcReturnCRC(sendcrcbyte);
+            calcrc = R2000Command.calcReturnCRC(crcdata);
 
 
             if (ByteConv.ToU16(data, data.Length - 2) != ByteConv.ToU16(calcrc, 0))
