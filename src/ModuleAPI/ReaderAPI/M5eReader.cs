@@ -975,19 +975,19 @@ namespace LanmeBex
             new Setting(typeof(Boolean), null, true,
                  delegate(object val)
                  {
-                     bool rssim = false;
+                     bool checkon = false;
                      int rts = this.pvtM5e.getReaderConfiguration(4);
-                     if (rts == 0x00) rssim = false;
-                     else if (rts == 0x01) rssim = true;
-                     return rssim;
+                     if (rts == 0x00) checkon = false;
+                     else if (rts == 0x01) checkon = true;
+                     return checkon;
                  },
                  delegate(object val)
                  {
                      bool rtm = (bool)val;
-                     byte rss = 0x00;
-                     if (rtm) rss = 0x01;
-                     else rss = 0x00;
-                     this.pvtM5e.setReaderConfiguration((byte)4, rss);
+                     byte checkval = 0x00;
+                     if (rtm) checkval = 0x01;
+                     else checkval = 0x00;
+                     this.pvtM5e.setReaderConfiguration((byte)4, checkval);
                      return val;
                  }));
 
