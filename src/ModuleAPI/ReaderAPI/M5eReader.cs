@@ -946,8 +946,8 @@ namespace LanmeBex
                 },
                 delegate(object val)
                 {
-                    int tagQualy = (int)val;
-                    this.pvtM5e.setGen2QValue(tagQualy);
+                    int qvalue = (int)val;
+                    this.pvtM5e.setGen2QValue(qvalue);
                     return val;
                 }));
 
