@@ -2281,9 +2281,9 @@ namespace LanmeBex
             {
                 return NXPU8_(_time, epcTxt, EPCBox, TidBox, UserBox, RangeBox, target);
             }
-            catch (OpFaidedException opFaidedException1)
+            catch (OpFaidedException opf)
             {
-                CheckExcepion(opFaidedException1);
+                CheckExcepion(opf);
             }
             
             return null;
@@ -2443,9 +2443,9 @@ namespace LanmeBex
             {
                 return ParamGet__(key);
             }
-            catch (OpFaidedException opFaidedException1)
+            catch (OpFaidedException opf)
             {
-                CheckExcepion(opFaidedException1);
+                CheckExcepion(opf);
             }
             
             return null;
@@ -2519,9 +2519,9 @@ namespace LanmeBex
             {
                 ParamSet__(key, value);
             }
-            catch (OpFaidedException opFaidedException1)
+            catch (OpFaidedException opf)
             {
-                CheckExcepion(opFaidedException1);
+                CheckExcepion(opf);
             }
         }
 
@@ -2537,9 +2537,9 @@ namespace LanmeBex
             {
                 return GPIGet__(pin);
             }
-            catch (OpFaidedException opFaidedException1)
+            catch (OpFaidedException opf)
             {
-                CheckExcepion(opFaidedException1);
+                CheckExcepion(opf);
             }
             
             return false;
@@ -2559,9 +2559,9 @@ namespace LanmeBex
             {
                 return GPIGet__();
             }
-            catch (OpFaidedException opFaidedException1)
+            catch (OpFaidedException opf)
             {
-                CheckExcepion(opFaidedException1);
+                CheckExcepion(opf);
             }
             return null;
         }
@@ -2577,9 +2577,9 @@ namespace LanmeBex
             {
                 GPOSet__(pin, state);
             }
-            catch (OpFaidedException opFaidedException1)
+            catch (OpFaidedException opf)
             {
-                CheckExcepion(opFaidedException1);
+                CheckExcepion(opf);
             }
         }
 
@@ -2596,9 +2596,9 @@ namespace LanmeBex
                 
 
             }
-            catch (OpFaidedException opFaidedException1)
+            catch (OpFaidedException opf)
             {
-                CheckExcepion(opFaidedException1);
+                CheckExcepion(opf);
             }
         }
 
@@ -2613,9 +2613,9 @@ namespace LanmeBex
             {
                 LockTag__(target, action);
             }
-            catch (OpFaidedException opFaidedException1)
+            catch (OpFaidedException opf)
             {
-                CheckExcepion(opFaidedException1);
+                CheckExcepion(opf);
             }
         }
 
@@ -2629,9 +2629,9 @@ namespace LanmeBex
             {
                 return ReadTagCount__(milliseconds);
             }
-            catch (OpFaidedException opFaidedException2)
+            catch (OpFaidedException opf)
             {
-                CheckExcepion(opFaidedException2);
+                CheckExcepion(opf);
             }
             return 0;
         }
@@ -2642,9 +2642,9 @@ namespace LanmeBex
             {
                 ResetTagCount__();
             }
-            catch (OpFaidedException opFaidedException1)
+            catch (OpFaidedException opf)
             {
-                CheckExcepion(opFaidedException1);
+                CheckExcepion(opf);
             }
         }
 
@@ -2662,9 +2662,9 @@ namespace LanmeBex
             {
                 return ReadTagMemBytes__(target, bank, byteAddress, byteCount);
             }
-            catch (OpFaidedException opFaidedException1)
+            catch (OpFaidedException opf)
             {
-                CheckExcepion(opFaidedException1);
+                CheckExcepion(opf);
             }
 
             return null;
@@ -2684,9 +2684,9 @@ namespace LanmeBex
             {
                 return ReadTagMemWords__(target, bank, wordAddress, wordCount);
             }
-            catch (OpFaidedException opFaidedException1)
+            catch (OpFaidedException opf)
             {
-                CheckExcepion(opFaidedException1);
+                CheckExcepion(opf);
             }
             
             return null;
@@ -2746,9 +2746,9 @@ namespace LanmeBex
                 {
                     return ReadTagTemperture__(target, bank, wordAddress, wordCount, alltime, timeselwait, timereadwait, metaflag);
                 }
-                catch (OpFaidedException opFaidedException1)
+                catch (OpFaidedException opf)
                 {
-                    CheckExcepion(opFaidedException1);
+                    CheckExcepion(opf);
                 }
 
                 return null;
@@ -2767,9 +2767,9 @@ namespace LanmeBex
                 {
                     return ReadTagLED__(target, timeout, metaflag);
                 }
-                catch (OpFaidedException opFaidedException1)
+                catch (OpFaidedException opf)
                 {
-                    CheckExcepion(opFaidedException1);
+                    CheckExcepion(opf);
                 }
 
                 return null;
@@ -2786,9 +2786,9 @@ namespace LanmeBex
             {
                 return WriteTag__(target, epc, IsReturnEPC);
             }
-            catch (OpFaidedException opFaidedException1)
+            catch (OpFaidedException opf)
             {
-                CheckExcepion(opFaidedException1);
+                CheckExcepion(opf);
                 return null;
             }
         }
@@ -2804,9 +2804,9 @@ namespace LanmeBex
             {
                 WriteTag__(target, epc);
             }
-            catch (OpFaidedException opFaidedException1)
+            catch (OpFaidedException opf)
             {
-                CheckExcepion(opFaidedException1);
+                CheckExcepion(opf);
             }
         }
 
@@ -2830,9 +2830,9 @@ namespace LanmeBex
             {
                 return res = Gen2OpBlockPermaLock_(target, startblk, blkrange, mask);
             }
-            catch (OpFaidedException opFaidedException1)
+            catch (OpFaidedException opf)
             {
-                CheckExcepion(opFaidedException1);
+                CheckExcepion(opf);
                 return res;
             }
         }
@@ -2850,9 +2850,9 @@ namespace LanmeBex
             {
                 WriteTagMemBytes__(target, bank, address, data);
             }
-            catch (OpFaidedException opFaidedException1)
+            catch (OpFaidedException opf)
             {
-                CheckExcepion(opFaidedException1);
+                CheckExcepion(opf);
             }
         }
 
@@ -2869,9 +2869,9 @@ namespace LanmeBex
             {
                 return WriteTagMemWords__(target, bank, address, data, IsReturnEPC);
             }
-            catch (OpFaidedException opFaidedException1)
+            catch (OpFaidedException opf)
             {
-                CheckExcepion(opFaidedException1);
+                CheckExcepion(opf);
                 return null;
             }
         }
@@ -2889,9 +2889,9 @@ namespace LanmeBex
             {
                 WriteTagMemWords__(target, bank, address, data);
             }
-            catch (OpFaidedException opFaidedException1)
+            catch (OpFaidedException opf)
             {
-                CheckExcepion(opFaidedException1);
+                CheckExcepion(opf);
             }
         }
 
@@ -3139,9 +3139,9 @@ namespace LanmeBex
             {
                 return Read__(milliseconds);
             }
-            catch (OpFaidedException opFaidedException1)
+            catch (OpFaidedException opf)
             {
-                CheckExcepion(opFaidedException1);
+                CheckExcepion(opf);
             }
 
             return null;
@@ -3183,9 +3183,9 @@ namespace LanmeBex
             {
                 return PsamTransceiver__(slotid, cos);
             }
-            catch (OpFaidedException opFaidedException1)
+            catch (OpFaidedException opf)
             {
-                CheckExcepion(opFaidedException1);
+                CheckExcepion(opf);
             }
 
             return null;
@@ -3201,9 +3201,9 @@ namespace LanmeBex
             {
                 return CustomCmd__(type, para);
             }
-            catch (OpFaidedException opFaidedException1)
+            catch (OpFaidedException opf)
             {
-                CheckExcepion(opFaidedException1);
+                CheckExcepion(opf);
             }
 
             return null;
@@ -3226,9 +3226,9 @@ namespace LanmeBex
             {
                 BlockErase_(target, bank, wordaddr, wordcnt);
             }
-            catch (OpFaidedException opFaidedException1)
+            catch (OpFaidedException opf)
             {
-                CheckExcepion(opFaidedException1);
+                CheckExcepion(opf);
             }
         }
 
@@ -3245,9 +3245,9 @@ namespace LanmeBex
             {
                 EraseDataOnReader_();
             }
-            catch (OpFaidedException opFaidedException1)
+            catch (OpFaidedException opf)
             {
-                CheckExcepion(opFaidedException1);
+                CheckExcepion(opf);
             }
         }
         internal virtual byte[] ReadDataOnReader_(int address, byte readlen)
@@ -3267,9 +3267,9 @@ namespace LanmeBex
             {
                 return ReadDataOnReader_(address, readlen);
             }
-            catch (OpFaidedException opFaidedException1)
+            catch (OpFaidedException opf)
             {
-                CheckExcepion(opFaidedException1);
+                CheckExcepion(opf);
             }
             return null;
         }
@@ -3290,9 +3290,9 @@ namespace LanmeBex
             {
                 SaveDataToReader_(address, data);
             }
-            catch (OpFaidedException opFaidedException1)
+            catch (OpFaidedException opf)
             {
-                CheckExcepion(opFaidedException1);
+                CheckExcepion(opf);
             }
         }
         internal virtual void AsyncStartReading__(int option)
@@ -3309,9 +3309,9 @@ namespace LanmeBex
             {
                 AsyncStartReading__(option);
             }
-            catch (OpFaidedException opFaidedException1)
+            catch (OpFaidedException opf)
             {
-                CheckExcepion(opFaidedException1);
+                CheckExcepion(opf);
             }
         }
 
@@ -3327,9 +3327,9 @@ namespace LanmeBex
             {
                 r = AsyncGetTags__();
             }
-            catch (OpFaidedException opFaidedException1)
+            catch (OpFaidedException opf)
             {
-                CheckExcepion(opFaidedException1);
+                CheckExcepion(opf);
             }
 
             return r;
@@ -3347,9 +3347,9 @@ namespace LanmeBex
             {
                 AsyncStopReading__();
             }
-            catch (OpFaidedException opFaidedException1)
+            catch (OpFaidedException opf)
             {
-                CheckExcepion(opFaidedException1);
+                CheckExcepion(opf);
             }
         }
 
@@ -3366,9 +3366,9 @@ namespace LanmeBex
             {
                 r = ReadSingle_(timeout);
             }
-            catch (OpFaidedException opFaidedException1)
+            catch (OpFaidedException opf)
             {
-                CheckExcepion(opFaidedException1);
+                CheckExcepion(opf);
             }
             return r;
         }
@@ -3385,9 +3385,9 @@ namespace LanmeBex
             {
                 return CustomCmd__(target, type, para);
             }
-            catch (OpFaidedException opFaidedException1)
+            catch (OpFaidedException opf)
             {
-                CheckExcepion(opFaidedException1);
+                CheckExcepion(opf);
             }
 
             return null;
